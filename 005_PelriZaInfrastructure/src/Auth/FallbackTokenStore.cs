@@ -1,0 +1,143 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using PelriZa.Application.Auth;
+using PelriZa.Domain.Auth;
+using PelriZa.Infrastructure.Configuration;
+using PelriZa.Infrastructure.Persistence;
+
+namespace PelriZa.Infrastructure.Auth;
+
+public sealed class FallbackTokenStore : ITokenStore
+{
+	private static readonly JsonSerializerOptions JsonOptions = JsonOptionsFactory.CreateDefaults();
+
+	public async Task<AuthTokens?> LoadAsync()
+	{
+		var path = AppPaths.AuthTokensPath;
+
+		if (!File.Exists(path))
+			return null;
+
+		try
+		{
+			var encrypted = await File.ReadAllBytesAsync(path).ConfigureAwait(false);
+			var json = Unprotect(encrypted);
+			return JsonSerializer.Deserialize<AuthTokens>(json, JsonOptions);
+		}
+		catch (JsonException)
+		{
+			// Tokens that cannot be decrypted or parsed are deleted so the next load does not fail
+			// the same way again.
+			await ClearAsync().ConfigureAwait(false);
+			return null;
+		}
+		catch (CryptographicException)
+		{
+			await ClearAsync().ConfigureAwait(false);
+			return null;
+		}
+		catch (IOException)
+		{
+			// File locked or unreadable.
+			return null;
+		}
+	}
+
+	public async Task SaveAsync(AuthTokens tokens)
+	{
+		Directory.CreateDirectory(AppPaths.AppDataDirectory);
+
+		var json = JsonSerializer.Serialize(tokens, JsonOptions);
+		var encrypted = Protect(json);
+
+		var tempPath = AppPaths.AuthTokensPath + ".tmp";
+
+		try
+		{
+			await File.WriteAllBytesAsync(tempPath, encrypted).ConfigureAwait(false);
+			File.Move(tempPath, AppPaths.AuthTokensPath, overwrite: true);
+		}
+		catch
+		{
+			// On failure the temp file is removed and the original exception is rethrown; the
+			// existing token file is left as it was.
+			try
+			{
+				if (File.Exists(tempPath))
+					File.Delete(tempPath);
+			}
+			catch
+			{
+				// Best-effort cleanup.
+			}
+
+			throw;
+		}
+	}
+
+	public Task ClearAsync()
+	{
+		return Task.Run(() =>
+		{
+			var path = AppPaths.AuthTokensPath;
+
+			if (File.Exists(path))
+				File.Delete(path);
+		});
+	}
+
+	private static byte[] Protect(string plainText)
+	{
+		var key = DeriveKey();
+		// A fresh random nonce is used on every save, because the key is the same each time and
+		// AES-GCM must not reuse a nonce with one key.
+		var nonce = RandomNumberGenerator.GetBytes(12);
+		var plainBytes = Encoding.UTF8.GetBytes(plainText);
+		var cipherBytes = new byte[plainBytes.Length];
+		var tag = new byte[16];
+
+		using var aesGcm = new AesGcm(key, 16);
+		aesGcm.Encrypt(nonce, plainBytes, cipherBytes, tag);
+
+		// Layout: [nonce(12)][tag(16)][ciphertext]
+		var result = new byte[12 + 16 + cipherBytes.Length];
+		nonce.CopyTo(result, 0);
+		tag.CopyTo(result, 12);
+		cipherBytes.CopyTo(result, 28);
+
+		return result;
+	}
+
+	private static string Unprotect(byte[] data)
+	{
+		// Anything shorter than nonce plus tag cannot be valid. Throwing CryptographicException
+		// here lets LoadAsync treat it like a failed decrypt and clear the file.
+		if (data.Length < 28)
+			throw new CryptographicException("Invalid encrypted data.");
+
+		var key = DeriveKey();
+		var nonce = data.AsSpan(0, 12);
+		var tag = data.AsSpan(12, 16);
+		var cipherBytes = data.AsSpan(28);
+		var plainBytes = new byte[cipherBytes.Length];
+
+		using var aesGcm = new AesGcm(key, 16);
+		aesGcm.Decrypt(nonce, cipherBytes, tag, plainBytes);
+
+		return Encoding.UTF8.GetString(plainBytes);
+	}
+
+	/// <summary>
+	/// Derives a 256-bit key from machine identity using SHA-256.
+	/// Less secure than DPAPI (any same-user same-machine process can derive the key),
+	/// but functional for CLI/headless environments where DPAPI is unavailable.
+	/// </summary>
+	private static byte[] DeriveKey()
+	{
+		// Renaming the machine or user changes the key, so tokens saved before then fail to
+		// decrypt and are cleared on the next load.
+		var identity = $"PelriZa:{Environment.MachineName}:{Environment.UserName}";
+		return SHA256.HashData(Encoding.UTF8.GetBytes(identity));
+	}
+}
