@@ -116,7 +116,7 @@ public sealed class AgentOutputAnalyzer
 
             // While Waiting, output must add up to 300 prompt-free chars before it counts as
             // resumed work. This stops prompt redraws or short echoes from leaving Waiting.
-            if (CurrentState == AgentState.Waiting)
+            if (CurrentState == AgentState.WaitingForInput)
             {
                 if (!hasAnyPrompt)
                 {
@@ -139,7 +139,7 @@ public sealed class AgentOutputAnalyzer
             // Idle wins last. An idle prompt in the same chunk overrides an Active set just above.
             // Error is left as is, so only silence or the process state clears an Error.
             if (hasIdlePrompt && !hasInteractionPrompt &&
-                CurrentState is AgentState.Unknown or AgentState.Active or AgentState.Waiting)
+                CurrentState is AgentState.Unknown or AgentState.Active or AgentState.WaitingForInput)
             {
                 _burstChars = 0;
                 _interactionPromptDetected = false;
@@ -176,8 +176,8 @@ public sealed class AgentOutputAnalyzer
             {
                 // When the process tree reports Converged, it overrides the timers and forces Idle
                 // straight away.
-                case ProcessTreeState.Converged:
-                    if (CurrentState is AgentState.Unknown or AgentState.Active or AgentState.Waiting or AgentState.Error)
+                case ProcessTreeState.NoChildren:
+                    if (CurrentState is AgentState.Unknown or AgentState.Active or AgentState.WaitingForInput or AgentState.Error)
                     {
                         _interactionPromptDetected = false;
                         SetState(AgentState.Idle);
@@ -188,7 +188,7 @@ public sealed class AgentOutputAnalyzer
 
                 // Diverged means work is still going on, so it never falls back to Idle on
                 // silence. Idle is pushed back to Active unless a prompt has been pending for 5 s.
-                case ProcessTreeState.Diverged:
+                case ProcessTreeState.HasChildren:
                     switch (CurrentState)
                     {
                         case AgentState.Unknown:
@@ -196,12 +196,12 @@ public sealed class AgentOutputAnalyzer
                         case AgentState.Error:
                             if (_interactionPromptDetected && elapsed >= AgentTimingConstants.WaitingThreshold)
                             {
-                                SetState(AgentState.Waiting);
+                                SetState(AgentState.WaitingForInput);
                                 _burstChars = 0;
                                 _charsSinceWaiting = 0;
                             }
                             break;
-                        case AgentState.Waiting:
+                        case AgentState.WaitingForInput:
                             if (!_interactionPromptDetected ||
                                 _charsSinceWaiting >= AgentTimingConstants.MinExitWaitingChars)
                             {
@@ -214,7 +214,7 @@ public sealed class AgentOutputAnalyzer
                             if (_interactionPromptDetected && elapsed >= AgentTimingConstants.WaitingThreshold)
                             {
                                 _charsSinceWaiting = 0;
-                                SetState(AgentState.Waiting);
+                                SetState(AgentState.WaitingForInput);
                             }
                             else
                             {
@@ -236,7 +236,7 @@ public sealed class AgentOutputAnalyzer
                         case AgentState.Error:
                             if (_interactionPromptDetected && elapsed >= AgentTimingConstants.WaitingThreshold)
                             {
-                                SetState(AgentState.Waiting);
+                                SetState(AgentState.WaitingForInput);
                                 _burstChars = 0;
                                 _charsSinceWaiting = 0;
                             }
@@ -252,7 +252,7 @@ public sealed class AgentOutputAnalyzer
                             if (_interactionPromptDetected && elapsed >= AgentTimingConstants.WaitingThreshold)
                             {
                                 _charsSinceWaiting = 0;
-                                SetState(AgentState.Waiting);
+                                SetState(AgentState.WaitingForInput);
                             }
 
                             break;

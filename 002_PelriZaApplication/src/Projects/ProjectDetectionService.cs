@@ -99,9 +99,9 @@ public sealed class ProjectDetectionService : IProjectDetectionService
         return profiles
             .OrderBy(p => p.Type switch
             {
-                ProjectType.WebApi => 0,
-                ProjectType.Console => 1,
-                ProjectType.WinForms => 2,
+                ProjectType.WebApp => 0,
+                ProjectType.ConsoleApp => 1,
+                ProjectType.DesktopApp => 2,
                 ProjectType.Library => 3,
                 _ => 4,
             })
@@ -138,13 +138,13 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 return new ProjectProfile(
                     ProjectPath: Path.Combine(dir, "Cargo.toml"),
                     ProjectName: dirName,
-                    Type: ProjectType.Console,
+                    Type: ProjectType.ConsoleApp,
                     Language: ProjectLanguage.Rust,
-                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfileName: null,
-                    RootDirectoryPath: dir,
+                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfile: null,
+                    WorkingDirectory: dir,
                     EnvironmentVariables: new Dictionary<string, string>(),
-                    AllLaunchProfileNames: [],
-                    BuildCommand: "cargo build", RunCommand: "cargo run");
+                    AvailableLaunchProfiles: [],
+                    DefaultBuildCommand: "cargo build", DefaultRunCommand: "cargo run");
             }
 
             // Go
@@ -153,13 +153,13 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 return new ProjectProfile(
                     ProjectPath: Path.Combine(dir, "go.mod"),
                     ProjectName: dirName,
-                    Type: ProjectType.Console,
+                    Type: ProjectType.ConsoleApp,
                     Language: ProjectLanguage.Go,
-                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfileName: null,
-                    RootDirectoryPath: dir,
+                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfile: null,
+                    WorkingDirectory: dir,
                     EnvironmentVariables: new Dictionary<string, string>(),
-                    AllLaunchProfileNames: [],
-                    BuildCommand: "go build .", RunCommand: "go run .");
+                    AvailableLaunchProfiles: [],
+                    DefaultBuildCommand: "go build .", DefaultRunCommand: "go run .");
             }
 
             // Node.js
@@ -174,26 +174,26 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 return new ProjectProfile(
                     ProjectPath: Path.Combine(dir, "pom.xml"),
                     ProjectName: dirName,
-                    Type: ProjectType.Console,
+                    Type: ProjectType.ConsoleApp,
                     Language: ProjectLanguage.Java,
-                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfileName: null,
-                    RootDirectoryPath: dir,
+                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfile: null,
+                    WorkingDirectory: dir,
                     EnvironmentVariables: new Dictionary<string, string>(),
-                    AllLaunchProfileNames: [],
-                    BuildCommand: "mvn compile", RunCommand: "mvn spring-boot:run");
+                    AvailableLaunchProfiles: [],
+                    DefaultBuildCommand: "mvn compile", DefaultRunCommand: "mvn spring-boot:run");
             }
             if (fileNames.Contains("build.gradle") || fileNames.Contains("build.gradle.kts"))
             {
                 return new ProjectProfile(
                     ProjectPath: Path.Combine(dir, fileNames.Contains("build.gradle") ? "build.gradle" : "build.gradle.kts"),
                     ProjectName: dirName,
-                    Type: ProjectType.Console,
+                    Type: ProjectType.ConsoleApp,
                     Language: ProjectLanguage.Java,
-                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfileName: null,
-                    RootDirectoryPath: dir,
+                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfile: null,
+                    WorkingDirectory: dir,
                     EnvironmentVariables: new Dictionary<string, string>(),
-                    AllLaunchProfileNames: [],
-                    BuildCommand: "gradle build", RunCommand: "gradle run");
+                    AvailableLaunchProfiles: [],
+                    DefaultBuildCommand: "gradle build", DefaultRunCommand: "gradle run");
             }
             var javaFiles = allFiles.Where(f => f.EndsWith(".java", StringComparison.OrdinalIgnoreCase)).ToArray();
             if (javaFiles.Length > 0)
@@ -208,13 +208,13 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 return new ProjectProfile(
                     ProjectPath: mainJava,
                     ProjectName: dirName,
-                    Type: ProjectType.Console,
+                    Type: ProjectType.ConsoleApp,
                     Language: ProjectLanguage.Java,
-                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfileName: null,
-                    RootDirectoryPath: dir,
+                    TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfile: null,
+                    WorkingDirectory: dir,
                     EnvironmentVariables: new Dictionary<string, string>(),
-                    AllLaunchProfileNames: [],
-                    BuildCommand: null, RunCommand: $"java {mainClass}");
+                    AvailableLaunchProfiles: [],
+                    DefaultBuildCommand: null, DefaultRunCommand: $"java {mainClass}");
             }
 
             // Python
@@ -235,15 +235,15 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 return new ProjectProfile(
                     ProjectPath: phpFiles[0],
                     ProjectName: dirName,
-                    Type: ProjectType.WebApi,
+                    Type: ProjectType.WebApp,
                     Language: ProjectLanguage.Php,
                     TargetFramework: null, SolutionPath: null,
                     LaunchUrl: $"http://localhost:{portPhp}",
-                    LaunchProfileName: null,
-                    RootDirectoryPath: dir,
+                    LaunchProfile: null,
+                    WorkingDirectory: dir,
                     EnvironmentVariables: new Dictionary<string, string>(),
-                    AllLaunchProfileNames: [],
-                    BuildCommand: null, RunCommand: $"php -S localhost:{portPhp}");
+                    AvailableLaunchProfiles: [],
+                    DefaultBuildCommand: null, DefaultRunCommand: $"php -S localhost:{portPhp}");
             }
 
             // Static HTML
@@ -252,15 +252,15 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 return new ProjectProfile(
                     ProjectPath: Path.Combine(dir, "index.html"),
                     ProjectName: dirName,
-                    Type: ProjectType.WebApi,
+                    Type: ProjectType.WebApp,
                     Language: ProjectLanguage.Html,
                     TargetFramework: null, SolutionPath: null,
                     LaunchUrl: Path.Combine(dir, "index.html"),
-                    LaunchProfileName: null,
-                    RootDirectoryPath: dir,
+                    LaunchProfile: null,
+                    WorkingDirectory: dir,
                     EnvironmentVariables: new Dictionary<string, string>(),
-                    AllLaunchProfileNames: [],
-                    BuildCommand: null, RunCommand: null);
+                    AvailableLaunchProfiles: [],
+                    DefaultBuildCommand: null, DefaultRunCommand: null);
             }
 
             return null;
@@ -277,7 +277,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
         string dir, string dirName, CancellationToken ct)
     {
         string? runCommand = null;
-        var projectType = ProjectType.Console;
+        var projectType = ProjectType.ConsoleApp;
 
         try
         {
@@ -291,7 +291,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 scripts.TryGetProperty("start", out _))
             {
                 runCommand = "npm start";
-                projectType = ProjectType.WebApi;
+                projectType = ProjectType.WebApp;
             }
             else
             {
@@ -309,12 +309,12 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 else if (File.Exists(Path.Combine(dir, "app.js")))
                 {
                     runCommand = "node app.js";
-                    projectType = ProjectType.WebApi;
+                    projectType = ProjectType.WebApp;
                 }
                 else if (File.Exists(Path.Combine(dir, "server.js")))
                 {
                     runCommand = "node server.js";
-                    projectType = ProjectType.WebApi;
+                    projectType = ProjectType.WebApp;
                 }
             }
 
@@ -327,7 +327,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                     deps.TryGetProperty("fastify", out _) ||
                     deps.TryGetProperty("next", out _))
                 {
-                    projectType = ProjectType.WebApi;
+                    projectType = ProjectType.WebApp;
                 }
             }
         }
@@ -342,19 +342,19 @@ public sealed class ProjectDetectionService : IProjectDetectionService
             ProjectPath: Path.Combine(dir, "package.json"),
             ProjectName: dirName,
             Type: projectType,
-            Language: ProjectLanguage.JavaScript,
-            TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfileName: null,
-            RootDirectoryPath: dir,
+            Language: ProjectLanguage.NodeJs,
+            TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfile: null,
+            WorkingDirectory: dir,
             EnvironmentVariables: new Dictionary<string, string>(),
-            AllLaunchProfileNames: [],
-            BuildCommand: "npm install", RunCommand: runCommand ?? "npm start");
+            AvailableLaunchProfiles: [],
+            DefaultBuildCommand: "npm install", DefaultRunCommand: runCommand ?? "npm start");
     }
 
     private static async Task<ProjectProfile?> DetectPythonProjectAsync(
         string dir, string dirName, string[] pyFiles,
         HashSet<string> fileNames, CancellationToken ct)
     {
-        var projectType = ProjectType.Console;
+        var projectType = ProjectType.ConsoleApp;
         string? runCommand = null;
 
         var appPy = pyFiles.FirstOrDefault(f =>
@@ -368,7 +368,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
         // checks for uvicorn.
         if (managePy != null)
         {
-            projectType = ProjectType.WebApi;
+            projectType = ProjectType.WebApp;
             runCommand = "python manage.py runserver";
         }
         else if (appPy != null)
@@ -380,7 +380,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                     content.Contains("FastAPI", StringComparison.Ordinal) ||
                     content.Contains("fastapi", StringComparison.OrdinalIgnoreCase))
                 {
-                    projectType = ProjectType.WebApi;
+                    projectType = ProjectType.WebApp;
                 }
             }
             catch { }
@@ -396,7 +396,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                     content.Contains("fastapi", StringComparison.OrdinalIgnoreCase) ||
                     content.Contains("uvicorn", StringComparison.OrdinalIgnoreCase))
                 {
-                    projectType = ProjectType.WebApi;
+                    projectType = ProjectType.WebApp;
                 }
             }
             catch { }
@@ -414,11 +414,11 @@ public sealed class ProjectDetectionService : IProjectDetectionService
             ProjectName: dirName,
             Type: projectType,
             Language: ProjectLanguage.Python,
-            TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfileName: null,
-            RootDirectoryPath: dir,
+            TargetFramework: null, SolutionPath: null, LaunchUrl: null, LaunchProfile: null,
+            WorkingDirectory: dir,
             EnvironmentVariables: new Dictionary<string, string>(),
-            AllLaunchProfileNames: [],
-            BuildCommand: null, RunCommand: runCommand);
+            AvailableLaunchProfiles: [],
+            DefaultBuildCommand: null, DefaultRunCommand: runCommand);
     }
 
     /// <summary>
@@ -548,11 +548,11 @@ public sealed class ProjectDetectionService : IProjectDetectionService
             var outputType = doc.Descendants("OutputType").FirstOrDefault()?.Value?.Trim();
             ProjectType type;
             if (isWeb)
-                type = ProjectType.WebApi;
+                type = ProjectType.WebApp;
             else if (string.Equals(outputType, "Exe", StringComparison.OrdinalIgnoreCase))
-                type = ProjectType.Console;
+                type = ProjectType.ConsoleApp;
             else if (string.Equals(outputType, "WinExe", StringComparison.OrdinalIgnoreCase))
-                type = ProjectType.WinForms;
+                type = ProjectType.DesktopApp;
             else
                 type = ProjectType.Library;
 
@@ -585,10 +585,10 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                 TargetFramework: targetFramework,
                 SolutionPath: solutionPath,
                 LaunchUrl: url,
-                LaunchProfileName: profileName,
-                RootDirectoryPath: rootDirectory,
+                LaunchProfile: profileName,
+                WorkingDirectory: rootDirectory,
                 EnvironmentVariables: envVars,
-                AllLaunchProfileNames: allProfileNames);
+                AvailableLaunchProfiles: allProfileNames);
         }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex)

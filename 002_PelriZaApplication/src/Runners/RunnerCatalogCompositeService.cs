@@ -36,7 +36,7 @@ public sealed class RunnerCatalogCompositeService : IRunnerCatalogService
         // Only the two built-in catalog kinds are kept, so catalog entries of any other type never
         // appear here. Each kind keeps its catalog order, and an empty detection result simply
         // puts the two groups next to each other.
-        return [.. fileRunners.Where(static a => a.Type == RunnerType.DotNetBuiltInCommand), .. detectedShells, .. fileRunners.Where(static a => a.Type == RunnerType.PowerShellBuiltInCommand)];
+        return [.. fileRunners.Where(static a => a.Type == RunnerType.AiAgent), .. detectedShells, .. fileRunners.Where(static a => a.Type == RunnerType.Custom)];
     }
 
     /// <summary>
@@ -47,7 +47,7 @@ public sealed class RunnerCatalogCompositeService : IRunnerCatalogService
     {
         // Filtering here keeps detected shells out of the stored catalog, so they are detected
         // again on each load instead of being duplicated.
-        List<RunnerDefinition> userRunners = [.. runners.Where(static a => a.Type is not RunnerType.DetectedShell)];
+        List<RunnerDefinition> userRunners = [.. runners.Where(static a => a.Type is not RunnerType.System)];
 
         return _fileCatalog.SaveAllAsync(userRunners, cancellationToken);
     }
@@ -62,6 +62,6 @@ public sealed class RunnerCatalogCompositeService : IRunnerCatalogService
         IReadOnlyList<RunnerDefinition> detectedShells = await _shellDetection.DetectAvailableShellsAsync(cancellationToken).ConfigureAwait(false);
 
         // Uses the same ordering as GetAllAsync so a reset list matches what a later load returns.
-        return [.. defaults.Where(static a => a.Type == RunnerType.DotNetBuiltInCommand), .. detectedShells, .. defaults.Where(static a => a.Type == RunnerType.PowerShellBuiltInCommand)];
+        return [.. defaults.Where(static a => a.Type == RunnerType.AiAgent), .. detectedShells, .. defaults.Where(static a => a.Type == RunnerType.Custom)];
     }
 }

@@ -5,8 +5,8 @@ using PelriZa.Domain.Workspaces;
 public interface ISessionService
 {
     /// <summary>
-    /// LoadAsync returns a session object and never returns null.
+    /// LoadAsync returns null when no usable session is stored.
     /// </summary>
-    Task<WorkspaceSession> LoadAsync(CancellationToken cancellationToken = default);
+    Task<WorkspaceSession?> LoadAsync(CancellationToken cancellationToken = default);
     Task SaveAsync(WorkspaceSession session, CancellationToken cancellationToken = default);
 }

@@ -4,8 +4,9 @@ using System.Threading.Tasks;
 
 public interface IUpdateService
 {
+    bool IsInstalled { get; }
     string GetCurrentVersion();
-    Task<UpdateInfo> CheckForUpdateAsync();
+    Task<UpdateInfo?> CheckForUpdateAsync();
     /// <summary>
     /// Progress is reported as an int, and the download must finish before the update is applied.
     /// </summary>

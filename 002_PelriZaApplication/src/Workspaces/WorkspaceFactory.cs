@@ -57,7 +57,7 @@ public sealed class WorkspaceFactory(ILayoutGenerator layoutGenerator)
     /// </summary>
     public static (string Command, IReadOnlyList<string> Args) ResolveCommandAndArgs(RunnerDefinition runner, RunnerDefinition? defaultShell)
     {
-        if (runner.Type != RunnerType.Tool || defaultShell is null)
+        if (runner.Type != RunnerType.AiAgent || defaultShell is null)
         {
             return (runner.Command, runner.Args);
         }

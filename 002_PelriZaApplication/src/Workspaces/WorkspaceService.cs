@@ -40,7 +40,7 @@ public sealed class WorkspaceService : IWorkspaceService
         _workspaceFactory = workspaceFactory;
     }
 
-    private async Task<RunnerDefinition> GetDefaultShellAsync(CancellationToken ct)
+    private async Task<RunnerDefinition?> GetDefaultShellAsync(CancellationToken ct)
     {
         return await _shellDetection.GetDefaultShellAsync(DefaultShellId, ct);
     }
@@ -109,12 +109,13 @@ public sealed class WorkspaceService : IWorkspaceService
             // existing active id.
             var activeId = session.ActiveWorkspaceId ?? workspace.Id;
 
-            var updatedSession = new WorkspaceSession(
-                session.Version + 1,
-                activeId,
-                updatedOrder,
-                updatedWorkspaces,
-                null);
+            var updatedSession = session with
+            {
+                Version = session.Version + 1,
+                ActiveWorkspaceId = activeId,
+                WorkspaceOrder = updatedOrder,
+                Workspaces = updatedWorkspaces
+            };
 
             await _sessionService.SaveAsync(updatedSession, cancellationToken).ConfigureAwait(false);
         }
@@ -175,12 +176,13 @@ public sealed class WorkspaceService : IWorkspaceService
             // If no workspace has this id, nothing is replaced, but a new session version is still
             // saved and the built workspace is returned.
             var updatedWorkspaces = session.Workspaces.Select(w => w.Id == workspaceId ? workspace : w).ToList();
-            var updatedSession = new WorkspaceSession(
-                session.Version + 1,
-                session.ActiveWorkspaceId,
-                session.WorkspaceOrder,
-                updatedWorkspaces,
-                null);
+            var updatedSession = session with
+            {
+                Version = session.Version + 1,
+                ActiveWorkspaceId = session.ActiveWorkspaceId,
+                WorkspaceOrder = session.WorkspaceOrder,
+                Workspaces = updatedWorkspaces
+            };
 
             await _sessionService.SaveAsync(updatedSession, cancellationToken).ConfigureAwait(false);
         }
@@ -224,12 +226,13 @@ public sealed class WorkspaceService : IWorkspaceService
             var updatedWorkspaces = session.Workspaces
                 .Select(w => w.Id == workspaceId ? updated : w)
                 .ToList();
-            var updatedSession = new WorkspaceSession(
-                session.Version + 1,
-                session.ActiveWorkspaceId,
-                session.WorkspaceOrder,
-                updatedWorkspaces,
-                null);
+            var updatedSession = session with
+            {
+                Version = session.Version + 1,
+                ActiveWorkspaceId = session.ActiveWorkspaceId,
+                WorkspaceOrder = session.WorkspaceOrder,
+                Workspaces = updatedWorkspaces
+            };
 
             await _sessionService.SaveAsync(updatedSession, cancellationToken).ConfigureAwait(false);
             return updated;
@@ -301,12 +304,13 @@ public sealed class WorkspaceService : IWorkspaceService
                 .Select(w => w.Id == workspaceId ? updated : w)
                 .ToList();
 
-            var updatedSession = new WorkspaceSession(
-                session.Version + 1,
-                session.ActiveWorkspaceId,
-                session.WorkspaceOrder,
-                updatedWorkspaces,
-                null);
+            var updatedSession = session with
+            {
+                Version = session.Version + 1,
+                ActiveWorkspaceId = session.ActiveWorkspaceId,
+                WorkspaceOrder = session.WorkspaceOrder,
+                Workspaces = updatedWorkspaces
+            };
 
             await _sessionService.SaveAsync(updatedSession, cancellationToken).ConfigureAwait(false);
             return updated;
@@ -362,12 +366,13 @@ public sealed class WorkspaceService : IWorkspaceService
                 .Select(w => w.Id == workspaceId ? updated : w)
                 .ToList();
 
-            var updatedSession = new WorkspaceSession(
-                session.Version + 1,
-                session.ActiveWorkspaceId,
-                session.WorkspaceOrder,
-                updatedWorkspaces,
-                null);
+            var updatedSession = session with
+            {
+                Version = session.Version + 1,
+                ActiveWorkspaceId = session.ActiveWorkspaceId,
+                WorkspaceOrder = session.WorkspaceOrder,
+                Workspaces = updatedWorkspaces
+            };
 
             await _sessionService.SaveAsync(updatedSession, cancellationToken).ConfigureAwait(false);
             return updated;
@@ -422,12 +427,13 @@ public sealed class WorkspaceService : IWorkspaceService
                 .Select(w => w.Id == workspaceId ? updated : w)
                 .ToList();
 
-            var updatedSession = new WorkspaceSession(
-                session.Version + 1,
-                session.ActiveWorkspaceId,
-                session.WorkspaceOrder,
-                updatedWorkspaces,
-                null);
+            var updatedSession = session with
+            {
+                Version = session.Version + 1,
+                ActiveWorkspaceId = session.ActiveWorkspaceId,
+                WorkspaceOrder = session.WorkspaceOrder,
+                Workspaces = updatedWorkspaces
+            };
 
             await _sessionService.SaveAsync(updatedSession, cancellationToken).ConfigureAwait(false);
             return updated;
@@ -462,12 +468,13 @@ public sealed class WorkspaceService : IWorkspaceService
                 activeId = updatedOrder.Count > 0 ? updatedOrder[0] : null;
             }
 
-            var updatedSession = new WorkspaceSession(
-                session.Version + 1,
-                activeId,
-                updatedOrder,
-                updatedWorkspaces,
-                null);
+            var updatedSession = session with
+            {
+                Version = session.Version + 1,
+                ActiveWorkspaceId = activeId,
+                WorkspaceOrder = updatedOrder,
+                Workspaces = updatedWorkspaces
+            };
 
             await _sessionService.SaveAsync(updatedSession, cancellationToken).ConfigureAwait(false);
         }

@@ -36,7 +36,7 @@ public static class TerminalStatusExtensions
     /// Picks the highest status by enum order, e.g. {Idle, Waiting, Working} gives Waiting. An
     /// empty sequence gives NotStarted.
     /// </summary>
-    public static TerminalStatus Aggregate(IEnumerable<TerminalStatus> statuses)
+    public static TerminalStatus Aggregate(this IEnumerable<TerminalStatus> statuses)
     {
         var result = TerminalStatus.NotStarted;
         foreach (var status in statuses)

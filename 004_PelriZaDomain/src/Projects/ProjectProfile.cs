@@ -8,7 +8,7 @@ public sealed record ProjectProfile(
     string ProjectName,
     ProjectType Type,
     ProjectLanguage Language,
-    string TargetFramework,
+    string? TargetFramework,
     string? SolutionPath,
     string? LaunchUrl,
     string? LaunchProfile,

@@ -9,6 +9,6 @@ public sealed record RunnerDefinition(
     string Name,
     string Command,
     IReadOnlyList<string> Args,
-    string Color,
-    string Icon,
+    string? Color,
+    string? Icon,
     RunnerType Type = RunnerType.AiAgent);

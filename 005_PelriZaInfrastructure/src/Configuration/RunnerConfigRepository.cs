@@ -86,7 +86,7 @@ public sealed class RunnerConfigRepository : IRunnerCatalogService
 		// Terminal runners are never written to disk, and the cache is set to the same filtered
 		// list so reads match what a reload would return.
 		var persistable = runners
-			.Where(a => a.Type != RunnerType.Terminal)
+			.Where(a => a.Type != RunnerType.System)
 			.ToList();
 
 		var config = new RunnerConfigFile

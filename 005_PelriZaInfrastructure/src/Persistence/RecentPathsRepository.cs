@@ -27,7 +27,7 @@ public sealed class RecentPathsRepository : IRecentPathsService
                 _cache = await LoadFromDiskAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            return _cache;
+            return _cache.ToList();
         }
         finally
         {

@@ -103,7 +103,7 @@ public sealed class SessionRepository : ISessionService, IDisposable
             var voiceInputSettings = sessionFile.VoiceInputSettings != null ? new VoiceInputSettings(
                 sessionFile.VoiceInputSettings.IsEnabled,
                 sessionFile.VoiceInputSettings.Language,
-                Enum.TryParse<WhisperModelSize>(sessionFile.VoiceInputSettings.ModelSize, out var modelSize) ? modelSize : WhisperModelSize.Small,
+                Enum.TryParse<WhisperModelSize>(sessionFile.VoiceInputSettings.ModelSize, out var modelSize) ? modelSize : WhisperModelSize.Base,
                 sessionFile.VoiceInputSettings.ToggleShortcut,
                 sessionFile.VoiceInputSettings.PttShortcut,
                 sessionFile.VoiceInputSettings.SendToActivePanel,

@@ -21,7 +21,7 @@ public sealed class WorkspacePresetRepository : IWorkspacePresetService
         try
         {
             _cache ??= await LoadFromDiskAsync(cancellationToken).ConfigureAwait(false);
-            return _cache;
+            return _cache.ToList();
         }
         finally
         {

@@ -68,7 +68,7 @@ public sealed class AppRunnerService : IAppRunnerService
             var (fileName, args) = ParseCustomCommand(config.CustomBuildCommand);
             startInfo = CreateProcessStartInfo(fileName, args, profile.WorkingDirectory);
         }
-        else if (profile.Language == ProjectLanguage.DotNet)
+        else if (profile.Language == ProjectLanguage.CSharp)
         {
             // Determine what to build: solution takes precedence when scope is Solution
             var buildPath = config.BuildScope == BuildScope.Solution && profile.SolutionPath is not null
@@ -158,7 +158,7 @@ public sealed class AppRunnerService : IAppRunnerService
     {
         // Static HTML projects – open in browser instead of spawning a process.
         // Skip when a custom command is provided (e.g. live-server).
-        if (profile.Language == ProjectLanguage.StaticHtml && config.CustomRunCommand is null)
+        if (profile.Language == ProjectLanguage.Html && config.CustomRunCommand is null)
         {
             var filePath = profile.LaunchUrl ?? profile.ProjectPath;
             onOutput($"[Opening {filePath} in browser]");
@@ -182,7 +182,7 @@ public sealed class AppRunnerService : IAppRunnerService
             var (fileName, args) = ParseCustomCommand(config.CustomRunCommand);
             startInfo = CreateProcessStartInfo(fileName, args, profile.WorkingDirectory);
         }
-        else if (profile.Language == ProjectLanguage.DotNet)
+        else if (profile.Language == ProjectLanguage.CSharp)
         {
             var args = $"run --project \"{profile.ProjectPath}\" --configuration {config.Configuration}";
             if (profile.LaunchProfile is not null)
@@ -341,12 +341,12 @@ public sealed class AppRunnerService : IAppRunnerService
     {
         Regex[] urlRegexes = language switch
         {
-            ProjectLanguage.DotNet => [ListeningUrlRegex],
+            ProjectLanguage.CSharp => [ListeningUrlRegex],
             ProjectLanguage.Python => [FlaskUrlRegex, DjangoUrlRegex, UvicornUrlRegex],
             ProjectLanguage.NodeJs => [NodeListeningRegex],
             ProjectLanguage.Go => [GoListeningRegex],
             ProjectLanguage.Java => [TomcatPortRegex],
-            ProjectLanguage.RustActix => [RustListeningRegex],
+            ProjectLanguage.Rust => [RustListeningRegex],
             _ => Array.Empty<Regex>()
         };
 
@@ -496,7 +496,7 @@ public sealed class AppRunnerService : IAppRunnerService
         // Profile-level language defaults (applied first, so profile env vars and custom vars override them)
         switch (profile.Language)
         {
-            case ProjectLanguage.DotNet:
+            case ProjectLanguage.CSharp:
                 // Only the profile's own variables are checked; a custom per-workspace value still
                 // overrides later because that loop runs last.
                 if (!profile.EnvironmentVariables.ContainsKey("DOTNET_ENVIRONMENT"))
@@ -504,7 +504,7 @@ public sealed class AppRunnerService : IAppRunnerService
                     psi.Environment["DOTNET_ENVIRONMENT"] = "Development";
                 }
                 // Only set ASPNETCORE_ENVIRONMENT for web projects – console apps don't need it
-                if (profile.Type == ProjectType.Web &&
+                if (profile.Type == ProjectType.WebApp &&
                     !profile.EnvironmentVariables.ContainsKey("ASPNETCORE_ENVIRONMENT"))
                 {
                     psi.Environment["ASPNETCORE_ENVIRONMENT"] = "Development";

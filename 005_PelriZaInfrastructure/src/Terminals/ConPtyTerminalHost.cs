@@ -53,7 +53,7 @@ public sealed class ConPtyTerminalHost : ITerminalHost, IAsyncDisposable
         // The spawn runs on the thread pool so the caller is not blocked while the shell process
         // starts.
         IPtyConnection? connection = await Task.Run(() =>
-            PtyProvider.Spawn(commandLine, request.Columns, request.Rows, request.WorkingDirectory), cancellationToken);
+            PtyProvider.Spawn(commandLine, request.Columns, request.Rows, request.WorkingDirectory, request.EnvironmentVariables), cancellationToken);
 
         // DisposeAsync may have run while the spawn was in flight, and it found no connection to
         // stop, so the new connection is released here instead of being kept.
@@ -155,8 +155,8 @@ public sealed class ConPtyTerminalHost : ITerminalHost, IAsyncDisposable
     private void OnPtyDisconnected(object? sender)
     {
         AppLog.Debug($"[ConPty] PtyDisconnected shellPid={_shellPid?.ToString() ?? "null"}");
-        // Exited always reports 0 here, because the disconnect event carries no exit code.
-        Exited?.Invoke(this, 0);
+        // The disconnect event carries no exit code, so it is read from the connection.
+        Exited?.Invoke(this, (sender as IPtyConnection)?.ExitCode ?? 0);
     }
 
     /// <summary>
