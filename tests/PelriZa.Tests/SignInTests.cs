@@ -1,0 +1,65 @@
+using System.Net;
+using System.Net.Sockets;
+using PelriZa.Infrastructure.Auth;
+using PelriZa.Stubs.AuthProvider;
+using Xunit;
+
+namespace PelriZa.Tests;
+
+public class SignInTests
+{
+    private static StubAuthProvider StartProvider(string browser)
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var provider = new StubAuthProvider(port, Path.Combine(TestAppData.NewFolder(), "tokens.json"));
+        Environment.SetEnvironmentVariable("PELRIZA_AUTH_AUTHORITY", provider.BaseUrl);
+        Environment.SetEnvironmentVariable("PELRIZA_AUTH_CLIENT_ID", "pelriza");
+        Environment.SetEnvironmentVariable("PELRIZA_AUTH_BROWSER", browser);
+        return provider;
+    }
+
+    [Fact]
+    public async Task Browser_sign_in_stores_a_session_that_the_next_start_finds()
+    {
+        TestAppData.Reset();
+        using var provider = StartProvider("curl -s -L -o /dev/null");
+        using (var auth = new OAuthService(TokenStoreFactory.Create()))
+        {
+            Assert.Null(await auth.GetCurrentUserAsync());
+            var user = await auth.LoginAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal("developer", user.Id);
+            Assert.True(auth.IsAuthenticated);
+        }
+
+        using var nextStart = new OAuthService(TokenStoreFactory.Create());
+        Assert.Equal("developer", (await nextStart.GetCurrentUserAsync())?.Id);
+        Assert.True(nextStart.IsAuthenticated);
+
+        await nextStart.LogoutAsync();
+        using var afterLogout = new OAuthService(TokenStoreFactory.Create());
+        Assert.Null(await afterLogout.GetCurrentUserAsync());
+    }
+
+    [Fact]
+    public async Task Pending_sign_in_is_cancelled_and_an_unreachable_provider_fails()
+    {
+        TestAppData.Reset();
+        using (StartProvider("true"))
+        using (var auth = new OAuthService(TokenStoreFactory.Create()))
+        using (var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(500)))
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => auth.LoginAsync(cts.Token));
+            Assert.False(auth.IsAuthenticated);
+        }
+
+        Environment.SetEnvironmentVariable("PELRIZA_AUTH_AUTHORITY", "http://127.0.0.1:9");
+        using var offline = new OAuthService(TokenStoreFactory.Create());
+        await Assert.ThrowsAsync<HttpRequestException>(() => offline.LoginAsync());
+
+        Environment.SetEnvironmentVariable("PELRIZA_AUTH_AUTHORITY", null);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => offline.LoginAsync());
+    }
+}
