@@ -112,9 +112,15 @@ public partial class App : Avalonia.Application
 
             desktop.MainWindow = mainWindow;
 
-            // Graceful shutdown: stop voice input and running apps, then dispose services
-            desktop.Exit += async (_, _) =>
+            // Graceful shutdown: stop voice input and running apps, then dispose services. The
+            // first close is held until these steps have finished, then the window closes again.
+            var shutdownStarted = false;
+            mainWindow.Closing += async (_, e) =>
             {
+                if (shutdownStarted)
+                    return;
+                shutdownStarted = true;
+                e.Cancel = true;
                 try
                 {
                     // Voice input stops first so it no longer sends text into terminals while they
@@ -136,6 +142,7 @@ public partial class App : Avalonia.Application
                     authService.Dispose();
                     sessionRepo.Dispose();
                 }
+                mainWindow.Close();
             };
         }
 

@@ -108,8 +108,8 @@ internal static class Program
             switch (level)
             {
                 case AppLogLevel.Debug: Log.Debug(message); break;
-                case AppLogLevel.Info: Log.Information(message); break;
-                case AppLogLevel.Warn:
+                case AppLogLevel.Information: Log.Information(message); break;
+                case AppLogLevel.Warning:
                     if (ex != null) Log.Warning(ex, message);
                     else Log.Warning(message);
                     break;

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
 
         var menu = new ContextMenu();
 
-        var aiRunners = runners.Where(r => r.Type == RunnerType.AI).ToList();
+        var aiRunners = runners.Where(r => r.Type == RunnerType.AiAgent).ToList();
         var shellRunners = runners.Where(r => r.Type == RunnerType.System).ToList();
         var customRunners = runners.Where(r => r.Type == RunnerType.Custom).ToList();
 
@@ -71,6 +71,38 @@ public partial class MainWindow : Window
             menu.PlacementTarget = button;
             menu.Placement = PlacementMode.Top;
             menu.Open(button);
+        }
+    }
+
+    /// <summary>
+    /// Adds a titled group of runners to the menu; each item adds a panel of its runner to the active
+    /// workspace. An empty group adds nothing; isFirstSection true puts a separator above the title when
+    /// the menu already has items.
+    /// </summary>
+    private void AddRunnerSection(ContextMenu menu, string header, List<RunnerDefinition> runners, bool isFirstSection)
+    {
+        if (runners.Count == 0)
+            return;
+        if (isFirstSection && menu.Items.Count > 0)
+            menu.Items.Add(new Separator());
+        menu.Items.Add(new MenuItem { Header = header, IsEnabled = false });
+        foreach (var runner in runners)
+        {
+            var item = new MenuItem { Header = runner.Name };
+            item.Click += async (_, _) =>
+            {
+                if (DataContext is not MainWindowViewModel mainVm)
+                    return;
+                try
+                {
+                    await mainVm.AddPanelAsync(runner.Id);
+                }
+                catch (Exception ex)
+                {
+                    AppLog.Error(ex, "Add panel failed");
+                }
+            };
+            menu.Items.Add(item);
         }
     }
 

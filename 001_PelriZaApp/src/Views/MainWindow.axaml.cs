@@ -1,12 +1,136 @@
+using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Threading;
 using PelriZa.App.ViewModels;
 
 namespace PelriZa.App.Views;
 
 public partial class MainWindow : Window
 {
+    private const int DragAnimDurationMs = 150;
+    private static readonly double[] VoiceBarHeights = { 4, 7, 10, 7, 4 };
+
+    private readonly Dictionary<string, WorkspaceHostView> _viewCache = new();
+    private readonly DispatcherTimer _voiceBarTimer;
+    private WorkspaceHostView? _currentView;
+    private MainWindowViewModel? _viewModel;
+    private WorkspaceHostViewModel? _draggedTab;
+    private int _dragSourceIndex;
+    private int _dragTargetIndex;
+    private Point _dragStartPosition;
+    private bool _isDragging;
+    private Border? _draggedBorder;
+    private double[]? _tabOriginalMidpoints;
+    private float _currentMicLevel;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        ActualThemeVariantChanged += OnThemeVariantChanged;
+        this.FindControl<ScrollViewer>("WorkspaceTabScrollViewer")!
+            .AddHandler(PointerWheelChangedEvent, TabBar_PointerWheelChanged, RoutingStrategies.Tunnel);
+        _voiceBarTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(80), DispatcherPriority.Background, (_, _) => UpdateVoiceBars());
+        DataContextChanged += (_, _) => AttachViewModel(DataContext as MainWindowViewModel);
+        // Sizes dragged in the layouts are written into the workspaces before the session is saved.
+        Closing += (_, _) => PersistAllLayoutSizes();
+    }
+
+    private void AttachViewModel(MainWindowViewModel? vm)
+    {
+        if (_viewModel is not null)
+        {
+            _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            _viewModel.PanelAdded -= AddPanelToCurrentView;
+            _viewModel.PanelRemoved -= RemovePanelFromCurrentView;
+            _viewModel.WorkspaceViewRemoved -= RemoveCachedView;
+            _viewModel.FocusPanelRequested -= OnFocusPanelRequested;
+            _viewModel.SettingsViewModel.FontSizeChanged -= OnFontSizeChanged;
+            _viewModel.SettingsViewModel.VoiceShortcutsChanged -= OnVoiceShortcutsChanged;
+            _viewModel.VoiceInputService.AudioLevelChanged -= OnMicLevelUpdated;
+        }
+
+        _viewModel = vm;
+        if (vm is null) return;
+
+        vm.PropertyChanged += OnViewModelPropertyChanged;
+        vm.PanelAdded += AddPanelToCurrentView;
+        vm.PanelRemoved += RemovePanelFromCurrentView;
+        vm.WorkspaceViewRemoved += RemoveCachedView;
+        vm.FocusPanelRequested += OnFocusPanelRequested;
+        vm.ShowCloseDialog = ShowWorkspaceCloseDialogAsync;
+        vm.SettingsViewModel.FontSizeChanged += OnFontSizeChanged;
+        vm.SettingsViewModel.VoiceShortcutsChanged += OnVoiceShortcutsChanged;
+        vm.VoiceInputService.AudioLevelChanged += OnMicLevelUpdated;
+
+        UpdateSidebarHighlight();
+        UpdateSettingsButtonHighlight();
+        ShowActiveWorkspace();
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (_viewModel is not { } vm) return;
+        switch (e.PropertyName)
+        {
+            case nameof(MainWindowViewModel.CurrentMode):
+            case nameof(MainWindowViewModel.IsSettingsOpen):
+                UpdateSidebarHighlight();
+                UpdateSettingsButtonHighlight();
+                break;
+            case nameof(MainWindowViewModel.ActiveWorkspace):
+            case nameof(MainWindowViewModel.IsAuthenticated):
+                ShowActiveWorkspace();
+                break;
+            case nameof(MainWindowViewModel.IsCreatingWorkspace):
+            case nameof(MainWindowViewModel.IsEditingWorkspace):
+                this.FindControl<Border>("NewWorkspacePreviewTab")!.IsVisible = vm.IsCreatingWorkspace && !vm.IsEditingWorkspace;
+                break;
+            case nameof(MainWindowViewModel.IsVoiceRecording):
+                if (vm.IsVoiceRecording) _voiceBarTimer.Start();
+                else
+                {
+                    _voiceBarTimer.Stop();
+                    _currentMicLevel = 0;
+                    UpdateVoiceBars();
+                }
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Shows the active workspace's view and the toolbar, and starts its terminals the first time it
+    /// is shown after sign-in.
+    /// </summary>
+    private void ShowActiveWorkspace()
+    {
+        if (_viewModel is not { } vm) return;
+        SwitchActiveWorkspaceView();
+        this.FindControl<Border>("WorkspaceToolbar")!.IsVisible = vm.ActiveWorkspace is not null;
+        if (vm.IsAuthenticated && vm.ActiveWorkspace is { IsStarted: false } workspace)
+            DeferTerminalStart(workspace);
+    }
+
+    private void OnFontSizeChanged(object? sender, int fontSize) => PushFontSizeToAllTerminals(fontSize);
+
+    /// <summary>The five level bars grow with the microphone level while recording.</summary>
+    private void UpdateVoiceBars()
+    {
+        for (var i = 0; i < VoiceBarHeights.Length; i++)
+        {
+            if (this.FindControl<Rectangle>($"VoiceBar{i + 1}") is { } bar)
+                bar.Height = Math.Min(16, VoiceBarHeights[i] * (1 + _currentMicLevel * 3));
+        }
+    }
+
+    private Panel? CreateWorkspaceTabsPanel() => new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 4 };
+
+    private Control CreateWorkspaceTab(WorkspaceHostViewModel workspace) => BuildTabItem();
+
     private void UpdateSidebarHighlight()
     {
         if (DataContext is not MainWindowViewModel vm) return;

@@ -9,30 +9,11 @@ using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.Media;
-using PelriZa.App.Services.Agents;
-using PelriZa.App.Services.Debug;
-using PelriZa.App.Services.ChatTabs;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
-using DiffView;
 using PelriZa.App.Services;
-using PelriZa.App.Services.Editor;
-using PelriZa.App.Services.TextMate;
-using PelriZa.App.Services.Git;
-using PelriZa.App.Services.Knowledge;
-using PelriZa.App.Services.Navigation;
-using PelriZa.App.Services.Speech;
 using PelriZa.App.ViewModels;
-using PelriZa.App.ViewModels.Agents;
-using PelriZa.App.ViewModels.Editor;
-using PelriZa.App.ViewModels.Git;
-using PelriZa.App.ViewModels.ChatTabs;
-using PelriZa.App.ViewModels.Tabs;
-using PelriZa.App.ViewModels.Terminal;
-using PelriZa.App.Views.Editor;
-using PelriZa.App.Views.Git;
 using global::Avalonia.Controls.ApplicationLifetimes;
-using global::Avalonia.Threading;
 using Serilog;
 using Serilog.Context;
 using NAudio.Wave;
@@ -361,7 +342,7 @@ public partial class MainWindow : Window
         agentPanel.Bind(StyledElement.DataContextProperty, new Binding("AgentPanelViewModel"));
         // The agent panel hides itself when it has no items. The Auto column then shrinks to zero
         // and the workspace area takes its width.
-        agentPanel.Bind(Visual.IsVisibleProperty, new Binding("AgentPanelViewModel.HasItems"));
+        agentPanel.Bind(Visual.IsVisibleProperty, new Binding("HasItems"));
         layout.Children.Add(agentPanel);
 
         var workspaceArea = CreateWorkspaceArea(names);
