@@ -8,7 +8,7 @@ namespace PelriZa.Tests;
 
 public class SignInTests
 {
-    private static StubAuthProvider StartProvider(string browser)
+    internal static StubAuthProvider StartProvider(string browser)
     {
         using var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

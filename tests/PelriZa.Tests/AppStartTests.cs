@@ -1,0 +1,65 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using PelriZa.App.ViewModels;
+using PelriZa.App.Views;
+using Xunit;
+
+namespace PelriZa.Tests;
+
+public class AppStartTests
+{
+    /// <summary>Runs the App's own composition root under a desktop lifetime and shows its window.</summary>
+    internal static (MainWindow Window, MainWindowViewModel ViewModel) StartApp()
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        var app = Avalonia.Application.Current!;
+        app.ApplicationLifetime = lifetime;
+        app.OnFrameworkInitializationCompleted();
+        var window = (MainWindow)lifetime.MainWindow!;
+        window.Show();
+        return (window, (MainWindowViewModel)window.DataContext!);
+    }
+
+    internal static void WaitFor(Func<bool> condition, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+    }
+
+    [AvaloniaFact]
+    public void Start_shows_sign_in_after_loading_and_the_main_layout_after_sign_in()
+    {
+        TestAppData.Reset();
+        using var provider = SignInTests.StartProvider("curl -s -L -o /dev/null");
+        var (window, vm) = StartApp();
+
+        WaitFor(() => !vm.IsAppLoading && !vm.IsCheckingAuth);
+        Assert.False(vm.IsAuthenticated);
+        Assert.True(window.FindControl<Border>("LoginScreen")!.IsVisible);
+
+        vm.LoginCommand.Execute(null);
+        WaitFor(() => vm.IsAuthenticated);
+        Assert.Null(vm.LoginError);
+
+        foreach (var (button, mode) in new[] { ("SidebarDebugBtn", SidebarMode.Debug), ("SidebarGitBtn", SidebarMode.Git), ("SidebarWorkspacesBtn", SidebarMode.Workspaces) })
+        {
+            window.FindControl<Button>(button)!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(mode, vm.CurrentMode);
+        }
+        window.FindControl<Button>("SettingsTabButton")!.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.True(vm.IsSettingsOpen);
+
+        // A second start with the stored tokens goes straight to the main layout.
+        var (_, second) = StartApp();
+        WaitFor(() => !second.IsAppLoading && !second.IsCheckingAuth);
+        Assert.True(second.IsAuthenticated);
+    }
+}
