@@ -40,8 +40,8 @@ public sealed class SessionRepository : ISessionService, IDisposable
             return primary;
         }
 
-        // Reached when the primary is missing, empty, unparsable, unreadable, or has no
-        // workspaces; the backup is held to the same tests.
+        // Reached when the primary is missing, empty, unparsable or unreadable; the backup is
+        // held to the same tests.
         var backup = await TryLoadFileAsync(BackupPath, cancellationToken).ConfigureAwait(false);
         if (backup is not null)
         {
@@ -61,8 +61,8 @@ public sealed class SessionRepository : ISessionService, IDisposable
     }
 
     /// <summary>
-    /// Returns null rather than throwing for a missing file, a zero-length file, a file with no
-    /// workspaces, JSON errors and I/O errors. Each of these lets the caller try the backup.
+    /// Returns null rather than throwing for a missing file, a zero-length file, JSON errors and
+    /// I/O errors (a file with no workspaces loads). Each of these lets the caller try the backup.
     /// </summary>
     private static async Task<WorkspaceSession?> TryLoadFileAsync(string path, CancellationToken cancellationToken)
     {
@@ -84,9 +84,7 @@ public sealed class SessionRepository : ISessionService, IDisposable
                 JsonOptionsFactory.CreateDefaults(),
                 cancellationToken).ConfigureAwait(false);
 
-            // A file with no workspaces counts as unusable, matching the guard in SaveAsync that
-            // refuses to store an empty session over a real one.
-            if (sessionFile is null || sessionFile.Workspaces.Count == 0)
+            if (sessionFile is null)
             {
                 return null;
             }
@@ -141,12 +139,12 @@ public sealed class SessionRepository : ISessionService, IDisposable
         await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            // Refuse to wipe user data: if callers pass an empty session but a real one exists
-            // on disk, treat that as a programmer error and keep the on-disk copy untouched.
+            // Refuse to wipe user data: an empty session replaces a non-empty file only when that
+            // file loads (its workspaces were deleted); an unreadable one is kept untouched.
             if (session.Workspaces.Count == 0 && File.Exists(AppPaths.SessionPath))
             {
                 var existingInfo = new FileInfo(AppPaths.SessionPath);
-                if (existingInfo.Length > 0) return;
+                if (existingInfo.Length > 0 && await TryLoadFileAsync(AppPaths.SessionPath, cancellationToken).ConfigureAwait(false) is null) return;
             }
 
             Directory.CreateDirectory(AppPaths.AppDataDirectory);
