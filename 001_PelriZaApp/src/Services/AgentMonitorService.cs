@@ -128,8 +128,8 @@ public sealed class AgentMonitorService : IDisposable
         foreach (var tracker in _trackers.Values)
         {
             var state = tracker.Analyzer.CurrentState;
-            // Only these two states count as needing attention. An empty monitor returns false.
-            if (state is AgentState.AwaitingApproval or AgentState.AwaitingInput)
+            // Only a pending prompt counts as needing attention. An empty monitor returns false.
+            if (state is AgentState.WaitingForInput)
                 return true;
         }
 

@@ -71,7 +71,7 @@ public sealed partial class AgentItemViewModel : ObservableObject
 
         (StatusText, StatusColor, NeedsAttention) = activity.State switch
         {
-            AgentState.Working => ("Working", "#22C55E", false),
+            AgentState.Active => ("Working", "#22C55E", false),
             AgentState.Idle => ("Idle", "#9CA3AF", false),
             AgentState.WaitingForInput => ("Waiting", "#EAB308", true),
             AgentState.Error => ("Error", "#EF4444", true),

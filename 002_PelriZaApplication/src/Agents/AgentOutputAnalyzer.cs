@@ -174,7 +174,7 @@ public sealed class AgentOutputAnalyzer
 
             switch (_processTreeState)
             {
-                // When the process tree reports Converged, it overrides the timers and forces Idle
+                // When the process tree reports NoChildren, it overrides the timers and forces Idle
                 // straight away.
                 case ProcessTreeState.NoChildren:
                     if (CurrentState is AgentState.Unknown or AgentState.Active or AgentState.WaitingForInput or AgentState.Error)
@@ -186,7 +186,7 @@ public sealed class AgentOutputAnalyzer
 
                     break;
 
-                // Diverged means work is still going on, so it never falls back to Idle on
+                // HasChildren means work is still going on, so it never falls back to Idle on
                 // silence. Idle is pushed back to Active unless a prompt has been pending for 5 s.
                 case ProcessTreeState.HasChildren:
                     switch (CurrentState)
