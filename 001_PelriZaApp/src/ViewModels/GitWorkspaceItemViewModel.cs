@@ -300,8 +300,16 @@ public sealed partial class GitWorkspaceItemViewModel : ObservableObject, IDispo
 
             // Context / unchanged line
             FlushPending();
-            // Lines without a leading space are kept whole but still advance both counters.
-            var content = line.StartsWith(' ') ? line[1..] : line;
+            // Any other line ("\ No newline at end of file", "Binary files … differ", mode and
+            // similarity lines) is shown as an unnumbered header; the empty tail after the last
+            // newline is dropped.
+            if (!line.StartsWith(' '))
+            {
+                if (line.Length > 0)
+                    result.Add(new SideBySideDiffLine(null, line, null, "", DiffLineType.Header, DiffLineType.Header));
+                continue;
+            }
+            var content = line[1..];
             leftNum++; rightNum++;
             result.Add(new SideBySideDiffLine(leftNum, content, rightNum, content,
                 DiffLineType.Normal, DiffLineType.Normal));

@@ -18,22 +18,10 @@ namespace PelriZa.App.Views
 {
     public partial class GitView : UserControl
     {
-        private static void PopulateTrampoline(GitView view)
-        {
-            if (lh != null)
-            {
-                lh(view);
-                // Returning here means the view is never populated by both paths.
-                return;
-            }
-            li(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), view);
-        }
-
         private partial class XamlClosure_6
         {
-            public static object Build_1(IServiceProvider prov)
+            public static object Build_1(GitView rootView)
             {
-                var rootView = GetRootView(prov);
                 var XamlRoot = new Border()
                 {
                     Padding = new Thickness(12, 8, 12, 8),
@@ -45,9 +33,7 @@ namespace PelriZa.App.Views
                 // depend on it.
                 XamlRoot.BindClass("selected", new Binding("IsSelected"), null);
                 // Direct plus Bubble lets presses on the child text blocks and dot reach the
-                // handler too; presses already marked handled by a child are skipped. This needs
-                // GetRootView to return a GitView, because binding the handler to a null root
-                // throws.
+                // handler too; presses already marked handled by a child are skipped.
                 XamlRoot.AddHandler(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>(rootView.GitItem_PointerPressed), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
 
                 // Styles added later win when several match, so this base background must come
@@ -136,15 +122,6 @@ namespace PelriZa.App.Views
 );
                 XamlRoot.Child = panel1;
                 return XamlRoot;
-            }
-
-            private static GitView GetRootView(IServiceProvider serviceProvider)
-            {
-                // This returns null when there is no provider or it has no root object.
-                if (serviceProvider != null)
-                    if (serviceProvider.GetService(typeof(IRootObjectProvider)) is IRootObjectProvider rootProvider)
-                        return (GitView)rootProvider.RootObject;
-                return null;
             }
 
             public static object Build_2(IServiceProvider prov)

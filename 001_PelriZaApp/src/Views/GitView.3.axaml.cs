@@ -167,21 +167,4 @@ public partial class GitView : UserControl
 
         return row;
     }
-
-    private void FileChange_PointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        // The row's DataContext is the change item the template was applied to; presses on rows
-        // bound to anything else are ignored.
-        if (sender is Border border && border.DataContext is GitChangeItemViewModel item)
-        {
-            // The command lives on the view's own view model, not on the row item, so both
-            // contexts are needed.
-            if (DataContext is GitViewModel vm)
-            {
-                // The returned task is discarded so the pointer handler does not wait for the diff
-                // to load.
-                _ = vm.ShowDiffCommand.ExecuteAsync(item);
-            }
-        }
-    }
 }

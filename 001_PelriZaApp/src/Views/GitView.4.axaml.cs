@@ -10,7 +10,6 @@ using Avalonia.Themes.Fluent;
 using CommunityToolkit.Mvvm.Messaging;
 using PelriZa.App.Services;
 using PelriZa.App.ViewModels;
-using PelriZa.Application.Messaging;
 using System.Collections.Concurrent;
 using Avalonia.Data;
 using TextMateSharp.Grammars;

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -18,13 +19,13 @@ namespace PelriZa.App.Views;
 
 public partial class GitView : UserControl
 {
-    private readonly static SyntaxHighlightService SyntaxService = new(useCache: true);
+    private readonly static SyntaxHighlightService SyntaxService = new();
     private static readonly IBrush LineNumFg = new SolidColorBrush(Avalonia.Media.Color.Parse("#6E7681"));
     private GitViewModel? _subscribedVm;
     private GitWorkspaceItemViewModel? _subscribedItem;
     private PropertyChangedEventHandler? _vmHandler;
     private CancellationTokenSource? _rebuildDiffCts;
-    private const double LineHeight = 20;
+    public const double LineHeight = 20;
     private PropertyChangedEventHandler? _diffHandler;
 
     /// <summary>
@@ -43,6 +44,13 @@ public partial class GitView : UserControl
     public GitView()
     {
         InitializeComponent();
+        // The list rows are built in code (GitView.2/3.axaml.cs); the header template comes first
+        // because the file-row template takes any item.
+        this.FindControl<ItemsControl>("WorkspaceList")!.ItemTemplate =
+            new FuncDataTemplate<GitWorkspaceItemViewModel>((_, _) => (Control)XamlClosure_6.Build_1(this));
+        var fileList = this.FindControl<ItemsControl>("FileList")!;
+        fileList.DataTemplates.Add(new FuncDataTemplate<GitFileSectionHeader>((_, _) => (Control)XamlClosure_6.Build_3(null!)));
+        fileList.DataTemplates.Add(CreateFileChangeTemplate());
         // Rebuild diff view when file changes
         DataContextChanged += OnDataContextChanged;
     }
@@ -97,10 +105,8 @@ public partial class GitView : UserControl
             };
             item.PropertyChanged += _diffHandler;
 
-            // An empty diff does not rebuild here and leaves the previous contents until DiffLines
-            // changes.
-            if (item.DiffLines.Count > 0)
-                RebuildDiffView(item);
+            // An empty diff rebuilds too, so the previous item's diff does not stay on screen.
+            RebuildDiffView(item);
         }
         else
         {

@@ -12,7 +12,7 @@ public interface IGitService
     bool IsGitRepository(string path);
 
     /// <summary>Lấy trạng thái Git của repository.</summary>
-    Task<GitRepoInfo> GetStatusAsync(string repoPath, CancellationToken ct = default);
+    Task<GitRepoInfo?> GetStatusAsync(string repoPath, CancellationToken ct = default);
 
     /// <summary>Lấy diff của một file (unstaged hoặc staged).</summary>
     Task<string> GetDiffAsync(string repoPath, string filePath, bool staged, CancellationToken ct = default);
