@@ -158,7 +158,7 @@ public partial class GitView : UserControl
         if (cts.IsCancellationRequested) return;
 
         // Ensure the current file hasn't changed while we awaited
-        if (item.SelectedChange?.FilePath != filePath)
+        if ((item.SelectedChange?.FilePath ?? "") != filePath)
             return;
 
         // Find controls
