@@ -17,11 +17,6 @@ namespace PelriZa.App.Views;
 /// </summary>
 public partial class SettingsView : UserControl
 {
-    public SettingsView()
-    {
-        InitializeComponent();
-    }
-
     // ─────────────────────────────────────────────
     // パス参照 TextBox の「参照…」ボタン
     // ─────────────────────────────────────────────
@@ -41,13 +36,12 @@ public partial class SettingsView : UserControl
             AllowMultiple = false
         });
 
-        // The view model is read from the window's DataContext, not this view's, and is fetched
-        // again after the await. If the picker is cancelled, the item has no local path, or the
-        // window's DataContext is not a SettingsViewModel, nothing is written. Otherwise the path
-        // goes to both the view model and the text box.
+        // The view model is this view's DataContext (the window's is the main view model), read
+        // after the await. If the picker is cancelled, the item has no local path, or there is no
+        // SettingsViewModel, nothing is written. Otherwise the path goes to both the view model
+        // and the text box.
         if (files.Count > 0 && files[0].TryGetLocalPath() is { } path &&
-            TopLevel.GetTopLevel(this) is Visual v &&
-            v.DataContext is ViewModels.SettingsViewModel vm)
+            DataContext is ViewModels.SettingsViewModel vm)
         {
             vm.FFmpegPath = path;
             FFmpegBox.Text = path;
@@ -67,11 +61,10 @@ public partial class SettingsView : UserControl
             AllowMultiple = false
         });
 
-        // Same rule as the ffmpeg picker: a cancelled pick, a non-local item or a window without a
+        // Same rule as the ffmpeg picker: a cancelled pick, a non-local item or a view without a
         // SettingsViewModel writes nothing.
         if (files.Count > 0 && files[0].TryGetLocalPath() is { } path &&
-            TopLevel.GetTopLevel(this) is Visual v &&
-            v.DataContext is ViewModels.SettingsViewModel vm)
+            DataContext is ViewModels.SettingsViewModel vm)
         {
             vm.FFmpegDownloaderPath = path;
             DownloaderBox.Text = path;
@@ -91,11 +84,10 @@ public partial class SettingsView : UserControl
             AllowMultiple = false
         });
 
-        // Same rule as the ffmpeg picker: a cancelled pick, a non-local item or a window without a
+        // Same rule as the ffmpeg picker: a cancelled pick, a non-local item or a view without a
         // SettingsViewModel writes nothing.
         if (files.Count > 0 && files[0].TryGetLocalPath() is { } path &&
-            TopLevel.GetTopLevel(this) is Visual v &&
-            v.DataContext is ViewModels.SettingsViewModel vm)
+            DataContext is ViewModels.SettingsViewModel vm)
         {
             vm.WhisperCliPath = path;
             CliPathBox.Text = path;
