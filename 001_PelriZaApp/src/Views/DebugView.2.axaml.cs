@@ -12,7 +12,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using PelriZa.App.ViewModels;
-using PelriZa.Application.Services;
 
 namespace PelriZa.App.Views;
 
@@ -26,87 +25,6 @@ public partial class DebugView : UserControl
     /// </summary>
     private ScrollViewer? ConsoleScrollViewer;
     private Button? CopyOutputBtn;
-
-    public DebugView()
-    {
-        InitializeLayout();
-    }
-
-    /// <summary>
-    /// Auto-scrolls the console output viewer to the bottom whenever the lines collection
-    /// changes (new output was appended).
-    /// </summary>
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-
-        if (DataContext is WorkspaceDebugViewModel debugVm)
-        {
-            // Any change to the lines collection, such as an append or a clear, requests a scroll
-            // to the bottom. The handler is attached each time a WorkspaceDebugViewModel becomes
-            // the DataContext.
-            debugVm.ConsoleLines.CollectionChanged += (s, args) => ScrollToBottom();
-        }
-    }
-
-    private void ScrollToBottom()
-    {
-        // Posting defers the scroll until the dispatcher runs again, so the items control can lay
-        // out the new lines first and ScrollToEnd sees the grown extent.
-        Dispatcher.UIThread.Post(() =>
-        {
-            // The field is only assigned while the layout is built, so this guard covers a
-            // collection change that arrives before that.
-            if (ConsoleScrollViewer is not null)
-            {
-                ConsoleScrollViewer.ScrollToEnd();
-            }
-        });
-    }
-
-    /// <summary>
-    /// Copies every line in the current console output buffer to the system clipboard.
-    /// </summary>
-    private async void CopyOutput_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not WorkspaceDebugViewModel debugVm)
-        {
-            return;
-        }
-
-        // An empty collection joins to an empty string, which takes the toast branch below instead
-        // of writing an empty clipboard entry.
-        var allLines = string.Join(Environment.NewLine, debugVm.ConsoleLines.Select(l => l.Text));
-        if (string.IsNullOrEmpty(allLines))
-        {
-            ToastService.Info("Debug Output", "There are no lines to copy — open the console and run a project first.");
-            return;
-        }
-
-        // If the view is not attached to a TopLevel or the platform offers no clipboard, the copy
-        // does nothing and shows no message.
-        if (TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
-        {
-            // The text is wrapped in a DataObject under DataFormats.Text so it lands on the
-            // clipboard as plain text.
-            var dataObject = new DataObject();
-            dataObject.Set(DataFormats.Text, allLines);
-            await clipboard.SetDataObjectAsync(dataObject);
-        }
-    }
-
-    /// <summary>
-    /// Toggles the custom build/run command editor (env vars + command entries) for the selected workspace.
-    /// </summary>
-    private void ToggleConfig_Click(object? sender, RoutedEventArgs e)
-    {
-        // With no selected workspace there is nothing to toggle, and the config panel is hidden
-        // anyway through its IsConfigExpanded binding.
-        if (DataContext is WorkspaceDebugViewModel debugVm && debugVm.SelectedItem is not null)
-        {
-            debugVm.SelectedItem.IsConfigExpanded = !debugVm.SelectedItem.IsConfigExpanded;
-        }
-    }
 
     /// <summary>
     /// Builds the view: the workspace sidebar, the detail panel for the selected workspace
@@ -170,7 +88,7 @@ public partial class DebugView : UserControl
         var workspaceList = new ItemsControl
         {
             Margin = new Thickness(0, 4, 0, 4),
-            ItemTemplate = new FuncDataTemplate<WorkspaceDebugItemViewModel>((item, _) => BuildWorkspaceItemTemplate(item)),
+            ItemTemplate = new FuncDataTemplate<WorkspaceDebugItemViewModel>((item, _) => BuildWorkspaceItem()),
         };
         // This binding and every other BindPath call resolve against the view's DataContext.
         BindPath(workspaceList, ItemsControl.ItemsSourceProperty, "WorkspaceItems");
@@ -296,7 +214,7 @@ public partial class DebugView : UserControl
         projectPicker.VerticalAlignment = VerticalAlignment.Center;
         // The predicate accepts every item, so this template renders each detected project
         // whatever its type.
-        projectPicker.ItemTemplate = new FuncDataTemplate(_ => true, (project, _) => BuildProjectItemTemplate(project));
+        projectPicker.ItemTemplate = new FuncDataTemplate(_ => true, (project, _) => BuildProjectItem());
         BindPath(projectPicker, IsVisibleProperty, "SelectedItem.HasMultipleProjects");
         actionsPanel.Children.Add(projectPicker);
 
@@ -516,7 +434,7 @@ public partial class DebugView : UserControl
         var consoleLines = new ItemsControl
         {
             Padding = new Thickness(16, 12, 16, 12),
-            ItemTemplate = new FuncDataTemplate<ConsoleLine>((line, _) => BuildConsoleLineTemplate(line)),
+            ItemTemplate = new FuncDataTemplate<ConsoleLine>((line, _) => BuildConsoleLine()),
         };
         // The console shows the selected workspace's lines, so switching workspaces swaps the
         // output shown.

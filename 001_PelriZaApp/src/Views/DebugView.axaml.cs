@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -21,7 +22,7 @@ public partial class DebugView : UserControl
 
     public DebugView()
     {
-        InitializeComponent();
+        InitializeLayout();
         DataContextChanged += OnDataContextChanged;
     }
 
