@@ -166,8 +166,15 @@ public sealed partial class WorkspaceDebugItemViewModel : ObservableObject, IDis
         }
     }
 
-    partial void OnSelectedProjectChanged(ProjectProfile? value)
+    partial void OnSelectedProjectChanged(ProjectProfile? oldValue, ProjectProfile? value)
     {
+        // A picker clears its choice while the screen switches between workspaces; that null is no
+        // choice, so the project stays (the change notification that follows puts it back).
+        if (value is null && DetectedProjects.Count > 0)
+        {
+            _selectedProject = oldValue;
+            return;
+        }
         // The list is replaced before the choice, so a picker never holds a profile outside its list.
         AvailableLaunchProfiles = value?.AvailableLaunchProfiles ?? [];
         SelectedLaunchProfile = value?.LaunchProfile;
@@ -176,7 +183,16 @@ public sealed partial class WorkspaceDebugItemViewModel : ObservableObject, IDis
 
     partial void OnBuildScopeChanged(BuildScope value) => _ = SaveConfigAsync();
     partial void OnBuildConfigurationChanged(BuildConfiguration value) => _ = SaveConfigAsync();
-    partial void OnSelectedLaunchProfileChanged(string? value) => _ = SaveConfigAsync();
+    partial void OnSelectedLaunchProfileChanged(string? oldValue, string? value)
+    {
+        // As for the project: a picker switching between workspaces clears its choice on the way.
+        if (value is null && AvailableLaunchProfiles.Count > 0)
+        {
+            _selectedLaunchProfile = oldValue;
+            return;
+        }
+        _ = SaveConfigAsync();
+    }
 
     /// <summary>
     /// Stores the choices under the workspace folder in the session's DebugConfigs. With no stored
