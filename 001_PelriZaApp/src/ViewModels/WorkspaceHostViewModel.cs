@@ -33,6 +33,11 @@ public sealed partial class WorkspaceHostViewModel : ObservableObject
     public IReadOnlyDictionary<string, TerminalPanelViewModel> PanelsById { get; private set; }
     public WorkspaceDefinition Definition { get; private set; }
 
+    /// <summary>
+    /// Raised after a swap, a move or new sizes from the view; Definition holds the new layout.
+    /// </summary>
+    public event EventHandler? LayoutChanged;
+
     public WorkspaceHostViewModel(WorkspaceDefinition definition, IReadOnlyDictionary<string, TerminalPanelViewModel> panelsById)
     {
         Id = definition.Id;
@@ -95,18 +100,21 @@ public sealed partial class WorkspaceHostViewModel : ObservableObject
         Layout = LayoutNodeOperations.SwapPanels(Layout, panelIdA, panelIdB);
         // Every layout change also replaces Definition, keeping Definition.Layout equal to Layout.
         Definition = Definition with { Layout = Layout };
+        LayoutChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void MovePanelToPosition(string sourcePanelId, string targetPanelId, DropPosition position)
     {
         Layout = LayoutNodeOperations.MovePanel(Layout, sourcePanelId, targetPanelId, position);
         Definition = Definition with { Layout = Layout };
+        LayoutChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void UpdateLayoutSizes(LayoutNode updatedLayout)
     {
         Layout = updatedLayout;
         Definition = Definition with { Layout = updatedLayout };
+        LayoutChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void UpdateDefinition(WorkspaceDefinition definition, IReadOnlyDictionary<string, TerminalPanelViewModel>? newPanels = null)

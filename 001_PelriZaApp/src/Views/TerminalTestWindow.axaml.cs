@@ -216,7 +216,7 @@ public partial class TerminalTestWindow : Window
         e.Handled = true;
     }
 
-    private static string? MapKey(KeyEventArgs e)
+    internal static string? MapKey(KeyEventArgs e)
     {
         // Ctrl+letter maps to the ASCII control code at the letter's alphabet position, as in C to
         // 3 and Z to 26. Other Ctrl combinations return null and are left unhandled.

@@ -45,6 +45,15 @@ public partial class WorkspaceHostView : UserControl
     /// </summary>
     private readonly Dictionary<Border, EventHandler<Avalonia.Input.PointerPressedEventArgs>> _dragHandlers = [];
 
+    public WorkspaceHostView()
+    {
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+        // A drag captures the pointer to this host, so moves and the release arrive here.
+        PointerMoved += OnViewPointerMoved;
+        PointerReleased += OnViewPointerReleased;
+    }
+
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
         // 清空容器（否则重复 DataContextChanged 会使面板叠加）
@@ -725,6 +734,8 @@ public partial class WorkspaceHostView : UserControl
                 var vm = hostView.DataContext as WorkspaceHostViewModel;
                 if (vm is not null)
                 {
+                    // The new proportions go to the view model, and with them to the session.
+                    hostView.PersistLayoutSizes();
                     // 异步延迟确保 Grid 布局已完全更新后再刷新面板
                     _ = Task.Run(async () =>
                     {
@@ -1060,7 +1071,7 @@ public partial class WorkspaceHostView : UserControl
             (DropPosition.Bottom, centerX - halfSize,    centerY + halfSize + gap,              "↓"),
             (DropPosition.Left,   centerX - halfSize - gap - panelSize, centerY - halfSize, "←"),
             (DropPosition.Right,  centerX + halfSize + gap,              centerY - halfSize, "→"),
-            (DropPosition.Swap,   centerX - halfSize,    centerY - halfSize,                   "⇄"),
+            (DropPosition.Center,   centerX - halfSize,    centerY - halfSize,                   "⇄"),
         };
 
         var buttonRects = new Dictionary<DropPosition, Border>();
@@ -1197,7 +1208,7 @@ public partial class WorkspaceHostView : UserControl
     /// - 下区域 → Bottom
     /// - 左区域 → Left
     /// - 右区域 → Right
-    /// - 中心区域 → Swap
+    /// - 中心区域 → Center（交换）
     /// </summary>
     private static DropPosition InferDropPosition(Rect panelBounds, Point mouse)
     {
@@ -1205,12 +1216,12 @@ public partial class WorkspaceHostView : UserControl
         var relY = (mouse.Y - panelBounds.Y) / panelBounds.Height;
 
         // The Top/Bottom bands are tested first, so corners resolve to Top or Bottom. Example:
-        // relX 0.1 and relY 0.1 give Top. Only the middle 50% × 50% region gives Swap.
+        // relX 0.1 and relY 0.1 give Top. Only the middle 50% × 50% region gives Center, a swap.
         if (relY < 0.25) return DropPosition.Top;
         if (relY > 0.75) return DropPosition.Bottom;
         if (relX < 0.25) return DropPosition.Left;
         if (relX > 0.75) return DropPosition.Right;
-        return DropPosition.Swap;
+        return DropPosition.Center;
     }
 
     /// <summary>
@@ -1221,7 +1232,7 @@ public partial class WorkspaceHostView : UserControl
         var bounds = target.PanelBounds;
         var preview = target.PreviewOverlay;
 
-        // Edge drops preview the half of the target the panel would take. Swap, and any other
+        // Edge drops preview the half of the target the panel would take. Center (a swap), and any other
         // value, previews the whole panel.
         var previewRect = position switch
         {
@@ -1267,7 +1278,7 @@ public partial class WorkspaceHostView : UserControl
         if (vm is null) return;
 
         // A swap works in place. Edge drops change the layout tree and rebuild the whole view.
-        if (position == DropPosition.Swap)
+        if (position == DropPosition.Center)
         {
             ExecuteSwap(sourcePanelId, targetPanelId);
         }
