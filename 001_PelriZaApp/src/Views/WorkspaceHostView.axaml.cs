@@ -1071,7 +1071,7 @@ public partial class WorkspaceHostView : UserControl
             (DropPosition.Bottom, centerX - halfSize,    centerY + halfSize + gap,              "↓"),
             (DropPosition.Left,   centerX - halfSize - gap - panelSize, centerY - halfSize, "←"),
             (DropPosition.Right,  centerX + halfSize + gap,              centerY - halfSize, "→"),
-            (DropPosition.Center,   centerX - halfSize,    centerY - halfSize,                   "⇄"),
+            (DropPosition.Center, centerX - halfSize,    centerY - halfSize,                   "⇄"),
         };
 
         var buttonRects = new Dictionary<DropPosition, Border>();
@@ -1232,8 +1232,8 @@ public partial class WorkspaceHostView : UserControl
         var bounds = target.PanelBounds;
         var preview = target.PreviewOverlay;
 
-        // Edge drops preview the half of the target the panel would take. Center (a swap), and any other
-        // value, previews the whole panel.
+        // Edge drops preview the half of the target the panel would take. Center (a swap), and any
+        // other value, previews the whole panel.
         var previewRect = position switch
         {
             DropPosition.Left   => new Rect(bounds.X, bounds.Y, bounds.Width * 0.5, bounds.Height),
