@@ -12,10 +12,4 @@ namespace PelriZa.App.Views;
 
 public partial class CreateWorkspaceView : UserControl
 {
-    public CreateWorkspaceView()
-    {
-        // Builds the control tree from the paired markup; named controls exist only after this
-        // call.
-        AvaloniaXamlLoader.Load(this);
-    }
 }

@@ -18,6 +18,19 @@ public partial class CreateWorkspaceView : UserControl
         // Restyling is posted at Loaded priority so the swatch and column borders exist as visual
         // descendants before their brushes are set; selection is shown only through these brushes.
         DataContextChanged += (_, _) => Dispatcher.UIThread.Post(() => { UpdateSwatchSelection(); UpdateColumnSelection(); }, DispatcherPriority.Loaded);
+        // A colour or column count set by the form itself (a preset, edit mode, Clear) restyles too.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is NewWorkspaceDialogViewModel vm)
+                vm.PropertyChanged += (s, e) =>
+                {
+                    if (s == DataContext && e.PropertyName is nameof(vm.SelectedColor) or nameof(vm.Columns))
+                    {
+                        UpdateSwatchSelection();
+                        UpdateColumnSelection();
+                    }
+                };
+        };
     }
 
     private void ColorSwatch_PointerPressed(object? sender, PointerPressedEventArgs e)
