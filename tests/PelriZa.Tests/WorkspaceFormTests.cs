@@ -1,4 +1,15 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using PelriZa.App.Controls;
 using PelriZa.App.ViewModels;
+using PelriZa.App.Views;
 using PelriZa.Application.Runners;
 using PelriZa.Application.Workspaces;
 using PelriZa.Domain.Workspaces;
@@ -162,5 +173,47 @@ public class WorkspaceFormTests
         Assert.Equal(("New", 4), (request.Name, request.Columns));
         Assert.Equal([new("claude", 2)], request.RequestedRunners);
         Assert.Empty(await _presets.GetAllAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task View_taps_runner_tiles_picks_columns_and_opens_presets()
+    {
+        TestAppData.Reset();
+        var app = Avalonia.Application.Current!;
+        if (app.Styles.Count == 0)
+        {
+            app.Styles.Add(new FluentTheme());
+            app.Resources.MergedDictionaries.Add(new ResourceInclude(new Uri("avares://PelriZa.App/"))
+            {
+                Source = new Uri("avares://PelriZa.App/Themes/Brushes.axaml")
+            });
+        }
+        await _presets.SaveFromRequestAsync(new CreateWorkspaceRequest("Web", "/src/web", [new("codex", 2)], new Dictionary<string, string>(), null));
+        var vm = await LoadedFormAsync();
+        var window = new Window { Width = 1400, Height = 1400, Content = new CreateWorkspaceView { DataContext = vm } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        void Click(Control control)
+        {
+            var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Control Find(Func<Control, bool> match) => window.GetVisualDescendants().OfType<Control>().First(match);
+
+        var claudeTile = Find(c => c is Border && c.DataContext == Runner(vm, "claude"));
+        Click(claudeTile);
+        Click(claudeTile);
+        Assert.Equal(2, Runner(vm, "claude").Count);
+        Click(Find(c => c is Button { Content: "-" } && c.DataContext == Runner(vm, "claude")));
+        Assert.Equal(1, Runner(vm, "claude").Count); // the minus button does not also count as a tap on the tile
+
+        Click(Find(c => c is Border && c.DataContext is 2));
+        Assert.Equal(2, vm.Columns);
+
+        Click(Find(c => c is PresetCard));
+        Assert.Equal(("Web", 2, 0), (vm.Name, Runner(vm, "codex").Count, Runner(vm, "claude").Count));
     }
 }

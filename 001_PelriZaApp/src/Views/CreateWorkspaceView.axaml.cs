@@ -141,6 +141,10 @@ public partial class CreateWorkspaceView : UserControl
         }
     }
 
+    // A tap on a button inside a runner tile is left to that button, so it does not also add a
+    // panel through the tile's tap command.
+    private void RunnerButton_Tapped(object? sender, TappedEventArgs e) => e.Handled = true;
+
     private void ColumnOption_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is not Border border || border.DataContext is not int cols) return;
