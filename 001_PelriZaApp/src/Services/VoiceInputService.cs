@@ -55,11 +55,10 @@ public sealed class VoiceInputService : IAsyncDisposable
             IsEnabled: false,
             Language: "en",
             ModelSize: WhisperModelSize.Medium,
-            HoldHotkey: "Ctrl+Shift+V",
-            ToggleHotkey: "Ctrl+Shift+B",
+            ToggleShortcut: "Ctrl+Shift+V",
+            PttShortcut: "Ctrl+Shift+B",
             SendToActivePanel: true,
-            CopyToClipboard: false,
-            ModelPath: null);
+            CopyToClipboard: false);
 
         _orchestrator.TextTranscribed += OnTextTranscribed;
         _orchestrator.ErrorOccurred += OnErrorOccurred;

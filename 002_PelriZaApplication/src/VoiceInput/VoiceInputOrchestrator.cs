@@ -89,8 +89,8 @@ public sealed class VoiceInputOrchestrator : IAsyncDisposable
             // or above 0.125 clamps to 1.
             onLevel(Math.Min(1f, rms * 8f));
         }
-        _microphone.SamplesAvailable += MicSamples;
         _microphone.StartRecording();
+        _microphone.SamplesAvailable += MicSamples;
         // If ct is cancelled, the delay throws, the finally block still stops the microphone, and
         // the exception propagates without returning samples.
         try { await Task.Delay(duration, ct); }
@@ -174,7 +174,8 @@ public sealed class VoiceInputOrchestrator : IAsyncDisposable
         // The handler is subscribed before capture starts, so the first sample batch already
         // drives the level meter.
         _microphone.SamplesAvailable += OnSamplesForLevel;
-        _microphone.StartRecording();
+        try { _microphone.StartRecording(); }
+        catch { _microphone.SamplesAvailable -= OnSamplesForLevel; throw; }
 
         _isRecording = true;
         StatusChanged?.Invoke(this, "Recording...");

@@ -114,10 +114,16 @@ public sealed class WhisperModelManager : IWhisperModelManager
             File.Delete(path);
     }
 
-    /// <summary>Формирует URL для скачивания модели с Hugging Face.</summary>
+    /// <summary>
+    /// Формирует URL для скачивания модели с Hugging Face, или из адреса в PELRIZA_WHISPER_MODEL_URL,
+    /// к которому добавляется имя файла модели.
+    /// </summary>
     private static string BuildDownloadUrl(WhisperModelSize size)
     {
         string fileName = ModelFileNames[size];
-        return $"https://huggingface.co/ggerganov/whisper.cpp/resolve/main/{fileName}";
+        string baseUrl = Environment.GetEnvironmentVariable("PELRIZA_WHISPER_MODEL_URL") is { Length: > 0 } overridden
+            ? overridden.TrimEnd('/')
+            : "https://huggingface.co/ggerganov/whisper.cpp/resolve/main";
+        return $"{baseUrl}/{fileName}";
     }
 }
