@@ -81,7 +81,10 @@ public partial class App : Avalonia.Application
             // Voice input (Whisper → ConPTY)
             MainWindow? mainWindowRef = null;
             var whisperManager = new WhisperModelManager();
-            var micCapture = new MicrophoneCaptureService();
+            // NAudio's capture needs the Windows wave-in API; elsewhere the stand-in plays a WAV file.
+            IMicrophoneCaptureService micCapture = OperatingSystem.IsWindows()
+                ? new MicrophoneCaptureService()
+                : new PelriZa.Stubs.Microphone.WavFileMicrophoneCaptureService();
             var whisperTranscriber = new WhisperTranscriptionService(whisperManager);
             var voiceInputEngine = new VoiceInputOrchestrator(micCapture, whisperTranscriber, whisperManager);
             // Runs on the UI thread because the window's clipboard belongs to it. The closure

@@ -11,14 +11,19 @@ namespace PelriZa.Tests;
 
 public class AppStartTests
 {
-    /// <summary>Runs the App's own composition root under a desktop lifetime and shows its window.</summary>
+    /// <summary>
+    /// Runs the App's own composition root under a desktop lifetime, as a start of the program does,
+    /// and shows its window. The headless test application has no lifetime and takes none once set
+    /// up, so it is given one through its field.
+    /// </summary>
     internal static (MainWindow Window, MainWindowViewModel ViewModel) StartApp()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var app = Avalonia.Application.Current!;
-        app.ApplicationLifetime = lifetime;
+        if (app.ApplicationLifetime is not ClassicDesktopStyleApplicationLifetime)
+            typeof(Avalonia.Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .SetValue(app, new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown });
         app.OnFrameworkInitializationCompleted();
-        var window = (MainWindow)lifetime.MainWindow!;
+        var window = (MainWindow)((ClassicDesktopStyleApplicationLifetime)app.ApplicationLifetime!).MainWindow!;
         window.Show();
         return (window, (MainWindowViewModel)window.DataContext!);
     }
@@ -58,8 +63,13 @@ public class AppStartTests
         Assert.True(vm.IsSettingsOpen);
 
         // A second start with the stored tokens goes straight to the main layout.
-        var (_, second) = StartApp();
+        var (secondWindow, second) = StartApp();
         WaitFor(() => !second.IsAppLoading && !second.IsCheckingAuth);
         Assert.True(second.IsAuthenticated);
+
+        // Closing runs the App's shutdown steps before the windows go.
+        window.Close();
+        secondWindow.Close();
+        WaitFor(() => !window.IsVisible && !secondWindow.IsVisible);
     }
 }

@@ -5,11 +5,12 @@ using Avalonia.Headless;
 
 namespace PelriZa.Tests;
 
-/// <summary>The program's own App under the headless platform, with Velopack started as Program does.</summary>
+/// <summary>The program's own App, with its theme and brushes, under the headless platform.</summary>
 public static class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp()
     {
+        // As in Program: the update service cannot be created before Velopack has run.
         Velopack.VelopackApp.Build().Run();
         return AppBuilder.Configure<PelriZa.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }

@@ -328,8 +328,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await SettingsViewModel.LoadAsync(session);
     }
 
-    private WorkspaceHostViewModel CreateWorkspaceViewModel(WorkspaceDefinition definition) =>
-        new(definition, CreatePanelViewModels(definition));
+    private WorkspaceHostViewModel CreateWorkspaceViewModel(WorkspaceDefinition definition)
+    {
+        var workspace = new WorkspaceHostViewModel(definition, CreatePanelViewModels(definition));
+        // Swaps, moves and splitter sizes made in the view are saved as they happen.
+        workspace.LayoutChanged += (_, _) => _ = SaveSessionAsync();
+        return workspace;
+    }
 
     private Dictionary<string, TerminalPanelViewModel> CreatePanelViewModels(WorkspaceDefinition definition, IReadOnlyDictionary<string, TerminalPanelViewModel>? keep = null) =>
         definition.Panels.ToDictionary(p => p.Id, p => keep is not null && keep.TryGetValue(p.Id, out var existing)
@@ -344,21 +349,22 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IsEditingWorkspace = false;
         CreateFormViewModel = new NewWorkspaceDialogViewModel(_runnerCatalog, _recentPaths, _presets, SubmitCreateAsync, CloseForm);
         IsCreatingWorkspace = true;
+        _ = CreateFormViewModel.LoadedCommand.ExecuteAsync(null);
     }
 
     [RelayCommand]
-    private Task EditWorkspaceAsync(string workspaceId)
+    private async Task EditWorkspaceAsync(string workspaceId)
     {
         var workspace = Workspaces.FirstOrDefault(w => w.Id == workspaceId);
         if (workspace is null)
-            return Task.CompletedTask;
+            return;
         IsSettingsOpen = false;
         CurrentMode = SidebarMode.Workspaces;
         CreateFormViewModel = new NewWorkspaceDialogViewModel(_runnerCatalog, _recentPaths, _presets,
             request => SubmitEditAsync(workspace, request), CloseForm, workspace.Definition);
         IsEditingWorkspace = true;
         IsCreatingWorkspace = true;
-        return Task.CompletedTask;
+        await CreateFormViewModel.LoadedCommand.ExecuteAsync(null);
     }
 
     private void CloseForm()
@@ -370,7 +376,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private async Task SubmitCreateAsync(CreateWorkspaceRequest request)
     {
-        var definition = await _workspaceService.CreateAsync(request);
+        var definition = await TrySubmitAsync(() => _workspaceService.CreateAsync(request));
+        if (definition is null)
+            return;
         var workspace = CreateWorkspaceViewModel(definition);
         Workspaces.Add(workspace);
         CloseForm();
@@ -391,19 +399,35 @@ public sealed partial class MainWindowViewModel : ObservableObject
             && request.EnvironmentVariables.Count == workspace.Definition.EnvironmentVariables.Count
             && request.EnvironmentVariables.All(kv => workspace.Definition.EnvironmentVariables.TryGetValue(kv.Key, out var v) && v == kv.Value);
 
+        var definition = await TrySubmitAsync(() => samePanels
+            ? _workspaceService.UpdateMetadataAsync(workspace.Id, request.Name, request.Color, request.Columns)
+            : _workspaceService.UpdateAsync(workspace.Id, request));
+        if (definition is null)
+            return;
         if (samePanels)
-        {
-            var definition = await _workspaceService.UpdateMetadataAsync(workspace.Id, request.Name, request.Color, request.Columns);
             workspace.UpdateDefinition(definition);
-        }
         else
-        {
-            var definition = await _workspaceService.UpdateAsync(workspace.Id, request);
             await RestartWorkspaceAsync(workspace, definition);
-        }
 
         CloseForm();
         await SaveSessionAsync();
+    }
+
+    /// <summary>
+    /// A request the workspace service refuses (no such folder, too many panels) is logged and the
+    /// form stays open.
+    /// </summary>
+    private static async Task<WorkspaceDefinition?> TrySubmitAsync(Func<Task<WorkspaceDefinition>> submit)
+    {
+        try
+        {
+            return await submit();
+        }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
+        {
+            AppLog.Warning(ex, "Workspace form was refused");
+            return null;
+        }
     }
 
     [RelayCommand]
@@ -425,17 +449,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var wasStarted = workspace.IsStarted;
         await StopWorkspaceTerminalsAsync(workspace);
         workspace.UpdateDefinition(definition, CreatePanelViewModels(definition));
+        // The window builds the active workspace's view again and starts its terminals.
         WorkspaceViewRemoved?.Invoke(workspace.Id);
-        if (ActiveWorkspace == workspace)
-        {
-            // Re-setting the active workspace makes the window build the view again.
-            ActiveWorkspace = null;
-            ActiveWorkspace = workspace;
-        }
-        else if (wasStarted)
-        {
+        if (ActiveWorkspace != workspace && wasStarted)
             StartWorkspaceTerminals(workspace);
-        }
     }
 
     [RelayCommand]
@@ -498,6 +515,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         try
         {
             var runner = (await GetRunnerCatalogAsync()).FirstOrDefault(r => r.Id == panel.RunnerId);
+            var (background, foreground) = Views.MainWindow.ResolveTerminalColors();
+            await panelVm.Bridge.SetThemeAsync(background, foreground);
+            await panelVm.Bridge.SetFontSizeAsync(SettingsViewModel.TerminalFontSize);
+            await panelVm.Bridge.SetVoiceShortcutsAsync(SettingsViewModel.ToggleShortcut, SettingsViewModel.PttShortcut);
             _agentMonitor.RegisterPanel(panel.Id, workspace.Id, workspace.Name, runner?.Name ?? panel.RunnerId,
                 runner?.Color ?? "", workspace.Color ?? "", panel.RunnerId);
             await _runtime.StartPanelAsync(panel, workspace.Definition,
@@ -545,6 +566,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    /// <summary>Puts a copy of a panel beside it and starts it; the view is built again.</summary>
+    public async Task SplitPanelAsync(string panelId)
+    {
+        var workspace = Workspaces.FirstOrDefault(w => w.PanelsById.ContainsKey(panelId));
+        if (workspace is null)
+            return;
+        var existing = workspace.PanelsById;
+        var definition = await _workspaceService.SplitPanelAsync(workspace.Id, panelId, "horizontal");
+        workspace.UpdateDefinition(definition, CreatePanelViewModels(definition, existing));
+        WorkspaceViewRemoved?.Invoke(workspace.Id);
+        if (workspace.IsStarted)
+        {
+            foreach (var added in definition.Panels.Where(p => !existing.ContainsKey(p.Id)))
+                await StartPanelAsync(workspace, added);
+        }
+    }
+
     /// <summary>Stops a panel and takes it out of its workspace.</summary>
     public async Task RemovePanelAsync(string panelId)
     {
@@ -574,9 +612,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await StopWorkspaceTerminalsAsync(workspace);
         StartWorkspaceTerminals(workspace);
     }
-
-    /// <summary>Saves the session after a layout change made in a workspace's view.</summary>
-    public void OnLayoutChanged() => _ = SaveSessionAsync();
 
     private void OnAgentStateChanged(string panelId, AgentState oldState, AgentState newState)
     {
@@ -676,6 +711,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public async Task OnShutdownAsync()
     {
+        await SettingsViewModel.PendingSave;
         await SaveSessionAsync();
         await _runtime.DisposeAsync();
         AgentPanelViewModel.Dispose();

@@ -36,6 +36,8 @@ public partial class MainWindow : Window
             .AddHandler(PointerWheelChangedEvent, TabBar_PointerWheelChanged, RoutingStrategies.Tunnel);
         _voiceBarTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(80), DispatcherPriority.Background, (_, _) => UpdateVoiceBars());
         DataContextChanged += (_, _) => AttachViewModel(DataContext as MainWindowViewModel);
+        TerminalPanelView.VoiceHotkeyPressed += OnVoiceHotkeyPressed;
+        Closed += (_, _) => TerminalPanelView.VoiceHotkeyPressed -= OnVoiceHotkeyPressed;
         // Sizes dragged in the layouts are written into the workspaces before the session is saved.
         Closing += (_, _) => PersistAllLayoutSizes();
     }
@@ -47,7 +49,7 @@ public partial class MainWindow : Window
             _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
             _viewModel.PanelAdded -= AddPanelToCurrentView;
             _viewModel.PanelRemoved -= RemovePanelFromCurrentView;
-            _viewModel.WorkspaceViewRemoved -= RemoveCachedView;
+            _viewModel.WorkspaceViewRemoved -= OnWorkspaceViewRemoved;
             _viewModel.FocusPanelRequested -= OnFocusPanelRequested;
             _viewModel.SettingsViewModel.FontSizeChanged -= OnFontSizeChanged;
             _viewModel.SettingsViewModel.VoiceShortcutsChanged -= OnVoiceShortcutsChanged;
@@ -60,7 +62,7 @@ public partial class MainWindow : Window
         vm.PropertyChanged += OnViewModelPropertyChanged;
         vm.PanelAdded += AddPanelToCurrentView;
         vm.PanelRemoved += RemovePanelFromCurrentView;
-        vm.WorkspaceViewRemoved += RemoveCachedView;
+        vm.WorkspaceViewRemoved += OnWorkspaceViewRemoved;
         vm.FocusPanelRequested += OnFocusPanelRequested;
         vm.ShowCloseDialog = ShowWorkspaceCloseDialogAsync;
         vm.SettingsViewModel.FontSizeChanged += OnFontSizeChanged;
@@ -113,6 +115,16 @@ public partial class MainWindow : Window
         this.FindControl<Border>("WorkspaceToolbar")!.IsVisible = vm.ActiveWorkspace is not null;
         if (vm.IsAuthenticated && vm.ActiveWorkspace is { IsStarted: false } workspace)
             DeferTerminalStart(workspace);
+    }
+
+    private void OnVoiceHotkeyPressed(object? sender, string action) =>
+        Dispatcher.UIThread.Post(() => HandleRustVoiceHotkey(action));
+
+    /// <summary>A workspace's view is dropped and, if it is the active one, built again.</summary>
+    private void OnWorkspaceViewRemoved(string workspaceId)
+    {
+        RemoveCachedView(workspaceId);
+        ShowActiveWorkspace();
     }
 
     private void OnFontSizeChanged(object? sender, int fontSize) => PushFontSizeToAllTerminals(fontSize);
@@ -270,7 +282,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { PelriZa.Application.Logging.AppLog.Warning(ex, "Voice shortcuts push failed"); }
     }
 
-    private static (string bg, string fg) ResolveTerminalColors()
+    internal static (string bg, string fg) ResolveTerminalColors()
     {
         // Only an explicit Light variant gives light colours; a missing application or any other
         // variant uses the dark pair.
