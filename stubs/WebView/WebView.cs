@@ -14,6 +14,9 @@ namespace AvaloniaWebView
     {
         private Uri? _url;
 
+        // Like a browser surface, the whole area takes the pointer.
+        public WebView() => Background = Brushes.Transparent;
+
         public event EventHandler<WebViewMessageReceivedEventArgs>? WebMessageReceived;
 
         public event EventHandler<EventArgs>? NavigationCompleted;

@@ -521,6 +521,8 @@ public partial class MainWindow : Window
         }
 
         vm.ActiveWorkspace = wsVm;
+        // Pressing the tab of a sleeping workspace wakes it.
+        ShowActiveWorkspace();
 
         if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
         {
