@@ -405,7 +405,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (definition is null)
             return;
         if (samePanels)
+        {
+            // Another column count comes with a new layout: the view is built again to show it.
+            var columnsChanged = definition.Columns != workspace.Columns;
             workspace.UpdateDefinition(definition);
+            if (columnsChanged)
+                WorkspaceViewRemoved?.Invoke(workspace.Id);
+        }
         else
             await RestartWorkspaceAsync(workspace, definition);
 
@@ -477,9 +483,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var index = Workspaces.IndexOf(workspace);
         Workspaces.Remove(workspace);
         workspace.DisposeAllPanels();
-        WorkspaceViewRemoved?.Invoke(workspaceId);
+        // Another tab is made active first, so the window does not show and start the deleted one again.
         if (ActiveWorkspace == workspace)
             ActiveWorkspace = Workspaces.Count == 0 ? null : Workspaces[Math.Min(index, Workspaces.Count - 1)];
+        WorkspaceViewRemoved?.Invoke(workspaceId);
         await SaveSessionAsync();
     }
 

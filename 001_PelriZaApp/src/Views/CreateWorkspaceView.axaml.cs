@@ -18,6 +18,8 @@ public partial class CreateWorkspaceView : UserControl
         // Restyling is posted at Loaded priority so the swatch and column borders exist as visual
         // descendants before their brushes are set; selection is shown only through these brushes.
         DataContextChanged += (_, _) => Dispatcher.UIThread.Post(() => { UpdateSwatchSelection(); UpdateColumnSelection(); }, DispatcherPriority.Loaded);
+        // The one view serves every form in turn, so each new form starts at its top.
+        DataContextChanged += (_, _) => this.FindDescendantOfType<ScrollViewer>()?.ScrollToHome();
         // A colour or column count set by the form itself (a preset, edit mode, Clear) restyles too.
         DataContextChanged += (_, _) =>
         {
@@ -54,7 +56,7 @@ public partial class CreateWorkspaceView : UserControl
             // string-bound borders keep their brushes.
             if (border.DataContext is not string color || !NewWorkspaceDialogViewModel.ColorPalette.Contains(color)) continue;
             border.BorderBrush = color == selected
-                ? (this.TryFindResource("PrimaryText", out var primary) && primary is IBrush b ? b : Brushes.White)
+                ? (this.TryFindResource("PrimaryText", ActualThemeVariant, out var primary) && primary is IBrush b ? b : Brushes.White)
                 : Brushes.Transparent;
         }
     }
@@ -164,7 +166,7 @@ public partial class CreateWorkspaceView : UserControl
             // Only borders bound to one of the listed column options are restyled.
             if (border.DataContext is not int cols || !NewWorkspaceDialogViewModel.ColumnOptions.Contains(cols)) continue;
             border.BorderBrush = cols == selected
-                ? (this.TryFindResource("AccentBrush", out var a) && a is IBrush b ? b : Brushes.White)
+                ? (this.TryFindResource("AccentBrush", ActualThemeVariant, out var a) && a is IBrush b ? b : Brushes.White)
                 : Brushes.Transparent;
         }
     }

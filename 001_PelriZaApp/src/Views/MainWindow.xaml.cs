@@ -735,6 +735,7 @@ public partial class MainWindow : Window
 
         actions.Children.Add(CreateToolbarAction("ReloadIcon", "Reload All", ReloadAllPanels_Click));
         actions.Children.Add(CreateToolbarAction("ReloadIcon", "Reset All", ResetAllPanels_Click));
+        actions.Children.Add(CreateToolbarAction("ReloadIcon", "Reload Workspace", ReloadWorkspace_Click));
         actions.Children.Add(CreateToolbarAction("SlidersIcon", "Edit", EditWorkspace_Click));
         layout.Children.Add(actions);
 
