@@ -19,7 +19,7 @@ public partial class CreateWorkspaceView : UserControl
         // descendants before their brushes are set; selection is shown only through these brushes.
         DataContextChanged += (_, _) => Dispatcher.UIThread.Post(() => { UpdateSwatchSelection(); UpdateColumnSelection(); }, DispatcherPriority.Loaded);
         // The one view serves every form in turn, so each new form starts at its top.
-        DataContextChanged += (_, _) => this.FindDescendantOfType<ScrollViewer>()?.ScrollToHome();
+        DataContextChanged += (_, _) => Dispatcher.UIThread.Post(() => this.FindDescendantOfType<ScrollViewer>()?.ScrollToHome(), DispatcherPriority.Loaded);
         // A colour or column count set by the form itself (a preset, edit mode, Clear) restyles too.
         DataContextChanged += (_, _) =>
         {
