@@ -2,8 +2,10 @@
 // the 16 kHz mono 16-bit PCM WAV file named by PELRIZA_STUB_MIC_WAV as if it were spoken: each
 // StartRecording reads the file and delivers its samples as float PCM in 100 ms chunks, in real
 // time, on a timer thread (silence once the file has run out, as a quiet microphone would), raising
-// SamplesAvailable and buffering them for GetBufferedSamples. A missing or unusable file throws from
-// StartRecording.
+// SamplesAvailable and buffering them for GetBufferedSamples. A late timer tick delivers every chunk
+// due by then, and stopping delivers those due at the stop, so a busy thread pool loses no audio
+// time. A missing or unusable file throws from StartRecording.
+using System.Diagnostics;
 using PelriZa.Application.VoiceInput;
 
 namespace PelriZa.Stubs.Microphone;
@@ -16,6 +18,9 @@ public sealed class WavFileMicrophoneCaptureService : IMicrophoneCaptureService
 
     private readonly List<float> _buffer = new();
     private readonly object _bufferLock = new();
+    private readonly object _deliverLock = new();
+    private readonly Stopwatch _clock = new();
+    private long _delivered;
     private Timer? _timer;
     private float[] _file = [];
     private int _position;
@@ -38,6 +43,8 @@ public sealed class WavFileMicrophoneCaptureService : IMicrophoneCaptureService
             throw new InvalidOperationException("No microphone: set PELRIZA_STUB_MIC_WAV to a 16 kHz mono WAV file.");
         _file = ReadWav(path);
         _position = 0;
+        _delivered = 0;
+        _clock.Restart();
         _timer = new Timer(_ => Deliver(), null, ChunkMilliseconds, ChunkMilliseconds);
     }
 
@@ -48,7 +55,10 @@ public sealed class WavFileMicrophoneCaptureService : IMicrophoneCaptureService
         var timer = Interlocked.Exchange(ref _timer, null);
         // Waits for a chunk being delivered, so everything captured is buffered when this returns.
         if (timer is not null)
+        {
             await timer.DisposeAsync();
+            Deliver();
+        }
     }
 
     public float[] GetBufferedSamples()
@@ -63,15 +73,21 @@ public sealed class WavFileMicrophoneCaptureService : IMicrophoneCaptureService
 
     private void Deliver()
     {
-        var chunk = new float[ChunkSamples];
-        lock (_bufferLock)
+        lock (_deliverLock)
         {
-            var count = Math.Clamp(_file.Length - _position, 0, ChunkSamples);
-            Array.Copy(_file, _position, chunk, 0, count);
-            _position += count;
-            _buffer.AddRange(chunk);
+            for (; _delivered < _clock.ElapsedMilliseconds / ChunkMilliseconds; _delivered++)
+            {
+                var chunk = new float[ChunkSamples];
+                lock (_bufferLock)
+                {
+                    var count = Math.Clamp(_file.Length - _position, 0, ChunkSamples);
+                    Array.Copy(_file, _position, chunk, 0, count);
+                    _position += count;
+                    _buffer.AddRange(chunk);
+                }
+                SamplesAvailable?.Invoke(this, chunk);
+            }
         }
-        SamplesAvailable?.Invoke(this, chunk);
     }
 
     private static float[] ReadWav(string path)

@@ -33,7 +33,7 @@ public class SettingsTests
         var workspaces = new WorkspaceService(catalog, sessions, shells, new WorkspaceFactory(new LayoutGenerator()));
         var models = new WhisperModelManager();
         var voice = new VoiceInputService(
-            new VoiceInputOrchestrator(new MicrophoneCaptureService(), new WhisperTranscriptionService(models), models),
+            new VoiceInputOrchestrator(new PelriZa.Stubs.Microphone.WavFileMicrophoneCaptureService(), new WhisperTranscriptionService(models), models),
             new TerminalRuntimeService(new ConPtyTerminalHostFactory()), () => null, _ => Task.CompletedTask);
         return (new SettingsViewModel(catalog, shells, workspaces, sessions, models, voice), workspaces, sessions);
     }
@@ -126,6 +126,31 @@ public class SettingsTests
         Assert.True(AppLog.IsDebugEnabled);
         Assert.Single(await workspacesAgain.GetAllAsync());
         AppLog.SetDebugLogging(false);
+    }
+
+    [Fact]
+    public async Task Voice_language_microphone_and_text_outputs_survive_restart_and_the_microphone_test_reports_what_it_heard()
+    {
+        TestAppData.Reset();
+        var (vm, workspaces, sessions) = Start();
+        await workspaces.CreateAsync(new CreateWorkspaceRequest("W", TestAppData.NewFolder(), [new("claude", 1)], new Dictionary<string, string>(), null));
+        await vm.LoadAsync(await sessions.LoadAsync());
+
+        vm.VoiceLanguage = "de";
+        vm.MicrophoneDeviceName = Assert.Single(vm.MicrophoneDevices);
+        vm.SendToActivePanel = false;
+        vm.CopyToClipboard = true;
+        Environment.SetEnvironmentVariable("PELRIZA_STUB_MIC_WAV", null);
+        await vm.TestMicrophoneCommand.ExecuteAsync(null);
+        Assert.StartsWith("Microphone test failed: No microphone", vm.MicrophoneTestResult);
+        VoiceTests.UseSpokenWav();
+        await vm.TestMicrophoneCommand.ExecuteAsync(null);
+        Assert.Matches(@"^Recorded [23][.,][0-9] s, peak level [1-9]", vm.MicrophoneTestResult);
+        await vm.PendingSave;
+
+        var again = await RestartAsync();
+        Assert.Equal(("de", vm.MicrophoneDeviceName, false, true),
+            (again.VoiceLanguage, again.MicrophoneDeviceName, again.SendToActivePanel, again.CopyToClipboard));
     }
 
     [AvaloniaFact]

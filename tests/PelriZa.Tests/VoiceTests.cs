@@ -1,10 +1,17 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using AvaloniaWebView;
 using PelriZa.App.Services;
+using PelriZa.App.Views;
 using PelriZa.Application.VoiceInput;
 using PelriZa.Domain.VoiceInput;
 using PelriZa.Domain.Workspaces;
+using PelriZa.Infrastructure.Persistence;
 using PelriZa.Infrastructure.Terminals;
 using PelriZa.Infrastructure.VoiceInput;
 using PelriZa.Stubs.Microphone;
@@ -102,6 +109,46 @@ public class VoiceTests
         Assert.False(voice.IsRecording);
     }
 
+    [AvaloniaFact]
+    public async Task In_the_window_the_voice_button_and_the_pages_push_to_talk_type_into_the_focused_panel()
+    {
+        TestAppData.Reset();
+        var models = new WhisperModelManager();
+        Directory.CreateDirectory(Path.GetDirectoryName(models.GetModelPath(WhisperModelSize.Tiny))!);
+        File.WriteAllBytes(models.GetModelPath(WhisperModelSize.Tiny), TinyModel());
+        var dir = UseSpokenWav();
+        var panel = new PanelDefinition("p1", "bash", "bash", ["-c", "stty raw -echo; cat > said.txt"], dir);
+        await new SessionRepository().SaveAsync(new WorkspaceSession(1, "ws", ["ws"], [new WorkspaceDefinition("ws", "ws", dir,
+            new Dictionary<string, string>(), [panel], new LeafLayoutNode("p1"), null, 1)], null,
+            VoiceInputSettings: new VoiceInputSettings(IsEnabled: true, ModelSize: WhisperModelSize.Tiny)));
+        using var provider = SignInTests.StartProvider("curl -s -L -o /dev/null");
+        var (window, vm) = AppStartTests.StartApp();
+        AppStartTests.WaitFor(() => !vm.IsAppLoading && !vm.IsCheckingAuth);
+        vm.LoginCommand.Execute(null);
+        AppStartTests.WaitFor(() => vm.VoiceStatusMessage == "Ready" && window.GetVisualDescendants().OfType<TerminalPanelView>().Any());
+        var view = window.GetVisualDescendants().OfType<TerminalPanelView>().Single();
+        view.Focus();
+        var said = Path.Combine(dir, "said.txt");
+        void Hold() { var until = DateTime.UtcNow.AddSeconds(1.5); AppStartTests.WaitFor(() => DateTime.UtcNow > until); }
+
+        var button = window.FindControl<Button>("VoiceInputButton")!;
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Hold();
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        AppStartTests.WaitFor(() => File.Exists(said) && File.ReadAllText(said).Length > 0, 60);
+        Hold(); // the rest of the text lands
+        var text = File.ReadAllText(said);
+
+        var page = (WebView)view.FindControl<ContentControl>("WebViewContainer")!.Content!;
+        page.PostWebMessage("""{"type":"voice","action":"ptt-start"}""");
+        Hold();
+        Assert.True(vm.IsVoiceRecording);
+        page.PostWebMessage("""{"type":"voice","action":"ptt-stop"}""");
+        AppStartTests.WaitFor(() => File.ReadAllText(said) == text + text, 60);
+        window.Close();
+        AppStartTests.WaitFor(() => !window.IsVisible);
+    }
+
     private static VoiceInputService NewVoice(IWhisperModelManager manager, TerminalRuntimeService runtime, Func<string?> activePanel, Action<string> clipboard) =>
         new(new VoiceInputOrchestrator(new WavFileMicrophoneCaptureService(), new WhisperTranscriptionService(manager), manager),
             runtime, activePanel, text => { clipboard(text); return Task.CompletedTask; });
@@ -136,7 +183,7 @@ public class VoiceTests
     }
 
     /// <summary>Two seconds of a wavering tone with noise, 16 kHz mono 16-bit, named to the stand-in microphone.</summary>
-    private static string UseSpokenWav()
+    internal static string UseSpokenWav()
     {
         var dir = TestAppData.NewFolder();
         var path = Path.Combine(dir, "spoken.wav");

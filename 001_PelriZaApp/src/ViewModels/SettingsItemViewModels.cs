@@ -131,6 +131,9 @@ public sealed partial class WhisperModelItemViewModel : ObservableObject
         {
             IsDownloading = false;
             IsDownloaded = _models.IsModelAvailable(Size);
+            // The chosen model, once downloaded, is loaded at once.
+            if (IsDownloaded && IsActive)
+                _select(this);
         }
     }
 

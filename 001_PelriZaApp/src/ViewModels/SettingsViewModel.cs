@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelriZa.App.Services;
@@ -84,6 +85,25 @@ public sealed partial class SettingsViewModel : ObservableObject
     [ObservableProperty]
     private string _pttShortcut = "Ctrl+Shift+B";
 
+    [ObservableProperty]
+    private string _voiceLanguage = "en";
+
+    [ObservableProperty]
+    private string? _microphoneDeviceName;
+
+    [ObservableProperty]
+    private bool _sendToActivePanel = true;
+
+    [ObservableProperty]
+    private bool _copyToClipboard;
+
+    /// <summary>0 to 1 while the microphone test runs.</summary>
+    [ObservableProperty]
+    private double _microphoneTestLevel;
+
+    [ObservableProperty]
+    private string _microphoneTestResult = "";
+
     public string FFmpegPath { get; set; } = "";
     public string FFmpegDownloaderPath { get; set; } = "";
     public string WhisperCliPath { get; set; } = "";
@@ -91,6 +111,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     public ObservableCollection<RunnerProfileViewModel> Runners { get; } = [];
     public ObservableCollection<RunnerDefinition> AvailableShells { get; } = [];
     public ObservableCollection<WhisperModelItemViewModel> WhisperModels { get; } = [];
+    public ObservableCollection<string> MicrophoneDevices { get; } = [];
 
     /// <summary>The last queued save; saves run one after another in the order they were made.</summary>
     public Task PendingSave { get; private set; } = Task.CompletedTask;
@@ -133,6 +154,13 @@ public sealed partial class SettingsViewModel : ObservableObject
         VoiceInputEnabled = _voiceSettings.IsEnabled;
         ToggleShortcut = _voiceSettings.ToggleShortcut;
         PttShortcut = _voiceSettings.PttShortcut;
+        VoiceLanguage = _voiceSettings.Language;
+        SendToActivePanel = _voiceSettings.SendToActivePanel;
+        CopyToClipboard = _voiceSettings.CopyToClipboard;
+        foreach (var device in _voiceInputService.Orchestrator.GetAvailableDevices())
+            MicrophoneDevices.Add(device.Name);
+        MicrophoneDeviceName = _voiceSettings.MicrophoneDeviceName;
+        UseMicrophone(MicrophoneDeviceName);
 
         ApplyTheme(ThemePreference);
         AppLog.SetDebugLogging(EnableDebugLogging);
@@ -200,6 +228,60 @@ public sealed partial class SettingsViewModel : ObservableObject
         if (!_loaded) return;
         UpdateVoiceSettings(_voiceSettings with { PttShortcut = value });
         VoiceShortcutsChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    partial void OnVoiceLanguageChanged(string value)
+    {
+        if (!_loaded) return;
+        UpdateVoiceSettings(_voiceSettings with { Language = value });
+    }
+
+    partial void OnMicrophoneDeviceNameChanged(string? value)
+    {
+        if (!_loaded) return;
+        UseMicrophone(value);
+        UpdateVoiceSettings(_voiceSettings with { MicrophoneDeviceName = value });
+    }
+
+    partial void OnSendToActivePanelChanged(bool value)
+    {
+        if (!_loaded) return;
+        UpdateVoiceSettings(_voiceSettings with { SendToActivePanel = value });
+    }
+
+    partial void OnCopyToClipboardChanged(bool value)
+    {
+        if (!_loaded) return;
+        UpdateVoiceSettings(_voiceSettings with { CopyToClipboard = value });
+    }
+
+    /// <summary>Captures from the named device; an unknown or empty name keeps the current one.</summary>
+    private void UseMicrophone(string? name)
+    {
+        foreach (var device in _voiceInputService.Orchestrator.GetAvailableDevices())
+            if (device.Name == name)
+                _voiceInputService.Orchestrator.SetDevice(device.DeviceNumber);
+    }
+
+    /// <summary>Records three seconds from the chosen microphone, showing its level, and reports what it heard.</summary>
+    [RelayCommand]
+    private async Task TestMicrophoneAsync()
+    {
+        MicrophoneTestResult = "Listening…";
+        var peak = 0f;
+        try
+        {
+            var samples = await _voiceInputService.TestMicrophoneAsync(TimeSpan.FromSeconds(3), level =>
+            {
+                peak = Math.Max(peak, level);
+                Dispatcher.UIThread.Post(() => MicrophoneTestLevel = level);
+            });
+            MicrophoneTestResult = $"Recorded {(samples?.Length ?? 0) / 16000.0:F1} s, peak level {peak:P0}";
+        }
+        catch (Exception ex)
+        {
+            MicrophoneTestResult = "Microphone test failed: " + ex.Message;
+        }
     }
 
     private void SelectModel(WhisperModelItemViewModel model)

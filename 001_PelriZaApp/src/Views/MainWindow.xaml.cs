@@ -816,6 +816,7 @@ public partial class MainWindow : Window
         content.Children.Add(transcribing);
 
         var button = Named(CreateToolbarButton(content), "VoiceInputButton", names);
+        button.Click += (_, _) => (button.DataContext as MainWindowViewModel)?.VoiceInputService.ToggleRecording();
         // The whole control is hidden unless voice input is enabled in settings.
         button.Bind(Visual.IsVisibleProperty, new Binding("SettingsViewModel.VoiceInputEnabled"));
         return button;
