@@ -1,8 +1,7 @@
 // Stand-in for the AvaloniaWebView packages (WebView, Avalonia.WebView.Desktop, WebViewCore). A
 // browser engine is a renderer and is not rebuilt here: this control shows the address it was given
 // and runs no script. It has only the members the program calls, so the program and its terminal
-// views compile and run; navigation completes at once and scripts complete with no result. Tests
-// play the page's side with PostWebMessage (the message the page would post).
+// views compile and run; navigation completes at once and scripts complete with no result.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -39,9 +38,6 @@ namespace AvaloniaWebView
         }
 
         public Task<string?> ExecuteScriptAsync(string script) => Task.FromResult<string?>(null);
-
-        public void PostWebMessage(string message) =>
-            WebMessageReceived?.Invoke(this, new WebViewMessageReceivedEventArgs { Message = message });
     }
 }
 

@@ -140,10 +140,10 @@ public class VoiceTests
         var text = File.ReadAllText(said);
 
         var page = (WebView)view.FindControl<ContentControl>("WebViewContainer")!.Content!;
-        page.PostWebMessage("""{"type":"voice","action":"ptt-start"}""");
+        PostFromPage(page, """{"type":"voice","action":"ptt-start"}""");
         Hold();
         Assert.True(vm.IsVoiceRecording);
-        page.PostWebMessage("""{"type":"voice","action":"ptt-stop"}""");
+        PostFromPage(page, """{"type":"voice","action":"ptt-stop"}""");
         AppStartTests.WaitFor(() => File.ReadAllText(said) == text + text, 60);
         window.Close();
         AppStartTests.WaitFor(() => !window.IsVisible);
@@ -253,4 +253,10 @@ public class VoiceTests
         w.Flush();
         return stream.ToArray();
     }
+
+    /// <summary>Plays the page's side: the stand-in web view runs no script, so its message event is raised directly.</summary>
+    private static void PostFromPage(WebView page, string message) =>
+        ((EventHandler<WebViewCore.Events.WebViewMessageReceivedEventArgs>?)typeof(WebView)
+            .GetField(nameof(WebView.WebMessageReceived), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+            .GetValue(page))?.Invoke(page, new WebViewCore.Events.WebViewMessageReceivedEventArgs { Message = message });
 }

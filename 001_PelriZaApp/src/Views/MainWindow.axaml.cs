@@ -38,8 +38,15 @@ public partial class MainWindow : Window
         DataContextChanged += (_, _) => AttachViewModel(DataContext as MainWindowViewModel);
         TerminalPanelView.VoiceHotkeyPressed += OnVoiceHotkeyPressed;
         Closed += (_, _) => TerminalPanelView.VoiceHotkeyPressed -= OnVoiceHotkeyPressed;
-        // Sizes dragged in the layouts are written into the workspaces before the session is saved.
-        Closing += (_, _) => PersistAllLayoutSizes();
+        // Sizes dragged in the layouts are written into the workspaces before the session is saved;
+        // once, since the window is closed a second time after the shutdown steps.
+        EventHandler<WindowClosingEventArgs>? persistSizes = null;
+        persistSizes = (_, _) =>
+        {
+            Closing -= persistSizes;
+            PersistAllLayoutSizes();
+        };
+        Closing += persistSizes;
     }
 
     private void AttachViewModel(MainWindowViewModel? vm)
