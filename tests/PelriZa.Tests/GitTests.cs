@@ -5,7 +5,9 @@ using Avalonia.Controls.Documents;
 using Avalonia.Headless.XUnit;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
+using PelriZa.App.Services;
 using PelriZa.App.ViewModels;
 using PelriZa.App.Views;
 using PelriZa.Application.Git;
@@ -145,7 +147,8 @@ public class GitTests
         var repo = NewRepo();
         using var vm = new GitViewModel(new GitService(), [Workspace("w1", repo), Workspace("w2", TestAppData.NewFolder())]);
         var view = new GitView { DataContext = vm };
-        new Window { Content = view }.Show();
+        var window = new Window { Content = view };
+        window.Show();
         var item = vm.WorkspaceItems[0];
         vm.SelectedItem = item;
         await Until(() => !item.IsLoading);
@@ -160,6 +163,23 @@ public class GitTests
 
         vm.SelectedItem = vm.WorkspaceItems[1];
         await Until(() => leftNums.ItemCount == 0);
+
+        // In the light theme no text keeps the dark theme's light grey.
+        window.RequestedThemeVariant = ThemeVariant.Light;
+        vm.SelectedItem = item;
+        await Until(() => leftNums.ItemCount > 0);
+        Assert.DoesNotContain(right.Inlines!.OfType<Run>(), r => ((ISolidColorBrush)r.Foreground!).Color == Color.Parse("#D4D4D4"));
+    }
+
+    [Fact]
+    public async Task Two_diffs_tokenized_at_once_both_colour_their_js()
+    {
+        for (var round = 0; round < 5; round++)
+        {
+            var service = new SyntaxHighlightService();
+            var results = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(() => service.Tokenize("a.js", ["const x = 1;"]))));
+            Assert.All(results, lines => Assert.True(lines[0].Count > 1));
+        }
     }
 
     private static void LoadTheme()

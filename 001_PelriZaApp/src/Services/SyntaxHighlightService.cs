@@ -173,7 +173,9 @@ public sealed class SyntaxHighlightService
             try
             {
                 var scopeName = _options.GetScopeByExtension(ext);
-                return string.IsNullOrEmpty(scopeName) ? null : _registry.LoadGrammar(scopeName);
+                // The registry loads one grammar at a time: two loads at once make one of them fail.
+                lock (_registry)
+                    return string.IsNullOrEmpty(scopeName) ? null : _registry.LoadGrammar(scopeName);
             }
             catch (Exception)
             {

@@ -20,6 +20,7 @@ namespace PelriZa.App.Views;
 public partial class GitView : UserControl
 {
     private readonly static SyntaxHighlightService SyntaxService = new();
+    private static readonly SyntaxHighlightService LightSyntaxService = new(darkTheme: false);
     private static readonly IBrush LineNumFg = new SolidColorBrush(Avalonia.Media.Color.Parse("#6E7681"));
     private GitViewModel? _subscribedVm;
     private GitWorkspaceItemViewModel? _subscribedItem;
@@ -150,8 +151,10 @@ public partial class GitView : UserControl
             rightLines.Add(diffLine.IsInfoLine ? "" : diffLine.RightText);
         }
 
-        var leftHighlighted = await Task.Run(() => SyntaxService.Tokenize(filePath, leftLines));
-        var rightHighlighted = await Task.Run(() => SyntaxService.Tokenize(filePath, rightLines));
+        // Token colours follow the theme the view is drawn in, so the light theme's rows stay readable.
+        var syntax = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Light ? LightSyntaxService : SyntaxService;
+        var leftHighlighted = await Task.Run(() => syntax.Tokenize(filePath, leftLines));
+        var rightHighlighted = await Task.Run(() => syntax.Tokenize(filePath, rightLines));
 
         // Tokenizing runs off the UI thread, so a later rebuild may start while this one awaits;
         // the token stops an older rebuild from overwriting the newer one's output.
