@@ -72,17 +72,26 @@ public class DebugTests
     public async Task CustomEnvAndRunCommand_TakeEffect_ChoicesSurviveRestart()
     {
         var dir = WriteTwoProjects();
+        // The console project compiles here, and its profile sets the variable too.
+        File.WriteAllText(Path.Combine(dir, "Cli", "Program.cs"), "System.Console.WriteLine(\"cli \" + System.Environment.GetEnvironmentVariable(\"GREETING\"));\n");
+        File.WriteAllText(Path.Combine(dir, "Cli", "Properties", "launchSettings.json"), """
+            { "profiles": { "Cli": { "commandName": "Project" },
+                            "Cli-Alt": { "commandName": "Project", "environmentVariables": { "GREETING": "profile" } } } }
+            """);
         var (vm, item) = await OpenAsync(dir);
         item.CustomEnvVarsText = "GREETING = hello debug\nnot a variable";
         item.UseCustomRunCommand = true;
         item.CustomRunCommand = "python3 env.py";
         await item.RunCommand.ExecuteAsync(null);
-        // The runner reports the exit before the last output lines may have been read.
-        await Until(() => item.ConsoleLines.Any(l => l.Text == "GREETING=hello debug"));
+        // All output is in before the exit is reported.
+        Assert.Equal(["GREETING=hello debug", "Process exited."], item.ConsoleLines.TakeLast(2).Select(l => l.Text));
 
         item.SelectedProject = item.DetectedProjects.Single(p => p.ProjectName == "Cli");
         item.BuildConfiguration = BuildConfiguration.Release;
         item.SelectedLaunchProfile = "Cli-Alt";
+        item.UseCustomRunCommand = false;
+        await item.RunCommand.ExecuteAsync(null);
+        Assert.Contains(item.ConsoleLines, l => l.Text == "cli hello debug");
         var repo = new SessionRepository();
         await Until(() => repo.LoadAsync().Result?.DebugConfigs?.GetValueOrDefault(dir)?.SelectedLaunchProfile == "Cli-Alt");
         vm.Dispose();

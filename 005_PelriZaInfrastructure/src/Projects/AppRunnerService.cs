@@ -189,6 +189,12 @@ public sealed class AppRunnerService : IAppRunnerService
             {
                 args += $" --launch-profile \"{profile.LaunchProfile}\"";
             }
+            // dotnet run puts the launch profile's variables over the process environment; its -e
+            // option wins over them, so the custom variables go there too.
+            foreach (var (key, value) in config.CustomEnvironmentVariables)
+            {
+                args += $" -e \"{key}={value}\"";
+            }
 
             startInfo = CreateProcessStartInfo("dotnet", args, profile.WorkingDirectory);
         }
@@ -299,7 +305,8 @@ public sealed class AppRunnerService : IAppRunnerService
             // is why both places tolerate a second Dispose.
             if (Interlocked.Exchange(ref disposed, 1) == 0)
             {
-                try { process.Dispose(); } catch { }
+                // The redirected output is read to its end before the process is let go.
+                try { process.WaitForExit(); process.Dispose(); } catch { }
             }
             exitTcs.TrySetResult();
             AppLog.Info($"Process exited for workspace '{workspaceId}'");
