@@ -87,6 +87,11 @@ public class WorkspaceFlowTests
 
         vm.CreateWorkspaceCommand.Execute(null);
         Assert.True(preview.IsVisible);
+        // A folder that does not exist is refused: the form stays open, and neither remembers it.
+        await SubmitAsync(vm, "Api", 2, 2, "/no-such-folder-" + Guid.NewGuid());
+        Assert.True(vm.IsCreatingWorkspace && vm.Workspaces.Count == 0);
+        Assert.Empty(await new RecentPathsRepository().GetAsync());
+        Assert.Empty(await new WorkspacePresetRepository().GetAllAsync());
         await SubmitAsync(vm, "Api", 2, 2, TestAppData.NewFolder());
         var ws = Assert.Single(vm.Workspaces);
         var folder = ws.Definition.RootPath;
@@ -119,6 +124,33 @@ public class WorkspaceFlowTests
         Assert.Equal(ids, ws.PanelsById.Keys.Order());
         WaitFor(() => ShellsIn(folder).Length == 3 && !ShellsIn(folder).Intersect(shells).Any());
 
+        window.Close();
+        WaitFor(() => !window.IsVisible && ShellsIn(folder).Length == 0);
+    }
+
+    [AvaloniaFact]
+    public async Task The_last_panel_keeps_its_shell_and_added_panels_show_the_saved_layout()
+    {
+        TestAppData.Reset();
+        using var provider = SignInTests.StartProvider("curl -s -L -o /dev/null");
+        var (window, vm) = SignedIn();
+        var (ws, folder) = await CreateAsync(vm, "Api", 1);
+        var shells = ShellsIn(folder);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => vm.RemovePanelAsync(ws.PanelsById.Keys.Single()));
+        Assert.Equal(shells, ShellsIn(folder));
+
+        // Three more in two columns: the view is the saved two-by-two grid, so sizes dragged in
+        // its rows are saved into that grid.
+        for (var i = 0; i < 3; i++)
+            await vm.AddPanelAsync("shell-bash");
+        WaitFor(() => ShellsIn(folder).Length == 4);
+        var view = ShownView(window);
+        var root = (Grid)view.FindControl<Grid>("LayoutContainer")!.Children[0];
+        root.RowDefinitions[0].Height = new GridLength(3, GridUnitType.Star);
+        root.RowDefinitions[2].Height = new GridLength(1, GridUnitType.Star);
+        view.PersistLayoutSizes();
+        Assert.Equal([0.75, 0.25], ((SplitLayoutNode)ws.Definition.Layout).Sizes);
         window.Close();
         WaitFor(() => !window.IsVisible && ShellsIn(folder).Length == 0);
     }

@@ -32,7 +32,7 @@ public class WorkspaceFormTests
         var vm = new NewWorkspaceDialogViewModel(
             new RunnerCatalogCompositeService(new RunnerConfigRepository(), new ShellDetectionService()),
             _recent, _presets,
-            request => { _submitted.Add(request); return Task.CompletedTask; },
+            request => { _submitted.Add(request); return Task.FromResult(true); },
             () => _cancelled = true,
             editing);
         await vm.LoadedCommand.ExecuteAsync(null);

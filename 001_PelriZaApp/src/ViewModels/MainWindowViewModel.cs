@@ -294,13 +294,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private WorkspaceHostViewModel? _activeWorkspace;
 
-    /// <summary>Raised after a panel joins the active workspace: the window adds its view.</summary>
-    public event Action<TerminalPanelViewModel, int>? PanelAdded;
-
     /// <summary>Raised after a panel leaves the active workspace: the window removes its view.</summary>
     public event Action<string>? PanelRemoved;
 
-    /// <summary>Raised when a workspace's view must be built anew (deleted, edited, reloaded).</summary>
+    /// <summary>Raised when a workspace's view must be built anew (deleted, edited, reloaded, a panel added or split).</summary>
     public event Action<string>? WorkspaceViewRemoved;
 
     /// <summary>Raised after navigating to an agent: the window focuses its panel.</summary>
@@ -382,23 +379,24 @@ public sealed partial class MainWindowViewModel : ObservableObject
         CreateFormViewModel = null;
     }
 
-    private async Task SubmitCreateAsync(CreateWorkspaceRequest request)
+    private async Task<bool> SubmitCreateAsync(CreateWorkspaceRequest request)
     {
         var definition = await TrySubmitAsync(() => _workspaceService.CreateAsync(request));
         if (definition is null)
-            return;
+            return false;
         var workspace = CreateWorkspaceViewModel(definition);
         Workspaces.Add(workspace);
         CloseForm();
         ActiveWorkspace = workspace;
         await SaveSessionAsync();
+        return true;
     }
 
     /// <summary>
     /// Name, colour and columns alone keep the panels and layout; another set of runners rebuilds
     /// the workspace's panels.
     /// </summary>
-    private async Task SubmitEditAsync(WorkspaceHostViewModel workspace, CreateWorkspaceRequest request)
+    private async Task<bool> SubmitEditAsync(WorkspaceHostViewModel workspace, CreateWorkspaceRequest request)
     {
         var current = workspace.Definition.Panels.GroupBy(p => p.RunnerId).ToDictionary(g => g.Key, g => g.Count());
         var requested = request.RequestedRunners.Where(r => r.Count > 0).ToDictionary(r => r.RunnerId, r => r.Count);
@@ -411,7 +409,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ? _workspaceService.UpdateMetadataAsync(workspace.Id, request.Name, request.Color, request.Columns)
             : _workspaceService.UpdateAsync(workspace.Id, request));
         if (definition is null)
-            return;
+            return false;
         if (samePanels)
         {
             // Another column count comes with a new layout: the view is built again to show it.
@@ -425,6 +423,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         CloseForm();
         await SaveSessionAsync();
+        return true;
     }
 
     /// <summary>
@@ -571,12 +570,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         var definition = await _workspaceService.AddPanelAsync(workspace.Id, runnerId);
         var existing = workspace.PanelsById;
-        var panels = CreatePanelViewModels(definition, existing);
-        workspace.UpdateDefinition(definition, panels);
-        foreach (var added in definition.Panels.Where(p => !existing.ContainsKey(p.Id)))
+        workspace.UpdateDefinition(definition, CreatePanelViewModels(definition, existing));
+        // The service lays all panels out afresh; the view is built again to show that layout.
+        WorkspaceViewRemoved?.Invoke(workspace.Id);
+        if (workspace.IsStarted)
         {
-            PanelAdded?.Invoke(panels[added.Id], definition.Columns);
-            if (workspace.IsStarted)
+            foreach (var added in definition.Panels.Where(p => !existing.ContainsKey(p.Id)))
                 await StartPanelAsync(workspace, added);
         }
     }
@@ -604,9 +603,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var workspace = Workspaces.FirstOrDefault(w => w.PanelsById.ContainsKey(panelId));
         if (workspace is null)
             return;
+        // The service is asked first: it refuses the last panel, which then keeps its shell.
+        var definition = await _workspaceService.RemovePanelAsync(workspace.Id, panelId);
         await _runtime.StopPanelAsync(panelId);
         _agentMonitor.UnregisterPanel(panelId);
-        var definition = await _workspaceService.RemovePanelAsync(workspace.Id, panelId);
         workspace.UpdateDefinition(definition, CreatePanelViewModels(definition, workspace.PanelsById));
         PanelRemoved?.Invoke(panelId);
     }

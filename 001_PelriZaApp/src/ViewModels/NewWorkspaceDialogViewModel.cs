@@ -31,7 +31,7 @@ public sealed partial class NewWorkspaceDialogViewModel : ObservableObject
     private readonly IRunnerCatalogService _runnerCatalog;
     private readonly IRecentPathsService _recentPaths;
     private readonly IWorkspacePresetService _presets;
-    private readonly Func<CreateWorkspaceRequest, Task> _submit;
+    private readonly Func<CreateWorkspaceRequest, Task<bool>> _submit;
     private readonly Action _cancel;
     private readonly WorkspaceDefinition? _editing;
 
@@ -74,7 +74,7 @@ public sealed partial class NewWorkspaceDialogViewModel : ObservableObject
         IRunnerCatalogService runnerCatalog,
         IRecentPathsService recentPaths,
         IWorkspacePresetService presets,
-        Func<CreateWorkspaceRequest, Task> submit,
+        Func<CreateWorkspaceRequest, Task<bool>> submit,
         Action cancel,
         WorkspaceDefinition? editing = null)
     {
@@ -160,10 +160,12 @@ public sealed partial class NewWorkspaceDialogViewModel : ObservableObject
             SelectedColor,
             Columns);
 
+        // A refused request (say, no such folder) is neither remembered nor kept as a preset.
+        if (!await _submit(request))
+            return;
         await _recentPaths.AddAsync(request.RootPath);
         if (!IsEditMode)
             await _presets.SaveFromRequestAsync(request);
-        await _submit(request);
     }
 
     [RelayCommand]

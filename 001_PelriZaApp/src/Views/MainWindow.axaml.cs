@@ -54,7 +54,6 @@ public partial class MainWindow : Window
         if (_viewModel is not null)
         {
             _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
-            _viewModel.PanelAdded -= AddPanelToCurrentView;
             _viewModel.PanelRemoved -= RemovePanelFromCurrentView;
             _viewModel.WorkspaceViewRemoved -= OnWorkspaceViewRemoved;
             _viewModel.FocusPanelRequested -= OnFocusPanelRequested;
@@ -67,7 +66,6 @@ public partial class MainWindow : Window
         if (vm is null) return;
 
         vm.PropertyChanged += OnViewModelPropertyChanged;
-        vm.PanelAdded += AddPanelToCurrentView;
         vm.PanelRemoved += RemovePanelFromCurrentView;
         vm.WorkspaceViewRemoved += OnWorkspaceViewRemoved;
         vm.FocusPanelRequested += OnFocusPanelRequested;
