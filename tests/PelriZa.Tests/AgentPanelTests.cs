@@ -89,19 +89,23 @@ public class AgentPanelTests
     }
 
     [AvaloniaFact]
-    public void Clicking_an_agent_navigates_to_its_panel_and_the_header_collapses()
+    public async Task Clicking_an_agent_switches_to_its_workspace_and_focuses_its_panel()
     {
-        using var monitor = new AgentMonitorService();
-        (string, string)? navigated = null;
-        using var vm = new AgentPanelViewModel(monitor, () => ["ws-1"], (ws, panel) => navigated = (ws, panel));
-        monitor.RegisterPanel("p-1", "ws-1", "Demo", "Agent", "#22C55E", "#3B82F6", "claude");
-        vm.Refresh();
+        TestAppData.Reset();
+        using var provider = SignInTests.StartProvider("curl -s -L -o /dev/null");
+        var (window, vm) = WorkspaceFlowTests.SignedIn();
+        var (api, _) = await WorkspaceFlowTests.CreateAsync(vm, "Api", 1);
+        await WorkspaceFlowTests.CreateAsync(vm, "Web", 1);
+        string? focused = null;
+        vm.FocusPanelRequested += id => focused = id;
+        vm.CurrentMode = SidebarMode.Git;
+        var panelId = api.PanelsById.Keys.Single();
+        AppStartTests.WaitFor(() => vm.AgentPanelViewModel.Items.Any(i => i.PanelId == panelId));
 
-        var item = vm.Items.Single();
-        vm.NavigateToAgent(item.WorkspaceId, item.PanelId);
-        Assert.Equal(("ws-1", "p-1"), navigated);
-
-        vm.ToggleExpanded();
-        Assert.False(vm.IsExpanded);
+        var item = vm.AgentPanelViewModel.Items.Single(i => i.PanelId == panelId);
+        vm.AgentPanelViewModel.NavigateToAgent(item.WorkspaceId, item.PanelId);
+        Assert.Equal((api, SidebarMode.Workspaces, panelId), (vm.ActiveWorkspace, vm.CurrentMode, focused));
+        window.Close();
+        AppStartTests.WaitFor(() => !window.IsVisible);
     }
 }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using PelriZa.App.ViewModels;
 using PelriZa.App.Views;
 using Xunit;
@@ -71,5 +72,19 @@ public class AppStartTests
         window.Close();
         secondWindow.Close();
         WaitFor(() => !window.IsVisible && !secondWindow.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Start_up_update_check_offers_nothing_when_not_installed_by_Velopack()
+    {
+        TestAppData.Reset();
+        var (window, vm) = StartApp();
+        WaitFor(() => !vm.IsAppLoading && !vm.IsCheckingAuth);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.False(vm.UpdateAvailable || vm.IsDownloadingUpdate || vm.UpdateReady);
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<Button>(), b => b.IsEffectivelyVisible && b.Content is "Download" or "Restart & Update");
+        window.Close();
+        WaitFor(() => !window.IsVisible);
     }
 }

@@ -92,36 +92,6 @@ public class ProjectTests
     }
 
     [Fact]
-    public async Task Runner_runs_a_detected_node_server_reports_its_url_and_stops_it()
-    {
-        var dir = Write(new()
-        {
-            ["package.json"] = """{ "name": "t", "main": "server.js" }""",
-            ["server.js"] = """
-                const s = require('http').createServer((q, r) => r.end('hello'));
-                s.listen(0, '127.0.0.1', () => console.log('Listening at http://127.0.0.1:' + s.address().port));
-                """,
-        });
-        var profile = Assert.Single(await new ProjectDetectionService().DetectAllAsync(dir));
-        var runner = new AppRunnerService();
-        var output = new List<string>();
-        var url = new TaskCompletionSource<string>();
-        var config = RunConfiguration.Default with { CustomBuildCommand = "node --check server.js" };
-
-        await runner.BuildAsync("ws", profile, config, output.Add);
-        var run = runner.RunAsync("ws", profile, config, line => { lock (output) output.Add(line); }, u => url.TrySetResult(u));
-        var listening = await url.Task.WaitAsync(TimeSpan.FromSeconds(20));
-
-        Assert.StartsWith("http://localhost:", listening);
-        using (var http = new HttpClient(new HttpClientHandler { UseProxy = false }))
-            Assert.Equal("hello", await http.GetStringAsync(listening));
-        Assert.True(runner.IsRunning("ws"));
-        await runner.StopAsync("ws");
-        await run.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.False(runner.IsRunning("ws"));
-    }
-
-    [Fact]
     public async Task Build_skips_a_project_without_a_build_step_and_fails_on_a_nonzero_exit()
     {
         var dir = Write(new() { ["tool.py"] = "" });

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Platform;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
-using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using PelriZa.App.Services;
@@ -99,7 +98,6 @@ public class SettingsTests
     {
         TestAppData.Reset();
         var (vm, workspaces, sessions) = Start();
-        // A user with a workspace open: SessionRepository drops sessions without workspaces (GAPS §2.4 item 3).
         await workspaces.CreateAsync(new CreateWorkspaceRequest("W", TestAppData.NewFolder(), [new("claude", 1)], new Dictionary<string, string>(), null));
         await vm.LoadAsync(await sessions.LoadAsync());
         var pushed = 0;
@@ -180,30 +178,6 @@ public class SettingsTests
         Assert.Equal(picked, box.Text);
         Assert.Equal(picked, vm.FFmpegPath);
         window.Close();
-    }
-
-    [AvaloniaFact]
-    public void Updates_part_shows_the_version_and_a_check_offers_no_update_when_not_installed_by_Velopack()
-    {
-        TestAppData.Reset();
-        var (window, main) = AppStartTests.StartApp();
-        AppStartTests.WaitFor(() => !main.IsAppLoading && !main.IsCheckingAuth);
-        main.IsSettingsOpen = true;
-        main.NoUpdateFound = false;
-        var part = window.FindControl<SettingsView>("SettingsPanel")!.FindControl<StackPanel>("UpdatesPart")!;
-        AppStartTests.WaitFor(() => part.DataContext == main);
-        var texts = part.GetLogicalDescendants().OfType<TextBlock>().ToList();
-        Assert.Contains(texts, t => t.Text == main.CurrentVersion && t.IsEffectivelyVisible);
-
-        var check = part.GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Check for updates");
-        check.Command!.Execute(null);
-        AppStartTests.WaitFor(() => main.NoUpdateFound);
-
-        Assert.False(main.UpdateAvailable);
-        Assert.True(texts.Single(t => t.Text == "No update available").IsEffectivelyVisible);
-        Assert.DoesNotContain(part.GetLogicalDescendants().OfType<Button>(), b => (string?)b.Content == "Download" && b.IsEffectivelyVisible);
-        window.Close();
-        AppStartTests.WaitFor(() => !window.IsVisible);
     }
 
     /// <summary>A file picker that answers with one chosen file, in place of the system dialog headless tests lack.</summary>

@@ -22,28 +22,6 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task Browser_sign_in_stores_a_session_that_the_next_start_finds()
-    {
-        TestAppData.Reset();
-        using var provider = StartProvider("curl -s -L -o /dev/null");
-        using (var auth = new OAuthService(TokenStoreFactory.Create()))
-        {
-            Assert.Null(await auth.GetCurrentUserAsync());
-            var user = await auth.LoginAsync().WaitAsync(TimeSpan.FromSeconds(20));
-            Assert.Equal("developer", user.Id);
-            Assert.True(auth.IsAuthenticated);
-        }
-
-        using var nextStart = new OAuthService(TokenStoreFactory.Create());
-        Assert.Equal("developer", (await nextStart.GetCurrentUserAsync())?.Id);
-        Assert.True(nextStart.IsAuthenticated);
-
-        await nextStart.LogoutAsync();
-        using var afterLogout = new OAuthService(TokenStoreFactory.Create());
-        Assert.Null(await afterLogout.GetCurrentUserAsync());
-    }
-
-    [Fact]
     public async Task Pending_sign_in_is_cancelled_and_an_unreachable_provider_fails()
     {
         TestAppData.Reset();

@@ -18,7 +18,7 @@ namespace PelriZa.Tests;
 /// </summary>
 public class WorkspaceFlowTests
 {
-    private static (MainWindow, MainWindowViewModel) SignedIn()
+    internal static (MainWindow, MainWindowViewModel) SignedIn()
     {
         var (window, vm) = StartApp();
         WaitFor(() => !vm.IsAppLoading && !vm.IsCheckingAuth);
@@ -54,7 +54,7 @@ public class WorkspaceFlowTests
         await form.CreateCommand.ExecuteAsync(null);
     }
 
-    private static async Task<(WorkspaceHostViewModel, string)> CreateAsync(MainWindowViewModel vm, string name, int bashPanels)
+    internal static async Task<(WorkspaceHostViewModel, string)> CreateAsync(MainWindowViewModel vm, string name, int bashPanels)
     {
         var folder = TestAppData.NewFolder();
         vm.CreateWorkspaceCommand.Execute(null);

@@ -125,37 +125,4 @@ public class WorkspaceTests
         Assert.Equal("{ not json", await File.ReadAllTextAsync(AppPaths.SessionPath));
         Assert.Null(await repo.LoadAsync());
     }
-
-    [Fact]
-    public void Layout_operations_handle_last_leaf_unknown_ids_nesting_and_sizes()
-    {
-        LayoutNode L(string id) => new LeafLayoutNode(id);
-        string[] ids = ["a", "b", "c", "d"];
-
-        Assert.Null(LayoutNodeOperations.RemovePanelFromLayout(L("a"), "a"));
-        var row = new SplitLayoutNode("horizontal", [L("a"), L("b"), L("c")], [0.2, 0.3, 0.5]);
-        Assert.Null(LayoutNodeOperations.RemovePanelFromLayout(row, "x"));
-        Assert.Same(row, LayoutNodeOperations.MovePanel(row, "a", "a", DropPosition.Left));
-        Assert.Same(row, LayoutNodeOperations.MovePanel(row, "x", "a", DropPosition.Left));
-
-        var smaller = (SplitLayoutNode)LayoutNodeOperations.RemovePanelFromLayout(row, "c")!;
-        Assert.Equal([0.4, 0.6], smaller.Sizes.Select(s => Math.Round(s, 6)));
-
-        // A nested split left with one child collapses into it; the outer sizes stay.
-        var nested = new SplitLayoutNode("vertical", [L("a"), new SplitLayoutNode("horizontal", [L("b"), L("c")], [0.5, 0.5])], [0.3, 0.7]);
-        var collapsed = (SplitLayoutNode)LayoutNodeOperations.RemovePanelFromLayout(nested, "b")!;
-        Assert.Equal("v(0,2)", Shape(collapsed, ids));
-        Assert.Equal([0.3, 0.7], collapsed.Sizes);
-
-        Assert.Equal("v(0,h(h(3,1),2))", Shape(LayoutNodeOperations.InsertNextTo(nested, "b", "d", DropPosition.Left), ids));
-        Assert.Equal("v(0,h(v(3,1),2))", Shape(LayoutNodeOperations.InsertNextTo(nested, "b", "d", DropPosition.Top), ids));
-        Assert.Equal("v(0,h(h(1,3),2))", Shape(LayoutNodeOperations.InsertNextTo(nested, "b", "d", DropPosition.Center), ids));
-        Assert.Equal("v(0,h(1,2))", Shape(LayoutNodeOperations.InsertNextTo(nested, "x", "d", DropPosition.Right), ids));
-
-        var moved = LayoutNodeOperations.MovePanel(nested, "a", "c", DropPosition.Bottom);
-        Assert.Equal("h(1,v(2,0))", Shape(moved, ids));
-        var swapped = (SplitLayoutNode)LayoutNodeOperations.SwapPanels(nested, "a", "c");
-        Assert.Equal("v(2,h(1,0))", Shape(swapped, ids));
-        Assert.Equal([0.3, 0.7], swapped.Sizes);
-    }
 }

@@ -235,19 +235,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private double _downloadProgress;
 
-    /// <summary>True after a check found no update (always so when not installed by Velopack).</summary>
-    [ObservableProperty]
-    private bool _noUpdateFound;
-
-    public string CurrentVersion => _updates.GetCurrentVersion();
-
-    [RelayCommand]
     private async Task CheckForUpdateAsync()
     {
         try
         {
             var update = await _updates.CheckForUpdateAsync();
-            NoUpdateFound = update is null;
             if (update is null)
                 return;
             UpdateVersion = update.NewVersion;

@@ -15,7 +15,6 @@ public sealed partial class RunnerSelectionItemViewModel : ObservableObject
 
     public string RunnerId { get; }
     public string Name { get; }
-    public RunnerType Type { get; }
 
     /// <summary>The name, followed by the count once more than one panel is asked for.</summary>
     public string Header => Count > 1 ? $"{Name} ×{Count}" : Name;
@@ -30,6 +29,5 @@ public sealed partial class RunnerSelectionItemViewModel : ObservableObject
     {
         RunnerId = runner.Id;
         Name = runner.Name;
-        Type = runner.Type;
     }
 }
