@@ -147,7 +147,7 @@ public class GitTests
         var repo = NewRepo();
         using var vm = new GitViewModel(new GitService(), [Workspace("w1", repo), Workspace("w2", TestAppData.NewFolder())]);
         var view = new GitView { DataContext = vm };
-        var window = new Window { Content = view };
+        var window = new Window { Content = view, RequestedThemeVariant = ThemeVariant.Light };
         window.Show();
         var item = vm.WorkspaceItems[0];
         vm.SelectedItem = item;
@@ -158,17 +158,18 @@ public class GitTests
 
         Assert.Equal("1", ((TextBlock)((Border)leftNums.Items[5]!).Child!).Text);
         var right = view.FindControl<SelectableTextBlock>("RightDiffContent")!;
-        var keyword = right.Inlines!.OfType<Run>().Single(r => r.Text == "public");
-        Assert.NotEqual(Color.Parse("#D4D4D4"), ((ISolidColorBrush)keyword.Foreground!).Color);
+        Color Colour(string text) => ((ISolidColorBrush)right.Inlines!.OfType<Run>().First(r => r.Text == text).Foreground!).Color;
+        // Each theme gives the keyword its own colour, and the light one keeps no dark-theme grey.
+        Assert.Equal(Color.Parse("#0000FF"), Colour("public"));
+        Assert.DoesNotContain(right.Inlines!.OfType<Run>(), r => ((ISolidColorBrush)r.Foreground!).Color == Color.Parse("#D4D4D4"));
 
         vm.SelectedItem = vm.WorkspaceItems[1];
         await Until(() => leftNums.ItemCount == 0);
 
-        // In the light theme no text keeps the dark theme's light grey.
-        window.RequestedThemeVariant = ThemeVariant.Light;
+        window.RequestedThemeVariant = ThemeVariant.Dark;
         vm.SelectedItem = item;
         await Until(() => leftNums.ItemCount > 0);
-        Assert.DoesNotContain(right.Inlines!.OfType<Run>(), r => ((ISolidColorBrush)r.Foreground!).Color == Color.Parse("#D4D4D4"));
+        Assert.Equal(Color.Parse("#569CD6"), Colour("public"));
     }
 
     [Fact]

@@ -134,11 +134,11 @@ public sealed class SyntaxHighlightService
             {
                 foreach (var rule in rules)
                 {
-                    // Index 0 is never used as a foreground; the first rule with an index inside
-                    // the colour map wins.
-                    if (rule != null && rule.foreground > 0 && rule.foreground < _colorMap.Count)
+                    // Colour ids start at 1 (0 is none), one above their place in the colour map;
+                    // the first rule with a colour wins.
+                    if (rule != null && rule.foreground > 0 && rule.foreground <= _colorMap.Count)
                     {
-                        return GetOrCreateBrush(_colorMap[rule.foreground]);
+                        return GetOrCreateBrush(_colorMap[rule.foreground - 1]);
                     }
                 }
             }
