@@ -81,10 +81,11 @@ public class DebugTests
         var (vm, item) = await OpenAsync(dir);
         item.CustomEnvVarsText = "GREETING = hello debug\nnot a variable";
         item.UseCustomRunCommand = true;
-        item.CustomRunCommand = "python3 env.py";
+        item.CustomRunCommand = "env";
         await item.RunCommand.ExecuteAsync(null);
-        // All output is in before the exit is reported.
-        Assert.Equal(["GREETING=hello debug", "Process exited."], item.ConsoleLines.TakeLast(2).Select(l => l.Text));
+        // A quick exit's output is all in, and shown, before the exit is reported.
+        Assert.Contains(item.ConsoleLines, l => l.Text == "GREETING=hello debug");
+        Assert.Equal("Process exited.", item.ConsoleLines[^1].Text);
 
         item.SelectedProject = item.DetectedProjects.Single(p => p.ProjectName == "Cli");
         item.BuildConfiguration = BuildConfiguration.Release;
@@ -201,7 +202,6 @@ public class DebugTests
         var dir = TestAppData.NewFolder();
         Directory.CreateDirectory(Path.Combine(dir, "web"));
         File.WriteAllText(Path.Combine(dir, "web", "app.py"), "# flask\nprint('web')\n");
-        File.WriteAllText(Path.Combine(dir, "web", "env.py"), "import os\nprint('GREETING=' + os.environ['GREETING'])\n");
         var cli = Directory.CreateDirectory(Path.Combine(dir, "Cli", "Properties")).Parent!.FullName;
         File.WriteAllText(Path.Combine(cli, "Cli.csproj"), """
             <Project Sdk="Microsoft.NET.Sdk">

@@ -376,7 +376,9 @@ public sealed partial class WorkspaceDebugItemViewModel : ObservableObject, IDis
     private void AppendOutput(string text)
     {
         var type = text.StartsWith("[ERR]", StringComparison.Ordinal) ? ConsoleLineType.Error : ConsoleLineType.Output;
-        Dispatcher.UIThread.Post(() => AddLine(text, type));
+        // Queued at the priority awaits resume at, so every line read before the exit is shown
+        // before "Process exited.".
+        Dispatcher.UIThread.Post(() => AddLine(text, type), DispatcherPriority.Default);
     }
 
     private void AddLine(string text, ConsoleLineType type)
