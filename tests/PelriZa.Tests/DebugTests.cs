@@ -82,8 +82,16 @@ public class DebugTests
         item.CustomEnvVarsText = "GREETING = hello debug\nnot a variable";
         item.UseCustomRunCommand = true;
         item.CustomRunCommand = "env";
-        await item.RunCommand.ExecuteAsync(null);
+        // Started from a high-priority UI job, as a click in the window starts it: its awaits resume
+        // ahead of queued output. The job stays busy while env runs, so the lines and the exit both wait.
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            var run = item.RunCommand.ExecuteAsync(null);
+            Thread.Sleep(1000);
+            return run;
+        }, DispatcherPriority.Send);
         // A quick exit's output is all in, and shown, before the exit is reported.
+        await Until(() => item.ConsoleLines.Any(l => l.Text == "Process exited."));
         Assert.Contains(item.ConsoleLines, l => l.Text == "GREETING=hello debug");
         Assert.Equal("Process exited.", item.ConsoleLines[^1].Text);
 

@@ -312,7 +312,8 @@ public sealed partial class WorkspaceDebugItemViewModel : ObservableObject, IDis
         {
             await _appRunner.RunAsync(WorkspaceId, profile, CreateRunConfiguration(), AppendOutput,
                 url => Dispatcher.UIThread.Post(() => ListeningUrl = url), ct);
-            AddLine("Process exited.", ConsoleLineType.Info);
+            // Queued behind the output lines still waiting to be shown, so it comes after them.
+            Dispatcher.UIThread.Post(() => AddLine("Process exited.", ConsoleLineType.Info));
             End(ProjectStatus.Stopped);
         }
         catch (OperationCanceledException)
@@ -376,9 +377,7 @@ public sealed partial class WorkspaceDebugItemViewModel : ObservableObject, IDis
     private void AppendOutput(string text)
     {
         var type = text.StartsWith("[ERR]", StringComparison.Ordinal) ? ConsoleLineType.Error : ConsoleLineType.Output;
-        // Queued at the priority awaits resume at, so every line read before the exit is shown
-        // before "Process exited.".
-        Dispatcher.UIThread.Post(() => AddLine(text, type), DispatcherPriority.Default);
+        Dispatcher.UIThread.Post(() => AddLine(text, type));
     }
 
     private void AddLine(string text, ConsoleLineType type)
