@@ -560,16 +560,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var workspace = ActiveWorkspace;
         if (workspace is null)
             return;
-        var definition = await _workspaceService.AddPanelAsync(workspace.Id, runnerId);
-        var existing = workspace.PanelsById;
-        workspace.UpdateDefinition(definition, CreatePanelViewModels(definition, existing));
-        // The service lays all panels out afresh; the view is built again to show that layout.
-        WorkspaceViewRemoved?.Invoke(workspace.Id);
-        if (workspace.IsStarted)
-        {
-            foreach (var added in definition.Panels.Where(p => !existing.ContainsKey(p.Id)))
-                await StartPanelAsync(workspace, added);
-        }
+        await ShowNewPanelsAsync(workspace, await _workspaceService.AddPanelAsync(workspace.Id, runnerId));
     }
 
     /// <summary>Puts a copy of a panel beside it and starts it; the view is built again.</summary>
@@ -578,8 +569,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var workspace = Workspaces.FirstOrDefault(w => w.PanelsById.ContainsKey(panelId));
         if (workspace is null)
             return;
+        await ShowNewPanelsAsync(workspace, await _workspaceService.SplitPanelAsync(workspace.Id, panelId, "horizontal"));
+    }
+
+    /// <summary>
+    /// Takes the service's new definition, whose layout it built afresh: the view is built again to
+    /// show that layout, and the panels it gained are started.
+    /// </summary>
+    private async Task ShowNewPanelsAsync(WorkspaceHostViewModel workspace, WorkspaceDefinition definition)
+    {
         var existing = workspace.PanelsById;
-        var definition = await _workspaceService.SplitPanelAsync(workspace.Id, panelId, "horizontal");
         workspace.UpdateDefinition(definition, CreatePanelViewModels(definition, existing));
         WorkspaceViewRemoved?.Invoke(workspace.Id);
         if (workspace.IsStarted)
