@@ -102,10 +102,12 @@ public class GitTests
             index 1..2 100644
             --- a/old.txt
             +++ b/new.txt
-            @@ -2,2 +2,2 @@
+            @@ -2,3 +2,3 @@
              keep
             -was
+            --- old note
             +is
+            +++ new note
             @@ -10 +10,2 @@
              ten
             +eleven
@@ -133,7 +135,7 @@ public class GitTests
         var rows = item.DiffLines.Select(l => l.IsInfoLine ? $"[{l.InfoText}]" : $"{l.LeftLineNumber}:{l.LeftText}|{l.RightLineNumber}:{l.RightText}").ToList();
         Assert.Equal(
         [
-            "2:keep|2:keep", "3:was|3:is", "10:ten|10:ten", ":|11:eleven",
+            "2:keep|2:keep", "3:was|3:is", "4:-- old note|4:++ new note", "10:ten|10:ten", ":|11:eleven",
             ":|1:one", ":|2:two", "1:gone|:", "[\\ No newline at end of file]"
         ], rows.Where(r => !r.StartsWith('[') || r.StartsWith("[\\")));
         Assert.Contains("[similarity index 90%]", rows);

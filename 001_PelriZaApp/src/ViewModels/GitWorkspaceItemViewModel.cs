@@ -244,6 +244,7 @@ public sealed partial class GitWorkspaceItemViewModel : ObservableObject, IDispo
         var result = new List<SideBySideDiffLine>();
         var lines = unifiedDiff.Split('\n');
         int leftNum = 0, rightNum = 0;
+        var inHunk = false;
         var removedBuffer = new List<string>();
         var addedBuffer = new List<string>();
 
@@ -252,13 +253,16 @@ public sealed partial class GitWorkspaceItemViewModel : ObservableObject, IDispo
             // Strips the carriage return left by splitting CRLF output on '\n'.
             var line = rawLine.TrimEnd('\r');
 
-            // File headers / diff metadata — always show as a full-width header
+            // File headers / diff metadata — always show as a full-width header. "--- " and "+++ "
+            // are headers only before a file's first hunk; inside one they are a removed "-- " or
+            // added "++ " line.
             if (line.StartsWith("diff ") || line.StartsWith("index ")
-                || line.StartsWith("--- ") || line.StartsWith("+++ ")
+                || (!inHunk && (line.StartsWith("--- ") || line.StartsWith("+++ ")))
                 || line.StartsWith("new file") || line.StartsWith("deleted file")
                 || line.StartsWith("rename"))
             {
                 FlushPending();
+                if (line.StartsWith("diff ")) inHunk = false;
                 result.Add(new SideBySideDiffLine(null, line, null, "",
                     DiffLineType.Header, DiffLineType.Header));
                 continue;
@@ -268,6 +272,7 @@ public sealed partial class GitWorkspaceItemViewModel : ObservableObject, IDispo
             if (line.StartsWith("@@"))
             {
                 FlushPending();
+                inHunk = true;
                 // The line count after the comma is optional, since a one-line hunk omits it; if
                 // the pattern fails, the counters keep their previous values.
                 var m = Regex.Match(line, @"@@ -(\d+)(?:,\d+)? \+(\d+)(?:,\d+)? @@");
