@@ -128,8 +128,9 @@ public sealed class GitInfoCache : IDisposable
                     continue;
 
                 // Prefix match keeps cached folders under the active root, so the root "C:\a" also
-                // refreshes "C:\a\b".
-                var paths = _cache.Keys.Where(p => p.StartsWith(activePath, StringComparison.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                // refreshes "C:\a\b", but not its sibling "C:\ab".
+                var paths = _cache.Keys.Where(p => p.Equals(activePath, StringComparison.OrdinalIgnoreCase)
+                    || p.StartsWith(activePath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 if (paths.Length == 0)
                     paths = [activePath];
 

@@ -222,7 +222,9 @@ public sealed partial class GitWorkspaceItemViewModel : ObservableObject, IDispo
         }
         catch (OperationCanceledException)
         {
-            await Dispatcher.UIThread.InvokeAsync(() => IsDiffLoading = false);
+            // A newer load that cancelled this one keeps the spinner until it ends itself.
+            if (_diffCts is null || _diffCts.Token == ct)
+                await Dispatcher.UIThread.InvokeAsync(() => IsDiffLoading = false);
         }
         catch (Exception ex)
         {
