@@ -37,8 +37,15 @@ public class AgentOutputTests
             prompted.Add(waiting);
         }
 
-        // One wait past the threshold serves every pattern.
-        await Task.Delay(AgentTimingConstants.WaitingThreshold + TimeSpan.FromMilliseconds(200));
+        // One wait past each threshold serves every pattern: a pending prompt is not Idle at 3 s.
+        await Task.Delay(AgentTimingConstants.IdleThreshold + TimeSpan.FromMilliseconds(200));
+        foreach (var waiting in prompted)
+        {
+            waiting.CheckSilence();
+            Assert.Equal(AgentState.Active, waiting.CurrentState);
+        }
+
+        await Task.Delay(AgentTimingConstants.WaitingThreshold - AgentTimingConstants.IdleThreshold);
         foreach (var waiting in prompted)
         {
             waiting.CheckSilence();

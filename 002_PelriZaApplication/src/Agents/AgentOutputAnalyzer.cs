@@ -240,7 +240,7 @@ public sealed class AgentOutputAnalyzer
                                 _burstChars = 0;
                                 _charsSinceWaiting = 0;
                             }
-                            else if (elapsed >= AgentTimingConstants.IdleThreshold)
+                            else if (!_interactionPromptDetected && elapsed >= AgentTimingConstants.IdleThreshold)
                             {
                                 SetState(AgentState.Idle);
                                 _burstChars = 0;
