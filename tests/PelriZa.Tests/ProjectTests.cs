@@ -43,6 +43,7 @@ public class ProjectTests
                 """,
             ["lib/Lib.csproj"] = """<Project Sdk="Microsoft.NET.Sdk"><PropertyGroup><TargetFrameworks>net6.0;net48</TargetFrameworks></PropertyGroup></Project>""",
             ["old/Old.csproj"] = """<Project Sdk="Microsoft.NET.Sdk"><PropertyGroup><TargetFramework>netstandard2.0</TargetFramework></PropertyGroup></Project>""",
+            ["legacy/Legacy.csproj"] = """<Project Sdk="Microsoft.NET.Sdk"><PropertyGroup><TargetFramework>net472</TargetFramework></PropertyGroup></Project>""",
             ["node_modules/package.json"] = "{}", ["docs/readme.txt"] = "",
         });
         var expected = new Dictionary<string, (L, T, string?)>

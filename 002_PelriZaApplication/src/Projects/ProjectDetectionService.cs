@@ -410,7 +410,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
         }
 
         return new ProjectProfile(
-            ProjectPath: appPy ?? mainPy ?? managePy ?? pyFiles[0],
+            ProjectPath: managePy ?? appPy ?? mainPy ?? pyFiles[0],
             ProjectName: dirName,
             Type: projectType,
             Language: ProjectLanguage.Python,
@@ -492,7 +492,9 @@ public sealed class ProjectDetectionService : IProjectDetectionService
 
         if (solutionPath != null)
         {
-            var slnText = await File.ReadAllTextAsync(solutionPath, ct).ConfigureAwait(false);
+            string slnText;
+            try { slnText = await File.ReadAllTextAsync(solutionPath, ct).ConfigureAwait(false); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
             var slnText2 = slnText;
             var projects = await Task.Run(() =>
             {
@@ -680,9 +682,10 @@ public sealed class ProjectDetectionService : IProjectDetectionService
 
     private static bool IsSupportedFramework(string targetFramework)
     {
-        // Takes the digits directly after "net". For example, "net8.0" gives 8. "netstandard2.0"
-        // and "netcoreapp3.1" fail the match and are rejected.
-        var match = Regex.Match(targetFramework, @"^net(\d+)", RegexOptions.IgnoreCase);
+        // Takes the digits between "net" and the dot. For example, "net8.0" gives 8. "netstandard2.0",
+        // "netcoreapp3.1" and the dotless .NET Framework monikers such as "net48" fail the match and
+        // are rejected.
+        var match = Regex.Match(targetFramework, @"^net(\d+)\.", RegexOptions.IgnoreCase);
         if (!match.Success) return false;
         if (!int.TryParse(match.Groups[1].Value, out var major)) return false;
         return major >= 6;
