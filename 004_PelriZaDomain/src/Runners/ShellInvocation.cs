@@ -60,10 +60,10 @@ public sealed record ShellInvocation(string Command, IReadOnlyList<string> Args)
     {
         // Empty toolArgs gives "& 'tool'" with no trailing space. Otherwise the args are joined by
         // single spaces, unquoted, for PowerShell to parse. Example: "agent" with ["-v", "run"]
-        // gives "& 'agent' -v run".
+        // gives "& 'agent' -v run". An apostrophe in the tool is doubled, as the quotes need.
         var call = toolArgs.Count > 0
-            ? "& '" + tool + "' " + string.Join(" ", toolArgs)
-            : "& '" + tool + "'";
+            ? "& '" + tool.Replace("'", "''") + "' " + string.Join(" ", toolArgs)
+            : "& '" + tool.Replace("'", "''") + "'";
         // -NoExit must come before -Command, because PowerShell reads everything after -Command as
         // the command text.
         return new ShellInvocation(shell, ["-NoExit", "-Command", call]);
