@@ -183,6 +183,10 @@ public class GitTests
             var results = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(() => service.Tokenize("a.js", ["const x = 1;"]))));
             Assert.All(results, lines => Assert.True(lines[0].Count > 1));
         }
+
+        // A line too long for the time budget keeps all its text.
+        var longLine = string.Concat(Enumerable.Repeat("const x = 1; ", 50000));
+        Assert.Equal(longLine, string.Concat(new SyntaxHighlightService().Tokenize("a.js", [longLine])[0].Select(s => s.Text)));
     }
 
     private static void LoadTheme()

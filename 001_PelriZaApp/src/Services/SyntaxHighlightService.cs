@@ -111,6 +111,11 @@ public sealed class SyntaxHighlightService
                     }
                 }
 
+                // A line cut short by the time budget keeps its untokenized rest, uncoloured.
+                var tokenized = spans.Sum(s => s.Text.Length);
+                if (tokenized < line.Length && spans.Count > 0)
+                    spans.Add(new SyntaxSpan(line[tokenized..], _defaultBrush));
+
                 if (spans.Count == 0)
                     spans.Add(new SyntaxSpan(line, _defaultBrush));
             }
