@@ -190,6 +190,8 @@ public sealed partial class GitWorkspaceItemViewModel : ObservableObject, IDispo
     {
         if (value is null)
         {
+            // A load still under way for the old file must not fill in its diff.
+            _diffCts?.Cancel();
             DiffLines = [];
             return;
         }

@@ -111,6 +111,8 @@ public partial class GitView : UserControl
         }
         else
         {
+            // A rebuild still under way for the old item must not render after the clear.
+            _rebuildDiffCts?.Cancel();
             ClearDiffView();
         }
     }
