@@ -94,6 +94,12 @@ public class TerminalPanelTests
         Assert.Equal(1, changes);
         Assert.Equal("horizontal(0.5:p2,0.5:p1)", Describe(host.Definition.Layout));
         Assert.True(PanelView(view, "p1").Bounds.X > PanelView(view, "p2").Bounds.X);
+
+        // Emptied of its panels, the view takes an added panel as its only child.
+        view.RemovePanel("p1");
+        view.RemovePanel("p2");
+        view.AddPanel(host.PanelsById["p3"], 2);
+        Assert.Same(host.PanelsById["p3"], Assert.Single(view.FindControl<Grid>("LayoutContainer")!.Children).DataContext);
         window.Close();
     }
 

@@ -1,5 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
@@ -191,7 +195,18 @@ public class WorkspaceFlowTests
         using var provider = SignInTests.StartProvider("curl -s -L -o /dev/null");
         var (window, vm) = SignedIn();
         var (api, _) = await CreateAsync(vm, "Api", 2);
-        await CreateAsync(vm, "Web", 1);
+        var (web, _) = await CreateAsync(vm, "Web", 1);
+
+        // A tab dragged right past its own middle, short of its neighbour's, keeps its place.
+        var tabs = window.FindControl<ItemsControl>("WorkspaceTabsControl")!;
+        var apiTab = ((ContentPresenter)tabs.ContainerFromIndex(0)!).Child!;
+        var webTab = ((ContentPresenter)tabs.ContainerFromIndex(1)!).Child!;
+        var from = apiTab.TranslatePoint(new Point(12, 18), window)!.Value;
+        var to = webTab.TranslatePoint(new Point(webTab.Bounds.Width / 4, 18), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to);
+        window.MouseUp(to, MouseButton.Left);
+        Assert.Equal([api, web], vm.Workspaces);
 
         vm.MoveWorkspace(1, 0);
         vm.ActiveWorkspace = api;

@@ -44,10 +44,10 @@ public partial class MainWindow : Window
         {
             runners = await mainVm.GetRunnerCatalogAsync();
         }
-        catch
+        catch (Exception ex)
         {
-            // A failed catalog load just leaves the menu closed. Unlike the other handlers,
-            // nothing is logged here.
+            // A failed catalog load is logged and leaves the menu closed.
+            AppLog.Error(ex, "Load runner catalog failed");
             return;
         }
 

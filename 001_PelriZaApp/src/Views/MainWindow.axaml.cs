@@ -600,13 +600,14 @@ public partial class MainWindow : Window
 
         // With no midpoint passed, the target stays the last index, so dropping beyond every tab
         // moves it to the end. Midpoints are measured once at press, so reordering during the drag
-        // does not shift the thresholds.
+        // does not shift the thresholds. The dragged tab's own midpoint is not counted, so it
+        // moves past a tab on its right only once the pointer is beyond that tab's midpoint.
         int targetIndex = _tabOriginalMidpoints.Length - 1;
         for (int i = 0; i < _tabOriginalMidpoints.Length; i++)
         {
             if (pos.X < _tabOriginalMidpoints[i])
             {
-                targetIndex = i;
+                targetIndex = i > _dragSourceIndex ? i - 1 : i;
                 break;
             }
         }

@@ -67,6 +67,8 @@ public partial class TerminalTestWindow : Window
 
     private void OnNavigationCompleted(object? sender, EventArgs e)
     {
+        // A later navigation (a reload) keeps the running timer and shell.
+        if (_navigationDone) return;
         _navigationDone = true;
         SetStatus("Navigation done. Starting PTY + flush timer...");
 

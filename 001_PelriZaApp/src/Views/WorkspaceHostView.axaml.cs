@@ -63,6 +63,8 @@ public partial class WorkspaceHostView : UserControl
         container.Children.Clear();
         container.ColumnDefinitions.Clear();
         container.RowDefinitions.Clear();
+        // The cleared panels' drag handles are dropped with them.
+        _dragHandlers.Clear();
 
         if (DataContext is WorkspaceHostViewModel vm)
         {
@@ -157,11 +159,16 @@ public partial class WorkspaceHostView : UserControl
     public void AddPanel(PelriZa.App.ViewModels.TerminalPanelViewModel newPanelVm, int columns)
     {
         var container = this.FindControl<Grid>("LayoutContainer")!;
-        // An empty container gets no new panel.
-        if (container.Children.Count == 0) return;
 
         var newView = new TerminalPanelView { DataContext = newPanelVm };
         AttachDragHandlers(newView);
+
+        // An empty container takes the new panel as its only child.
+        if (container.Children.Count == 0)
+        {
+            container.Children.Add(newView);
+            return;
+        }
 
         // 检查垂直容器状态（末行由 horizontal 容器组成）
         if (container.RowDefinitions.Count > 0)
@@ -1364,6 +1371,8 @@ public partial class WorkspaceHostView : UserControl
         container.Children.Clear();
         container.ColumnDefinitions.Clear();
         container.RowDefinitions.Clear();
+        // The cleared panels' drag handles are dropped with them.
+        _dragHandlers.Clear();
 
         // 直接构建新布局并添加，避免 DataContextChanged 重复构建
         container.Children.Add(BuildLayoutControl(vm.Layout, vm.PanelsById));
