@@ -18,6 +18,11 @@ public class TokenStoreTests
         await new FallbackTokenStore().SaveAsync(tokens);
         Assert.DoesNotContain("access-123", Encoding.UTF8.GetString(await File.ReadAllBytesAsync(AppPaths.AuthTokensPath)));
         Assert.Equal(tokens, await new FallbackTokenStore().LoadAsync());
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(AppPaths.AuthKeyPath));
+
+        // The key is not derived from anything else: without the key file the tokens cannot be read.
+        File.Delete(AppPaths.AuthKeyPath);
+        Assert.Null(await new FallbackTokenStore().LoadAsync());
 
         // Too short to hold nonce and tag, or failing the tag check: both are deleted.
         foreach (var corrupt in new[] { new byte[10], RandomNumberGenerator.GetBytes(64) })

@@ -89,7 +89,7 @@ public sealed class FallbackTokenStore : ITokenStore
 
 	private static byte[] Protect(string plainText)
 	{
-		var key = DeriveKey();
+		var key = LoadOrCreateKey();
 		// A fresh random nonce is used on every save, because the key is the same each time and
 		// AES-GCM must not reuse a nonce with one key.
 		var nonce = RandomNumberGenerator.GetBytes(12);
@@ -116,27 +116,62 @@ public sealed class FallbackTokenStore : ITokenStore
 		if (data.Length < 28)
 			throw new CryptographicException("Invalid encrypted data.");
 
-		var key = DeriveKey();
+		var key = LoadOrCreateKey();
 		var nonce = data.AsSpan(0, 12);
 		var tag = data.AsSpan(12, 16);
 		var cipherBytes = data.AsSpan(28);
 		var plainBytes = new byte[cipherBytes.Length];
 
-		using var aesGcm = new AesGcm(key, 16);
-		aesGcm.Decrypt(nonce, cipherBytes, tag, plainBytes);
+		try
+		{
+			using var aesGcm = new AesGcm(key, 16);
+			aesGcm.Decrypt(nonce, cipherBytes, tag, plainBytes);
+		}
+		catch (AuthenticationTagMismatchException)
+		{
+			// Tokens saved before the key file existed were encrypted with the derived key.
+			using var aesGcm = new AesGcm(DeriveKey(), 16);
+			aesGcm.Decrypt(nonce, cipherBytes, tag, plainBytes);
+		}
 
 		return Encoding.UTF8.GetString(plainBytes);
 	}
 
 	/// <summary>
-	/// Derives a 256-bit key from machine identity using SHA-256.
-	/// Less secure than DPAPI (any same-user same-machine process can derive the key),
-	/// but functional for CLI/headless environments where DPAPI is unavailable.
+	/// Reads the random 256-bit key kept in the app data folder, creating it on first use with
+	/// access for the user alone (where not Windows). Anyone who can read the token file but not
+	/// the key file cannot decrypt the tokens.
+	/// </summary>
+	private static byte[] LoadOrCreateKey()
+	{
+		var keyPath = AppPaths.AuthKeyPath;
+
+		if (File.Exists(keyPath))
+			return File.ReadAllBytes(keyPath);
+
+		var key = RandomNumberGenerator.GetBytes(32);
+		var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+		if (!OperatingSystem.IsWindows())
+			options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+
+		// Written to a temp file and moved into place, so an interrupted write leaves no short key.
+		var tempPath = keyPath + ".tmp";
+		using (var stream = new FileStream(tempPath, options))
+			stream.Write(key);
+		File.Move(tempPath, keyPath);
+
+		return key;
+	}
+
+	/// <summary>
+	/// The key used before the key file existed: a SHA-256 hash of the machine and user names,
+	/// which anyone can compute. It is kept only to read token files saved then; the next save
+	/// encrypts them with the key file's key.
 	/// </summary>
 	private static byte[] DeriveKey()
 	{
-		// Renaming the machine or user changes the key, so tokens saved before then fail to
-		// decrypt and are cleared on the next load.
+		// Renaming the machine or user changes the key, so tokens saved under it before then fail
+		// to decrypt and are cleared on the next load.
 		var identity = $"PelriZa:{Environment.MachineName}:{Environment.UserName}";
 		return SHA256.HashData(Encoding.UTF8.GetBytes(identity));
 	}

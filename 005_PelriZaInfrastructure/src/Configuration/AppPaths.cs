@@ -15,6 +15,8 @@ public static class AppPaths
 
     public static string AuthTokensPath => Path.Combine(AppDataDirectory, "auth.json");
 
+    public static string AuthKeyPath => Path.Combine(AppDataDirectory, "auth.key");
+
     public static string RunnerConfigPath => Path.Combine(AppDataDirectory, "runners.json");
 
     public static string RecentPathsPath => Path.Combine(AppDataDirectory, "recent-paths.json");
