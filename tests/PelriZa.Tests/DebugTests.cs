@@ -112,6 +112,33 @@ public class DebugTests
     }
 
     [AvaloniaFact]
+    public async Task Java_UnstartableCommandFails_PortLineGivesUrl_SecondRunReplacesFirst()
+    {
+        var dir = TestAppData.NewFolder();
+        File.WriteAllText(Path.Combine(dir, "pom.xml"), "<project/>");
+        var (vm, item) = await OpenAsync(dir);
+        item.UseCustomRunCommand = true;
+        item.CustomRunCommand = "no-such-program-here";
+        await item.RunCommand.ExecuteAsync(null);
+        Assert.Equal(ProjectStatus.Failed, item.Status);
+        Assert.False(_runner.IsRunning(item.WorkspaceId));
+
+        item.CustomRunCommand = "echo Tomcat started on port(s): 8080 (http)";
+        await item.RunCommand.ExecuteAsync(null);
+        await Until(() => item.ListeningUrl == "http://localhost:8080");
+
+        // A second run for the same workspace stops the first and stays stoppable itself.
+        var sleep = RunConfiguration.Default with { CustomRunCommand = "sleep 30" };
+        var first = _runner.RunAsync(item.WorkspaceId, item.SelectedProject!, sleep, _ => { }, _ => { });
+        var second = _runner.RunAsync(item.WorkspaceId, item.SelectedProject!, sleep, _ => { }, _ => { });
+        await first.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(_runner.IsRunning(item.WorkspaceId));
+        await _runner.StopAsync(item.WorkspaceId);
+        await second.WaitAsync(TimeSpan.FromSeconds(10));
+        vm.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task Items_FollowWorkspaces_RemovedWorkspaceStopsItsApp()
     {
         var (vm, first) = await OpenAsync(WriteNodeWebApp(out _));

@@ -41,9 +41,9 @@ public sealed class AppRunnerService : IAppRunnerService
     private static readonly Regex GoListeningRegex =
         new(@"[Ll]istening.*on\s*(:\d+|https?://\S+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    // Tomcat: "Tomcat started on port(s): 8080 (http)"
+    // Tomcat: "Tomcat started on port(s): 8080 (http)" / "Tomcat started on port 8080 (http)"
     private static readonly Regex TomcatPortRegex =
-        new(@"Tomcat.*(?:port|ports)\s*[:\(]?\s*(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        new(@"Tomcat.*(?:port|ports|port\(s\))\s*[:\(]?\s*(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // Rust: "listening on http://127.0.0.1:8080"
     private static readonly Regex RustListeningRegex =
@@ -165,7 +165,7 @@ public sealed class AppRunnerService : IAppRunnerService
 
             try
             {
-                Process.Start(new ProcessStartInfo(filePath) { UseShellExecute = true });
+                using var _ = Process.Start(new ProcessStartInfo(filePath) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -216,15 +216,18 @@ public sealed class AppRunnerService : IAppRunnerService
 
         var process = new System.Diagnostics.Process
         {
-            StartInfo = startInfo,
-            EnableRaisingEvents = true
+            StartInfo = startInfo
         };
 
         var exitTcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var disposed = 0;
         // Registered before Start so StopAsync can find the process as soon as it exists; a second
-        // RunAsync for the same workspace overwrites the entry, leaving the earlier process
-        // untracked.
+        // RunAsync for the same workspace stops the earlier process, which then leaves this entry
+        // alone.
+        if (_processes.TryRemove(workspaceId, out var earlier))
+        {
+            KillProcess(earlier, workspaceId);
+        }
         _processes[workspaceId] = process;
         var urlDetected = 0;
 
@@ -297,10 +300,11 @@ public sealed class AppRunnerService : IAppRunnerService
         {
             fallbackCts?.Cancel();
             fallbackCts?.Dispose();
-            // The registration is assigned only after Start, so if the process exits very quickly
-            // this may dispose the default value and leave the later registration live.
+            // Exited is raised only once reading has begun and the registration is assigned (see
+            // EnableRaisingEvents below), so this disposes the real registration.
             ctRegistration.Dispose();
-            _processes.TryRemove(workspaceId, out _);
+            // Only this run's entry is removed, not that of a later run for the same workspace.
+            _processes.TryRemove(new KeyValuePair<string, System.Diagnostics.Process>(workspaceId, process));
             // Disposal is guarded by this flag, but StopAsync disposes without checking it, which
             // is why both places tolerate a second Dispose.
             if (Interlocked.Exchange(ref disposed, 1) == 0)
@@ -312,7 +316,18 @@ public sealed class AppRunnerService : IAppRunnerService
             AppLog.Info($"Process exited for workspace '{workspaceId}'");
         };
 
-        process.Start();
+        try
+        {
+            process.Start();
+        }
+        catch
+        {
+            // Nothing was started: the entry and the fallback timer go, and the caller gets the error.
+            _processes.TryRemove(new KeyValuePair<string, System.Diagnostics.Process>(workspaceId, process));
+            fallbackCts?.Cancel();
+            process.Dispose();
+            throw;
+        }
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
@@ -323,7 +338,7 @@ public sealed class AppRunnerService : IAppRunnerService
         {
             try
             {
-                _processes.TryRemove(workspaceId, out _);
+                _processes.TryRemove(new KeyValuePair<string, System.Diagnostics.Process>(workspaceId, process));
                 KillProcess(process, workspaceId);
             }
             catch (Exception ex)
@@ -335,6 +350,9 @@ public sealed class AppRunnerService : IAppRunnerService
                 exitTcs.TrySetCanceled(ct);
             }
         });
+        // Exited is raised from here on, at once if the process has already exited; raised any
+        // earlier, its handler could dispose the process before reading began.
+        process.EnableRaisingEvents = true;
 
         return exitTcs.Task;
     }
