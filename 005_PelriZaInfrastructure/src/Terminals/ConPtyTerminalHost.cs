@@ -79,7 +79,9 @@ public sealed class ConPtyTerminalHost : ITerminalHost, IAsyncDisposable
     public async Task WriteAsync(string input, CancellationToken cancellationToken = default)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
-        if (_connection is null)
+        // The connection is copied to a local, as in ResizeAsync, so a concurrent StopAsync that
+        // clears the field while this write waits cannot turn it into a null dereference.
+        if (_connection is not { } conn)
             throw new InvalidOperationException("Terminal has not been started. Call StartAsync first.");
 
         // Writes are serialized so that input from concurrent callers is not interleaved in the
@@ -87,7 +89,7 @@ public sealed class ConPtyTerminalHost : ITerminalHost, IAsyncDisposable
         await _writeLock.WaitAsync(cancellationToken);
         try
         {
-            await _connection.WriteAsync(input);
+            await conn.WriteAsync(input);
         }
         finally
         {

@@ -81,8 +81,10 @@ public sealed class MicrophoneCaptureService : PelriZa.Application.VoiceInput.IM
 
         AppLog.Debug($"[Mic] StartRecording — device={_deviceNumber}, " +
             $"{SampleRate}Hz/{BitsPerSample}bit/{Channels}ch");
-        // EnsureWaveIn has just guaranteed an instance here.
-        _waveIn!.StartRecording();
+        // EnsureWaveIn has just guaranteed an instance here. A device that fails to open raises no
+        // stopped event, so the instance is let go here and the next start or SetDevice is free.
+        try { _waveIn!.StartRecording(); }
+        catch { DisposeWaveIn(); throw; }
     }
 
     /// <inheritdoc />

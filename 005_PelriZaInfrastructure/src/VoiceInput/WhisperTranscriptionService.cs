@@ -112,8 +112,10 @@ public sealed class WhisperTranscriptionService : IWhisperTranscriptionService, 
         var sw = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            // A local copy holds the processor for this whole run.
-            WhisperProcessor processor = _processor;
+            // A local copy holds the processor for this whole run. A re-initialization that failed
+            // while this call waited has left none.
+            WhisperProcessor processor = _processor ?? throw new InvalidOperationException(
+                "WhisperTranscriptionService is not initialized. Call InitializeAsync first.");
             int segmentCount = 0;
             // Decoding runs on the thread pool so the caller's thread is not tied up.
             string result = await Task.Run(async () =>
@@ -145,10 +147,13 @@ public sealed class WhisperTranscriptionService : IWhisperTranscriptionService, 
     }
 
     /// <inheritdoc />
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
-        if (_disposed) return ValueTask.CompletedTask;
+        if (_disposed) return;
         _disposed = true;
+        // Waits for a running transcription or initialization, so the native objects are not freed
+        // under it.
+        await _semaphore.WaitAsync();
 
         _processor?.Dispose();
         _processor = null;
@@ -157,7 +162,5 @@ public sealed class WhisperTranscriptionService : IWhisperTranscriptionService, 
         _factory = null;
 
         _semaphore.Dispose();
-
-        return ValueTask.CompletedTask;
     }
 }
