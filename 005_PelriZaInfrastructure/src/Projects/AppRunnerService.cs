@@ -229,6 +229,7 @@ public sealed class AppRunnerService : IAppRunnerService
             KillProcess(earlier, workspaceId);
         }
         _processes[workspaceId] = process;
+        var ownEntry = KeyValuePair.Create(workspaceId, process);
         var urlDetected = 0;
 
         // Start a fallback timer to invoke onListeningUrl with the default URL
@@ -304,7 +305,7 @@ public sealed class AppRunnerService : IAppRunnerService
             // EnableRaisingEvents below), so this disposes the real registration.
             ctRegistration.Dispose();
             // Only this run's entry is removed, not that of a later run for the same workspace.
-            _processes.TryRemove(new KeyValuePair<string, System.Diagnostics.Process>(workspaceId, process));
+            _processes.TryRemove(ownEntry);
             // Disposal is guarded by this flag, but StopAsync disposes without checking it, which
             // is why both places tolerate a second Dispose.
             if (Interlocked.Exchange(ref disposed, 1) == 0)
@@ -323,7 +324,7 @@ public sealed class AppRunnerService : IAppRunnerService
         catch
         {
             // Nothing was started: the entry and the fallback timer go, and the caller gets the error.
-            _processes.TryRemove(new KeyValuePair<string, System.Diagnostics.Process>(workspaceId, process));
+            _processes.TryRemove(ownEntry);
             fallbackCts?.Cancel();
             process.Dispose();
             throw;
@@ -338,7 +339,7 @@ public sealed class AppRunnerService : IAppRunnerService
         {
             try
             {
-                _processes.TryRemove(new KeyValuePair<string, System.Diagnostics.Process>(workspaceId, process));
+                _processes.TryRemove(ownEntry);
                 KillProcess(process, workspaceId);
             }
             catch (Exception ex)
