@@ -12,4 +12,4 @@ trap 'kill $provider 2>/dev/null' EXIT
 export PELRIZA_AUTH_AUTHORITY=${PELRIZA_AUTH_AUTHORITY:-http://127.0.0.1:$port}
 export PELRIZA_AUTH_CLIENT_ID=${PELRIZA_AUTH_CLIENT_ID:-pelriza}
 export PELRIZA_AUTH_BROWSER=${PELRIZA_AUTH_BROWSER:-curl -s -L -o /dev/null}
-dotnet run --project 001_PelriZaApp/src/PelriZa.App.csproj
+dotnet run --project src/PelriZa.App/PelriZa.App.csproj
