@@ -69,7 +69,7 @@ public sealed record ShellInvocation(string Command, IReadOnlyList<string> Args)
         return new ShellInvocation(shell, ["-NoExit", "-Command", call]);
     }
 
-    // { -c, "&lt;tool&gt; &lt;args&gt;; exec &lt;shellName&gt;" } — runs the command, and once
+    // { -c, "<tool> <args>; exec <shellName>" } — runs the command, and once
     // it exits replaces the wrapper shell with an interactive one.
     private static ShellInvocation WrapBashFamily(string shellCommand, string shellName, string tool, IReadOnlyList<string> toolArgs)
     {
