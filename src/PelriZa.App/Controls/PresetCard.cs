@@ -14,11 +14,11 @@ public class PresetCard : Button
     public static readonly StyledProperty<string?> PresetNameProperty =
         AvaloniaProperty.Register<PresetCard, string?>(nameof(PresetName));
 
-    public static readonly StyledProperty<string?> PromptFullTextProperty =
-        AvaloniaProperty.Register<PresetCard, string?>(nameof(PromptFullText));
+    public static readonly StyledProperty<string?> FolderNameProperty =
+        AvaloniaProperty.Register<PresetCard, string?>(nameof(FolderName));
 
-    public static readonly StyledProperty<string?> TokenTextProperty =
-        AvaloniaProperty.Register<PresetCard, string?>(nameof(TokenText));
+    public static readonly StyledProperty<string?> AgentsSummaryProperty =
+        AvaloniaProperty.Register<PresetCard, string?>(nameof(AgentsSummary));
 
     public string? PresetName
     {
@@ -26,16 +26,16 @@ public class PresetCard : Button
         set => SetValue(PresetNameProperty, value);
     }
 
-    public string? PromptFullText
+    public string? FolderName
     {
-        get => GetValue(PromptFullTextProperty);
-        set => SetValue(PromptFullTextProperty, value);
+        get => GetValue(FolderNameProperty);
+        set => SetValue(FolderNameProperty, value);
     }
 
-    public string? TokenText
+    public string? AgentsSummary
     {
-        get => GetValue(TokenTextProperty);
-        set => SetValue(TokenTextProperty, value);
+        get => GetValue(AgentsSummaryProperty);
+        set => SetValue(AgentsSummaryProperty, value);
     }
 
     protected override System.Type StyleKeyOverride => typeof(Button);
@@ -54,14 +54,14 @@ public class PresetCard : Button
         name[!TextBlock.TextProperty] = this[!PresetNameProperty];
         name.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("PrimaryText"));
 
-        var prompt = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 4, 0, 0) };
-        prompt[!TextBlock.TextProperty] = this[!PromptFullTextProperty];
-        prompt.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("MutedText"));
+        var folder = new TextBlock { FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 4, 0, 0) };
+        folder[!TextBlock.TextProperty] = this[!FolderNameProperty];
+        folder.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("MutedText"));
 
-        var tokens = new TextBlock { FontSize = 10, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) };
-        tokens[!TextBlock.TextProperty] = this[!TokenTextProperty];
-        tokens.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("DimText"));
+        var agents = new TextBlock { FontSize = 10, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) };
+        agents[!TextBlock.TextProperty] = this[!AgentsSummaryProperty];
+        agents.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("DimText"));
 
-        Content = new StackPanel { Children = { name, prompt, tokens } };
+        Content = new StackPanel { Children = { name, folder, agents } };
     }
 }
