@@ -143,7 +143,7 @@ public sealed class SyntaxHighlightService
                     // the first rule with a colour wins.
                     if (rule != null && rule.foreground > 0 && rule.foreground <= _colorMap.Count)
                     {
-                        return GetOrCreateBrush(_colorMap[rule.foreground - 1]);
+                        return GetCachedBrush(_colorMap[rule.foreground - 1]);
                     }
                 }
             }
@@ -155,7 +155,7 @@ public sealed class SyntaxHighlightService
         return _defaultBrush;
     }
 
-    private IBrush GetOrCreateBrush(string colorHex)
+    private IBrush GetCachedBrush(string colorHex)
     {
         // Only colours cached at construction are returned; any other colour gives the default
         // brush.
