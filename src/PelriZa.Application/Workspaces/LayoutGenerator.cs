@@ -9,9 +9,9 @@ public sealed class LayoutGenerator : ILayoutGenerator
         ArgumentNullException.ThrowIfNull(panelIds);
         // The limit of 8 applies to the total panel count, so the panels a workspace request
         // expands into must stay within it.
-        if (panelIds.Count is < 1 or > 8)
+        if (panelIds.Count is < 1 or > WorkspaceLimits.MaxPanels)
         {
-            throw new ArgumentOutOfRangeException(nameof(panelIds), $"Panel count must be between 1 and {8}.");
+            throw new ArgumentOutOfRangeException(nameof(panelIds), $"Panel count must be between 1 and {WorkspaceLimits.MaxPanels}.");
         }
 
         // A column count below 1 would never advance the loop, so it is raised to 1, giving one

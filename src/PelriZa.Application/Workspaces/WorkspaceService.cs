@@ -13,7 +13,7 @@ namespace PelriZa.Application.Workspaces;
 /// </summary>
 public sealed class WorkspaceService : IWorkspaceService
 {
-    private const int MaxRunnersPerWorkspace = 8;
+    private const int MaxRunnersPerWorkspace = WorkspaceLimits.MaxPanels;
 
     private readonly IRunnerCatalogService _runnerCatalogService;
     private readonly ISessionService _sessionService;
