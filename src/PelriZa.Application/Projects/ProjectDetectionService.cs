@@ -495,11 +495,10 @@ public sealed class ProjectDetectionService : IProjectDetectionService
             string slnText;
             try { slnText = await File.ReadAllTextAsync(solutionPath, ct).ConfigureAwait(false); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
-            var slnText2 = slnText;
             var projects = await Task.Run(() =>
             {
                 var paths = new List<string>();
-                foreach (Match match in SlnProjectRegex.Matches(slnText2))
+                foreach (Match match in SlnProjectRegex.Matches(slnText))
                 {
                     // Solution files store paths with backslashes. These are converted so the path
                     // resolves on non-Windows systems.
@@ -641,9 +640,9 @@ public sealed class ProjectDetectionService : IProjectDetectionService
                         firstProfileName = profile.Name;
                         envVars = [];
 
-                        if (profile.Value.TryGetProperty("environmentVariables", out var renv))
+                        if (profile.Value.TryGetProperty("environmentVariables", out var profileEnvironment))
                         {
-                            foreach (var ev in renv.EnumerateObject())
+                            foreach (var ev in profileEnvironment.EnumerateObject())
                             {
                                 var val = ev.Value.GetString();
                                 // Non-string values such as numbers or booleans make GetString
