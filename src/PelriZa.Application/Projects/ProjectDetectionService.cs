@@ -94,8 +94,8 @@ public sealed class ProjectDetectionService : IProjectDetectionService
         }
 
         // OrderBy is stable, so projects of the same type keep their detection order: .NET
-        // projects first, then folders in enumeration order. Every non-.NET type other than WebApi
-        // and Console gets the same key, 4.
+        // projects first, then folders in enumeration order. Every non-.NET type other than WebApp
+        // and ConsoleApp gets the same key, 4.
         return profiles
             .OrderBy(p => p.Type switch
             {
@@ -320,7 +320,7 @@ public sealed class ProjectDetectionService : IProjectDetectionService
 
             if (root.TryGetProperty("dependencies", out var deps))
             {
-                // A known web framework dependency forces WebApi even when the run command came
+                // A known web framework dependency forces WebApp even when the run command came
                 // from index.js or "main".
                 if (deps.TryGetProperty("express", out _) ||
                     deps.TryGetProperty("koa", out _) ||
@@ -542,8 +542,8 @@ public sealed class ProjectDetectionService : IProjectDetectionService
             if (root == null) return null;
 
             var sdk = root.Attribute("Sdk")?.Value ?? string.Empty;
-            // A Web SDK project counts as WebApi whatever its OutputType. Otherwise Exe means
-            // Console, WinExe means WinForms, and a missing or other value means Library.
+            // A Web SDK project counts as WebApp whatever its OutputType. Otherwise Exe means
+            // ConsoleApp, WinExe means DesktopApp, and a missing or other value means Library.
             bool isWeb = sdk.Contains("Microsoft.NET.Sdk.Web", StringComparison.OrdinalIgnoreCase);
 
             var outputType = doc.Descendants("OutputType").FirstOrDefault()?.Value?.Trim();

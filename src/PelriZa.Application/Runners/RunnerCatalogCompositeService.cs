@@ -4,7 +4,7 @@ namespace PelriZa.Application.Runners;
 
 /// <summary>
 /// Merges runners from the file-based catalog with detected system shell runners
-/// so that DetectedShell runners are discoverable in the runner selection UI.
+/// so that System shell runners are discoverable in the runner selection UI.
 /// </summary>
 public sealed class RunnerCatalogCompositeService : IRunnerCatalogService
 {
@@ -23,8 +23,8 @@ public sealed class RunnerCatalogCompositeService : IRunnerCatalogService
     }
 
     /// <summary>
-    /// Returns the catalog's .NET built-in runners, then the detected system shells,
-    /// then the catalog's PowerShell built-in runners.
+    /// Returns the catalog's AiAgent runners, then the detected system shells,
+    /// then the catalog's Custom runners.
     /// </summary>
     public async Task<IReadOnlyList<RunnerDefinition>> GetAllAsync(CancellationToken cancellationToken = default)
     {
@@ -33,7 +33,7 @@ public sealed class RunnerCatalogCompositeService : IRunnerCatalogService
         // detection never starts.
         IReadOnlyList<RunnerDefinition> detectedShells = await _shellDetection.DetectAvailableShellsAsync(cancellationToken).ConfigureAwait(false);
 
-        // Only the two built-in catalog kinds are kept, so catalog entries of any other type never
+        // Only the AiAgent and Custom catalog kinds are kept, so catalog entries of any other type never
         // appear here. Each kind keeps its catalog order, and an empty detection result simply
         // puts the two groups next to each other.
         return [.. fileRunners.Where(static a => a.Type == RunnerType.AiAgent), .. detectedShells, .. fileRunners.Where(static a => a.Type == RunnerType.Custom)];

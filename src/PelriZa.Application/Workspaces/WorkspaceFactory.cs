@@ -51,7 +51,7 @@ public sealed class WorkspaceFactory(ILayoutGenerator layoutGenerator)
     }
 
     /// <summary>
-    /// When a default shell is supplied and the runner is a Tool, the resulting command line is wrapped through the shell
+    /// When a default shell is supplied and the runner is an AiAgent, the resulting command line is wrapped through the shell
     /// (<see cref="ShellInvocation.WrapToolCommand"/>) so inline environment-variable syntax in the user's command resolves.
     /// Shell runners (the user picked cmd/powershell/zsh/... explicitly) are launched as-is.
     /// </summary>
