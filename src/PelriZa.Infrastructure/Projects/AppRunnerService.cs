@@ -50,7 +50,7 @@ public sealed class AppRunnerService : IAppRunnerService
         new(@"listening on (https?://\S+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // ── Concurrent dictionary of workspaceId → running process ────────
-    private readonly ConcurrentDictionary<string, System.Diagnostics.Process> _processes = new();
+    private readonly ConcurrentDictionary<string, Process> _processes = new();
 
     // ── Build ──────────────────────────────────────────────────────────
 
@@ -100,7 +100,7 @@ public sealed class AppRunnerService : IAppRunnerService
 
         AppLog.Info($"Starting build for '{profile.ProjectName}' ({profile.Language} / {config.Configuration})");
 
-        using var process = new System.Diagnostics.Process { StartInfo = startInfo };
+        using var process = new Process { StartInfo = startInfo };
 
         process.OutputDataReceived += (_, e) =>
         {
@@ -214,7 +214,7 @@ public sealed class AppRunnerService : IAppRunnerService
 
         AppLog.Info($"Starting run for '{profile.ProjectName}' ({profile.Language} / {config.Configuration})");
 
-        var process = new System.Diagnostics.Process
+        var process = new Process
         {
             StartInfo = startInfo
         };
@@ -465,7 +465,7 @@ public sealed class AppRunnerService : IAppRunnerService
 
     // ── Helpers ────────────────────────────────────────────────────────
 
-    private static void KillProcess(System.Diagnostics.Process process, string workspaceId)
+    private static void KillProcess(Process process, string workspaceId)
     {
         try
         {
