@@ -44,7 +44,7 @@ public sealed class MicrophoneCaptureService : PelriZa.Application.VoiceInput.IM
     /// <inheritdoc />
     public IReadOnlyList<(int Number, string Name)> GetAvailableDevices()
     {
-        var devices = new List<(int, string)>();
+        var devices = new List<(int Number, string Name)>();
         int count = WaveInEvent.DeviceCount;
         for (int i = 0; i < count; i++)
         {
@@ -53,7 +53,7 @@ public sealed class MicrophoneCaptureService : PelriZa.Application.VoiceInput.IM
         }
 
         AppLog.Debug($"[Mic] Enumerated {count} device(s): " +
-            $"{string.Join(", ", devices.Select(d => $"[{d.Item1}] {d.Item2}"))}");
+            $"{string.Join(", ", devices.Select(d => $"[{d.Number}] {d.Name}"))}");
         return devices;
     }
 
