@@ -45,12 +45,12 @@ public partial class GitView : UserControl
     public GitView()
     {
         InitializeComponent();
-        // The list rows are built in code (GitView.2/3.axaml.cs); the header template comes first
-        // because the file-row template takes any item.
+        // The list rows are built in code (GitView.ListTemplates.cs, GitView.FileChangeTemplate.cs);
+        // the header template comes first because the file-row template takes any item.
         this.FindControl<ItemsControl>("WorkspaceList")!.ItemTemplate =
-            new FuncDataTemplate<GitWorkspaceItemViewModel>((_, _) => (Control)XamlClosure_6.Build_1(this));
+            new FuncDataTemplate<GitWorkspaceItemViewModel>((_, _) => (Control)ListTemplates.BuildWorkspaceRow(this));
         var fileList = this.FindControl<ItemsControl>("FileList")!;
-        fileList.DataTemplates.Add(new FuncDataTemplate<GitFileSectionHeader>((_, _) => (Control)XamlClosure_6.Build_3(null!)));
+        fileList.DataTemplates.Add(new FuncDataTemplate<GitFileSectionHeader>((_, _) => (Control)ListTemplates.BuildSectionHeader(null!)));
         fileList.DataTemplates.Add(CreateFileChangeTemplate());
         // Rebuild diff view when file changes
         DataContextChanged += OnDataContextChanged;

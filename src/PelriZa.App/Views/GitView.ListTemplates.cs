@@ -18,11 +18,11 @@ namespace PelriZa.App.Views
 {
     public partial class GitView : UserControl
     {
-        private partial class XamlClosure_6
+        private partial class ListTemplates
         {
-            public static object Build_1(GitView rootView)
+            public static object BuildWorkspaceRow(GitView rootView)
             {
-                var XamlRoot = new Border()
+                var workspaceRow = new Border()
                 {
                     Padding = new Thickness(12, 8, 12, 8),
                     Cursor = new Cursor(StandardCursorType.Hand),
@@ -31,39 +31,38 @@ namespace PelriZa.App.Views
                 };
                 // The "selected" class follows IsSelected, and the hover and selected styles below
                 // depend on it.
-                XamlRoot.BindClass("selected", new Binding("IsSelected"), null);
+                workspaceRow.BindClass("selected", new Binding("IsSelected"), null);
                 // Direct plus Bubble lets presses on the child text blocks and dot reach the
                 // handler too; presses already marked handled by a child are skipped.
-                XamlRoot.AddHandler(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>(rootView.GitItem_PointerPressed), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
+                workspaceRow.AddHandler(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>(rootView.GitItem_PointerPressed), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
 
                 // Styles added later win when several match, so this base background must come
                 // before the hover and selected styles.
                 var baseStyle = new Style(x => x.OfType<Border>());
-                baseStyle.Setters.Add(new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(16777215u)));
-                XamlRoot.Styles.Add(baseStyle);
+                baseStyle.Setters.Add(new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)));
+                workspaceRow.Styles.Add(baseStyle);
 
                 // Excluding "selected" keeps hover from hiding the selection highlight while the
                 // pointer is over the selected row.
                 var hoverStyle = new Style(x => x.OfType<Border>().Class(":pointerover").Not(y => y.Class("selected")));
                 hoverStyle.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("ButtonBackground")));
-                XamlRoot.Styles.Add(hoverStyle);
+                workspaceRow.Styles.Add(hoverStyle);
 
                 var selectedStyle = new Style(x => x.OfType<Border>().Class("selected"));
                 selectedStyle.Setters.Add(new Setter(Border.BackgroundProperty, new DynamicResourceExtension("SidebarSelectedBackground")));
-                XamlRoot.Styles.Add(selectedStyle);
+                workspaceRow.Styles.Add(selectedStyle);
 
-                var panel1 = new Grid();
+                var rowLayout = new Grid();
                 {
                     // The star column lets name and branch trim with an ellipsis, while the auto
                     // column keeps the status dot at full size.
-                    var panel1_ColumnDefinitions = new ColumnDefinitions()
+                    rowLayout.ColumnDefinitions = new ColumnDefinitions()
                     {
                         new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
                         new ColumnDefinition(new GridLength(0, GridUnitType.Auto))
                     };
-                    panel1.ColumnDefinitions = panel1_ColumnDefinitions;
                 }
-                panel1.Children.Add(new StackPanel
+                rowLayout.Children.Add(new StackPanel
                 {
                     [Grid.ColumnProperty] = 0,
                     Spacing = 2,
@@ -110,7 +109,7 @@ namespace PelriZa.App.Views
           }
         }
                 });
-                panel1.Children.Add(new Ellipse()
+                rowLayout.Children.Add(new Ellipse()
                 {
                     [Grid.ColumnProperty] = 1,
                     Width = 8,
@@ -120,11 +119,11 @@ namespace PelriZa.App.Views
 
                 }
 );
-                XamlRoot.Child = panel1;
-                return XamlRoot;
+                workspaceRow.Child = rowLayout;
+                return workspaceRow;
             }
 
-            public static object Build_2(IServiceProvider prov)
+            public static object BuildLeftAlignedPanel(IServiceProvider prov)
             {
                 var panel = new StackPanel();
                 // Template priority lets a value set on the panel itself override this alignment.
@@ -132,11 +131,11 @@ namespace PelriZa.App.Views
                 return panel;
             }
 
-            public static object Build_3(IServiceProvider prov)
+            public static object BuildSectionHeader(IServiceProvider prov)
             {
                 // The top margin separates each group from the one above.
-                var XamlRoot = new Border() { Padding = new Thickness(14, 6, 14, 4), Margin = new Thickness(0, 4, 0, 0) };
-                XamlRoot.Child = new StackPanel()
+                var sectionHeader = new Border() { Padding = new Thickness(14, 6, 14, 4), Margin = new Thickness(0, 4, 0, 0) };
+                sectionHeader.Child = new StackPanel()
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
@@ -164,7 +163,7 @@ namespace PelriZa.App.Views
 
         }
                 };
-                return XamlRoot;
+                return sectionHeader;
             }
         }
     }
