@@ -68,7 +68,7 @@ public partial class GitView : UserControl
         var badge = new Border
         {
             CornerRadius = new CornerRadius(3),
-            Width = LineHeight,
+            Width = 20,
             Height = 16,
             VerticalAlignment = VerticalAlignment.Center
         };

@@ -251,9 +251,8 @@ public partial class GitView : UserControl
     /// </summary>
     private static Border CreateLineNumBorder(int? lineNumber, IBrush background)
     {
-        // Matches the view's LineHeight of 20; the two must stay equal for the number column to
-        // line up with the text rows.
-        const double lineHeight = 20;
+        // The view's LineHeight, so the number column lines up with the text rows.
+        const double lineHeight = LineHeight;
         return new Border
         {
             Height = lineHeight,
