@@ -17,18 +17,18 @@ namespace PelriZa.App.Views
 {
     public partial class CreateWorkspaceView : Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_4
+        private partial class ItemTemplates
         {
             /// <summary>
             /// Builds one preset card for the item template; the item bound here (a preset) becomes
             /// the card's DataContext, and every relative binding below ("Name", "Color",
             /// "IsPinned") resolves against it.
             /// </summary>
-            public static System.Object Build_15(global::System.IServiceProvider param)
+            public static object BuildPresetCard(IServiceProvider serviceProvider)
             {
                 // The root object is the owning CreateWorkspaceView, needed only to attach its
                 // Preset_PointerPressed handler to each card.
-                var rootProvider = (IRootObjectProvider)param.GetService(typeof(IRootObjectProvider));
+                var rootProvider = (IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider));
                 var view = (CreateWorkspaceView)rootProvider.RootObject;
 
                 var card = new Border
@@ -120,7 +120,7 @@ namespace PelriZa.App.Views
                 // The icon resource is resolved through the template's service provider; it may
                 // come back as a binding (a dynamic value) or as plain geometry, and each form
                 // must be applied differently.
-                var pinIconData = new StaticResourceExtension("PinIcon").ProvideValue(param);
+                var pinIconData = new StaticResourceExtension("PinIcon").ProvideValue(serviceProvider);
                 if (pinIconData is IBinding pinIconBinding)
                     pinIcon.Bind(PathIcon.DataProperty, pinIconBinding);
                 else

@@ -12,33 +12,33 @@ namespace PelriZa.App.Views;
 
 public partial class CreateWorkspaceView : UserControl
 {
-    private partial class XamlClosure_4
+    private partial class ItemTemplates
     {
         /// <summary>
-        /// Build_10 and Build_12 both make the same wrapping panel, so two runner lists share one
-        /// layout.
+        /// BuildAiAgentRunnersPanel and BuildSystemRunnersPanel both make the same wrapping panel, so
+        /// two runner lists share one layout.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildAiAgentRunnersPanel(IServiceProvider serviceProvider)
         {
             return BuildRunnerPanel();
         }
 
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildAiAgentRunnerItem(IServiceProvider serviceProvider)
         {
             return BuildRunnerItem(serviceProvider);
         }
 
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static object BuildSystemRunnersPanel(IServiceProvider serviceProvider)
         {
             return BuildRunnerPanel();
         }
 
-        public static object Build_13(IServiceProvider serviceProvider)
+        public static object BuildSystemRunnerItem(IServiceProvider serviceProvider)
         {
             return BuildRunnerItem(serviceProvider);
         }
 
-        public static object Build_14(IServiceProvider serviceProvider)
+        public static object BuildEnvironmentVariableRow(IServiceProvider serviceProvider)
         {
             // The root view is resolved from the XAML root object, so it is null when the template
             // is built outside a CreateWorkspaceView.
