@@ -41,7 +41,7 @@ namespace PelriZa.App.Views
             // hit-tests for clicks and hover.
             border.Styles.Add(new Style(x => x.OfType<Border>())
             {
-                Setters = { new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFFu)) }
+                Setters = { new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)) }
             });
             // Hover is skipped for selected items, so the selected background stays while the
             // pointer is over it.
