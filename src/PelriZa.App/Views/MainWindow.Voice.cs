@@ -9,7 +9,7 @@ public partial class MainWindow : Window
 {
     private void OnMicLevelUpdated(object? sender, float level) => _currentMicLevel = level;
 
-    private void HandleRustVoiceHotkey(string action)
+    private void HandleVoiceHotkey(string action)
     {
         // Without a main view model bound there is no voice service, so the hotkey is ignored.
         if (DataContext is not MainWindowViewModel mainWindowVM)

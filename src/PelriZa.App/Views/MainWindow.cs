@@ -123,7 +123,7 @@ public partial class MainWindow : Window
     }
 
     private void OnVoiceHotkeyPressed(object? sender, string action) =>
-        Dispatcher.UIThread.Post(() => HandleRustVoiceHotkey(action));
+        Dispatcher.UIThread.Post(() => HandleVoiceHotkey(action));
 
     /// <summary>A workspace's view is dropped and, if it is the active one, built again.</summary>
     private void OnWorkspaceViewRemoved(string workspaceId)

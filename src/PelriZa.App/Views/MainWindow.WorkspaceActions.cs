@@ -57,12 +57,12 @@ public partial class MainWindow : Window
         var shellRunners = runners.Where(r => r.Type == RunnerType.System).ToList();
         var customRunners = runners.Where(r => r.Type == RunnerType.Custom).ToList();
 
-        // AI agents go first, so this is the only section passed isFirstSection: false, while the
+        // AI agents go first, so this is the only section passed addSeparator: false, while the
         // two after it pass true. Check AddRunnerSection's use of this flag before reordering
         // these calls.
-        AddRunnerSection(menu, "AI Agents", aiRunners, isFirstSection: false);
-        AddRunnerSection(menu, "System Shells", shellRunners, isFirstSection: true);
-        AddRunnerSection(menu, "Custom Runners", customRunners, isFirstSection: true);
+        AddRunnerSection(menu, "AI Agents", aiRunners, addSeparator: false);
+        AddRunnerSection(menu, "System Shells", shellRunners, addSeparator: true);
+        AddRunnerSection(menu, "Custom Runners", customRunners, addSeparator: true);
 
         // The menu is built and then only opened when the sender is a Button. From any other
         // sender the work is done but nothing is shown.
@@ -76,14 +76,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Adds a titled group of runners to the menu; each item adds a panel of its runner to the active
-    /// workspace. An empty group adds nothing; isFirstSection true puts a separator above the title when
+    /// workspace. An empty group adds nothing; addSeparator true puts a separator above the title when
     /// the menu already has items.
     /// </summary>
-    private void AddRunnerSection(ContextMenu menu, string header, List<RunnerDefinition> runners, bool isFirstSection)
+    private void AddRunnerSection(ContextMenu menu, string header, List<RunnerDefinition> runners, bool addSeparator)
     {
         if (runners.Count == 0)
             return;
-        if (isFirstSection && menu.Items.Count > 0)
+        if (addSeparator && menu.Items.Count > 0)
             menu.Items.Add(new Separator());
         menu.Items.Add(new MenuItem { Header = header, IsEnabled = false });
         foreach (var runner in runners)
