@@ -42,7 +42,7 @@ namespace PelriZa.App.Views
             swatch.BorderThickness = new Thickness(2);
             // The alpha byte is zero, so the 2-pixel border is invisible but still takes up space
             // in the swatch's 28x28 size.
-            swatch.BorderBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
+            swatch.BorderBrush = new ImmutableSolidColorBrush(Colors.Transparent);
             return swatch;
         }
 

@@ -274,7 +274,7 @@ public partial class SettingsView : UserControl
         var deleteButton = new Button
         {
             Content = "×",
-            Background = new ImmutableSolidColorBrush(Color.FromUInt32(0x00FFFFFF)),
+            Background = new ImmutableSolidColorBrush(Colors.Transparent),
             FontSize = 14,
             Padding = new Thickness(4, 0, 4, 0),
             Width = 24,
