@@ -1068,28 +1068,28 @@ public partial class WorkspaceHostView : UserControl
         // 创建指南针按钮：上/下/左/右 围绕面板中心，交换居中
         var centerX = bounds.X + bounds.Width / 2;
         var centerY = bounds.Y + bounds.Height / 2;
-        var panelSize = DockButtonSize;
+        var buttonSize = DockButtonSize;
         var gap = DockButtonGap;
-        var halfSize = panelSize / 2;
+        var halfSize = buttonSize / 2;
 
         var buttons = new[]
         {
-            (DropPosition.Top,    centerX - halfSize,    centerY - halfSize - gap - panelSize, "↑"),
+            (DropPosition.Top,    centerX - halfSize,    centerY - halfSize - gap - buttonSize, "↑"),
             (DropPosition.Bottom, centerX - halfSize,    centerY + halfSize + gap,              "↓"),
-            (DropPosition.Left,   centerX - halfSize - gap - panelSize, centerY - halfSize, "←"),
+            (DropPosition.Left,   centerX - halfSize - gap - buttonSize, centerY - halfSize, "←"),
             (DropPosition.Right,  centerX + halfSize + gap,              centerY - halfSize, "→"),
             (DropPosition.Center, centerX - halfSize,    centerY - halfSize,                   "⇄"),
         };
 
-        var buttonRects = new Dictionary<DropPosition, Border>();
+        var compassButtons = new Dictionary<DropPosition, Border>();
         var hitRects = new Dictionary<DropPosition, Rect>();
 
         foreach (var (pos, x, y, icon) in buttons)
         {
             var btn = new Border
             {
-                Width = panelSize,
-                Height = panelSize,
+                Width = buttonSize,
+                Height = buttonSize,
                 CornerRadius = new CornerRadius(6),
                 BorderThickness = new Thickness(1),
                 IsHitTestVisible = false,
@@ -1108,10 +1108,10 @@ public partial class WorkspaceHostView : UserControl
             Canvas.SetTop(btn, y);
             canvas.Children.Add(btn);
 
-            buttonRects[pos] = btn;
+            compassButtons[pos] = btn;
             // Each hit rect extends 4 px beyond its button on every side. With a 3 px gap,
             // neighbouring hit rects overlap by 5 px, and the first match found in the loop wins.
-            hitRects[pos] = new Rect(x - 4, y - 4, panelSize + 8, panelSize + 8);
+            hitRects[pos] = new Rect(x - 4, y - 4, buttonSize + 8, buttonSize + 8);
         }
 
         return new PanelDropTarget
@@ -1120,7 +1120,7 @@ public partial class WorkspaceHostView : UserControl
             PanelBounds = bounds,
             BackdropOverlay = backdrop,
             PreviewOverlay = preview,
-            CompassButtons = buttonRects,
+            CompassButtons = compassButtons,
             ButtonHitRects = hitRects
         };
     }
