@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         // and ignores the parent's layout. With a manual startup location this is the only thing
         // that lines the overlay up.
         var screenPos = this.PointToScreen(new Avalonia.Point(0, 0));
-        var window = new Window
+        return new Window
         {
             Width = Bounds.Width,
             Height = Bounds.Height,
@@ -204,7 +204,6 @@ public partial class MainWindow : Window
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent },
             RequestedThemeVariant = ActualThemeVariant
         };
-        return window;
     }
 
     /// <summary>
