@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using PelriZa.App.ViewModels;
+using PelriZa.Domain.Workspaces;
 using System.Linq;
 
 namespace PelriZa.App.Views;
@@ -123,7 +124,7 @@ public partial class CreateWorkspaceView : UserControl
             return;
         // The total across all runner types stays at most eight, because it is checked before the
         // increment.
-        if (DataContext is NewWorkspaceDialogViewModel vm && vm.TotalSelectedRunners < 8)
+        if (DataContext is NewWorkspaceDialogViewModel vm && vm.TotalSelectedRunners < WorkspaceLimits.MaxPanels)
         {
             item.Count++;
             vm.NotifyCanCreate();

@@ -10,6 +10,7 @@ using Avalonia.Styling;
 using PelriZa.App.ViewModels;
 using PelriZa.Application.Logging;
 using PelriZa.Domain.Runners;
+using PelriZa.Domain.Workspaces;
 
 namespace PelriZa.App.Views;
 
@@ -34,7 +35,7 @@ public partial class MainWindow : Window
 
         // Caps a workspace at 8 panels. At 8 or more, the click is silently ignored and no menu
         // appears.
-        if (mainVm.ActiveWorkspace.PanelCount >= 8)
+        if (mainVm.ActiveWorkspace.PanelCount >= WorkspaceLimits.MaxPanels)
         {
             return;
         }

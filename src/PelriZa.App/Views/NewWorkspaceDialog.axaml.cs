@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using PelriZa.App.ViewModels;
 using PelriZa.Application.Logging;
+using PelriZa.Domain.Workspaces;
 
 namespace PelriZa.App.Views;
 
@@ -49,7 +50,7 @@ public partial class NewWorkspaceDialog : Window
         // the total across all runners never exceeds 8.
         if (sender is Control { DataContext: RunnerSelectionItemViewModel item } &&
             DataContext is NewWorkspaceDialogViewModel vm &&
-            vm.TotalSelectedRunners < 8)
+            vm.TotalSelectedRunners < WorkspaceLimits.MaxPanels)
         {
             item.Count++;
             // Create's IsEnabled binds to CanCreate, so it must be re-raised after every count
