@@ -765,14 +765,13 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         // Symmetric starting heights give a small waveform shape while the button is idle.
-        double[] barHeights = { 4, 7, 10, 7, 4 };
-        for (var i = 0; i < barHeights.Length; i++)
+        for (var i = 0; i < VoiceBarHeights.Length; i++)
         {
             var bar = Named(
                 new Rectangle
                 {
                     Width = 3,
-                    Height = barHeights[i],
+                    Height = VoiceBarHeights[i],
                     RadiusX = 1.5,
                     RadiusY = 1.5,
                     VerticalAlignment = VerticalAlignment.Center,
