@@ -129,7 +129,7 @@ namespace PelriZa.App.Views
             var lineText = new SelectableTextBlock();
             lineText.Bind(TextBlock.TextProperty, new Binding("Text"));
             // This is a fallback list, so a monospace face is used when Consolas is missing.
-            lineText.FontFamily = new FontFamily("Consolas, 'Courier New', monospace");
+            lineText.FontFamily = new FontFamily(MonospaceFonts);
             lineText.FontSize = 13.0;
             lineText.Bind(TextBlock.ForegroundProperty, new Binding("Type") { Converter = CommonConverters.ConsoleLineTypeToBrush });
             // No wrapping keeps each console entry on a single visual line.

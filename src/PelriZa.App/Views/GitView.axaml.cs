@@ -261,7 +261,7 @@ public partial class GitView : UserControl
             Child = new TextBlock
             {
                 Text = lineNumber?.ToString() ?? "",
-                FontFamily = new FontFamily("Consolas, 'Courier New', monospace"),
+                FontFamily = new FontFamily(MonospaceFont),
                 FontSize = 12,
                 LineHeight = lineHeight,
                 Foreground = LineNumFg,
