@@ -19,7 +19,7 @@ namespace PelriZa.App.Views;
 
 public partial class GitView : UserControl
 {
-    private readonly static SyntaxHighlightService SyntaxService = new();
+    private readonly static SyntaxHighlightService DarkSyntaxService = new();
     private static readonly SyntaxHighlightService LightSyntaxService = new(darkTheme: false);
     private static readonly IBrush LineNumFg = new SolidColorBrush(Avalonia.Media.Color.Parse("#6E7681"));
     private GitViewModel? _subscribedVm;
@@ -154,7 +154,7 @@ public partial class GitView : UserControl
         }
 
         // Token colours follow the theme the view is drawn in, so the light theme's rows stay readable.
-        var syntax = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Light ? LightSyntaxService : SyntaxService;
+        var syntax = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Light ? LightSyntaxService : DarkSyntaxService;
         var leftHighlighted = await Task.Run(() => syntax.Tokenize(filePath, leftLines));
         var rightHighlighted = await Task.Run(() => syntax.Tokenize(filePath, rightLines));
 
